@@ -1,0 +1,232 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Text;
+using Bririto.Addin.Model;
+
+namespace Bririto.Addin.Rendering
+{
+    /// <summary>
+    /// Formats dates and week numbers for Gantt bar labels; every public entry point falls back
+    /// rather than throwing on a bad format.
+    /// </summary>
+    public static class GanttDateFormats
+    {
+        public const string Default = "d MMM yyyy";
+
+        public const string RangeSeparator = " - ";
+
+        public const string WeekWord = "week";
+
+        public const DayOfWeek DefaultWeekStart = DayOfWeek.Saturday;
+
+        /// <summary>
+        /// Choices offered for labels; "www" and "wwww" are week tokens handled by Expand, not
+        /// standard .NET specifiers.
+        /// </summary>
+        private static readonly ReadOnlyCollection<string> AllFormats = new ReadOnlyCollection<string>(new string[8]
+        {
+            "d.M.yy",
+            "dd.MM.yyyy",
+            "dd. MMM yyyy",
+            "M/d/yy",
+            "MM/dd/yyyy",
+            "d MMM yyyy",
+            "ddd, www",
+            "ddd, wwww"
+        });
+
+        /// <summary>
+        /// Bounds of the OLE Automation range that DateTime.FromOADate accepts; FromOa clamps to
+        /// them so conversion never throws.
+        /// </summary>
+        private const double MinOa = -657434.0;
+
+        private const double MaxOa = 2958465.0;
+
+        public static readonly DateTime SampleDate = new DateTime(2026, 1, 31);
+
+        public static IList<string> All => AllFormats;
+
+        public static int WeekOfYear(DateTime date, DayOfWeek weekStartsOn)
+        {
+            // An out-of-range enum value falls back to Saturday, matching DefaultWeekStart.
+            DayOfWeek weekStartsOn2 = (DayOfWeek)(((int)weekStartsOn >= 0 && (int)weekStartsOn <= 6) ? ((int)weekStartsOn) : 6);
+            // FirstDay rule: week 1 is the week holding 1 January, so a year can start with a
+            // partial week.
+            return CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(date, CalendarWeekRule.FirstDay, weekStartsOn2);
+        }
+
+        public static string Format(DateTime date, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
+        {
+            // Blank format uses Default; if the chosen format fails to render, Default is retried,
+            // then the culture short date.
+            string text = string.IsNullOrWhiteSpace(format) ? "d MMM yyyy" : format;
+            string text2 = TryRender(date, text, weekStartsOn);
+            if (text2 != null)
+            {
+                return text2;
+            }
+            text2 = TryRender(date, "d MMM yyyy", weekStartsOn);
+            if (text2 != null)
+            {
+                return text2;
+            }
+            return date.ToString("d", CultureInfo.CurrentCulture);
+        }
+
+        public static string FormatOa(double oaDate, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
+        {
+            return Format(FromOa(oaDate), format, weekStartsOn);
+        }
+
+        public static string Range(DateTime start, DateTime end, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
+        {
+            return Format(start, format, weekStartsOn) + " - " + Format(end, format, weekStartsOn);
+        }
+
+        public static string RangeOa(double startOa, double endOa, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
+        {
+            return Range(FromOa(startOa), FromOa(endOa), format, weekStartsOn);
+        }
+
+        public static string SpanText(GanttSpanTextMode mode, DateTime start, DateTime end, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
+        {
+            switch (mode)
+            {
+                case GanttSpanTextMode.DateRange:
+                    return Range(start, end, format, weekStartsOn);
+                case GanttSpanTextMode.StartDate:
+                    return Format(start, format, weekStartsOn);
+                case GanttSpanTextMode.EndDate:
+                    return Format(end, format, weekStartsOn);
+                default:
+                    return null;
+            }
+        }
+
+        public static string SpanTextOa(GanttSpanTextMode mode, double startOa, double endOa, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
+        {
+            return SpanText(mode, FromOa(startOa), FromOa(endOa), format, weekStartsOn);
+        }
+
+        public static string Example(string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
+        {
+            return Format(SampleDate, format, weekStartsOn);
+        }
+
+        /// <summary>
+        /// NaN maps to SampleDate, not an exception; values beyond the OA range are clamped to its
+        /// ends.
+        /// </summary>
+        public static DateTime FromOa(double oaDate)
+        {
+            if (double.IsNaN(oaDate))
+            {
+                return SampleDate.Date;
+            }
+            if (oaDate < -657434.0)
+            {
+                oaDate = -657434.0;
+            }
+            if (oaDate > 2958465.0)
+            {
+                oaDate = 2958465.0;
+            }
+            return DateTime.FromOADate(oaDate);
+        }
+
+        /// <summary>
+        /// Returns null on a format .NET rejects, so Format can try the next fallback.
+        /// </summary>
+        private static string TryRender(DateTime date, string format, DayOfWeek weekStartsOn)
+        {
+            try
+            {
+                return date.ToString(Expand(format, date, weekStartsOn), CultureInfo.CurrentCulture);
+            }
+            catch (FormatException)
+            {
+                return null;
+            }
+            catch (ArgumentException)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Rewrites a user format into a .NET custom format: week tokens become a quoted literal,
+        /// quoted text and backslash escapes pass through, and any non-letter is escaped so
+        /// separators print as typed.
+        /// </summary>
+        internal static string Expand(string format, DateTime date, DayOfWeek weekStartsOn)
+        {
+            if (string.IsNullOrEmpty(format))
+            {
+                return format;
+            }
+            StringBuilder stringBuilder = new StringBuilder(format.Length + 12);
+            int i = 0;
+            while (i < format.Length)
+            {
+                char c = format[i];
+                if (c == 'w')
+                {
+                    int num = 1;
+                    while (i + num < format.Length && format[i + num] == 'w')
+                    {
+                        num++;
+                    }
+                    int num2 = WeekOfYear(date, weekStartsOn);
+                    // One to three w give an unpadded number, four or more pad to two digits, e.g.
+                    // week 5 as "week 5" or "week 05".
+                    stringBuilder.Append('\'').Append("week").Append(' ')
+                        .Append((num >= 4) ? num2.ToString("00", CultureInfo.InvariantCulture) : num2.ToString(CultureInfo.InvariantCulture))
+                        .Append('\'');
+                    i += num;
+                }
+                else if (c == '\'' || c == '"')
+                {
+                    stringBuilder.Append(c);
+                    int num3 = i + 1;
+                    while (num3 < format.Length && format[num3] != c)
+                    {
+                        stringBuilder.Append(format[num3++]);
+                    }
+                    // An unclosed quote copies to the end without adding a closing quote.
+                    if (num3 < format.Length)
+                    {
+                        stringBuilder.Append(format[num3]);
+                    }
+                    i = num3 + 1;
+                }
+                else if (c == '\\')
+                {
+                    stringBuilder.Append(c);
+                    if (i + 1 < format.Length)
+                    {
+                        stringBuilder.Append(format[i + 1]);
+                    }
+                    // A trailing backslash is copied alone and the loop ends.
+                    i += 2;
+                }
+                else
+                {
+                    if (char.IsLetter(c))
+                    {
+                        stringBuilder.Append(c);
+                    }
+                    else
+                    {
+                        stringBuilder.Append('\\').Append(c);
+                    }
+                    i++;
+                }
+            }
+            return stringBuilder.ToString();
+        }
+    }
+}
