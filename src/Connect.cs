@@ -934,7 +934,7 @@ namespace Bririto.Addin
                     ? cb : (ChartScreenBounds?)null);
                 var legendScreenBounds = _manager.TryGetChartScreenBounds(chartName, out var chartBounds)
                     ? chartBounds : (ChartScreenBounds?)null;
-                if (ChartInteractionPolicy.Route(feature) == ChartInteractionPolicy.ClickRoute.ChartFormat)
+                if (ChartInteractionPolicy.Route(feature) == FeatureRoute.ChartWide)
                 {
                     // Selecting the chart raises a selection change. The flag keeps that echo from
                     // routing a second panel open.

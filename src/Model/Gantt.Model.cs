@@ -14,13 +14,15 @@ namespace Bririto.Addin.Model
     {
         DateRange,
         StartDate,
-        EndDate
+        EndDate,
+        None
     }
 
     public enum GanttWeekendMode
     {
         Plain,
-        Shade
+        Shaded,
+        Hidden
     }
 
     [DataContract]

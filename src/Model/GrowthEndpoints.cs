@@ -92,7 +92,7 @@ namespace Bririto.Addin.Model
 
         public static GrowthEndpoint Resolve(IGrowthArrow arrow, GrowthArrowEnd end, int seriesCount)
         {
-            return end == GrowthArrowEnd.From ? Start(arrow, seriesCount) : End(arrow, seriesCount);
+            return end == GrowthArrowEnd.Start ? Start(arrow, seriesCount) : End(arrow, seriesCount);
         }
 
         // Cross-series when the two ends resolve to different series, which includes a total
@@ -131,7 +131,7 @@ namespace Bririto.Addin.Model
 
             // The category of the other end, compared with the new value to refuse a zero-length
             // arrow.
-            int endCategory = end == GrowthArrowEnd.From ? arrow.ToCat : arrow.FromCat;
+            int endCategory = end == GrowthArrowEnd.Start ? arrow.ToCat : arrow.FromCat;
             if (category == endCategory)
             {
                 if (!allowSameCategory)
@@ -139,14 +139,14 @@ namespace Bririto.Addin.Model
                     return false;
                 }
                 // The categories agree; the pair is still valid when the values differ.
-                if (Resolve(arrow, end == GrowthArrowEnd.From ? GrowthArrowEnd.To : GrowthArrowEnd.From,
+                if (Resolve(arrow, end == GrowthArrowEnd.Start ? GrowthArrowEnd.End : GrowthArrowEnd.Start,
                     seriesCount).Series == series)
                 {
                     return false;
                 }
             }
 
-            int currentCategory = end == GrowthArrowEnd.From ? arrow.FromCat : arrow.ToCat;
+            int currentCategory = end == GrowthArrowEnd.Start ? arrow.FromCat : arrow.ToCat;
             // The resolved series is compared, so an inherited end set explicitly to that same
             // series counts as no change.
             int currentSeries = Resolve(arrow, end, seriesCount).Series;
@@ -155,7 +155,7 @@ namespace Bririto.Addin.Model
                 return false;
             }
 
-            if (end == GrowthArrowEnd.From)
+            if (end == GrowthArrowEnd.Start)
             {
                 arrow.FromCat = category;
                 arrow.FromSeries = series;

@@ -444,8 +444,25 @@ namespace Bririto.Addin.Rendering
             public int VExp;
             public int TExp;
 
+            // Per-drawing plot state of DrawBars and DrawWaterfall: the value transform (none
+            // unless a drawing sets one), the axis and its range and orientation, the plot
+            // rectangle, the bar width and the labels collected for placement.
+            public Func<double, double> tv = value => value;
+            public AxisStyle ax;
+            public double nMin;
+            public double range;
+            public bool reversed;
+            public float plotL;
+            public float plotW;
+            public float plotT;
+            public float plotB;
+            public float barW;
+            public List<SmartLabel> smartLabels;
+            readonly ChartModel model;
+
             public Styles(ChartModel m)
             {
+                model = m;
                 var values = m.VLabels;
                 VSize = values != null && values.Size > 0f ? values.Size : m.GlobalTextSize > 0f ? m.GlobalTextSize : 10f;
                 VColorCustom = values != null && !string.IsNullOrEmpty(values.Color);
@@ -493,6 +510,35 @@ namespace Bririto.Addin.Rendering
             public string FmtT(double val)
             {
                 return NumberLabelFormat.Compose(TPre, val, TDec, TExp, TSuf);
+            }
+
+            /// <summary>Estimated width of a category label at the category-label size.</summary>
+            public float CategoryLabelWidth(string label) => EstW(label, CSize);
+
+            /// <summary>
+            /// A value on the horizontal value axis: transformed, then placed on the nMin/range
+            /// scale across plotL..plotL+plotW in the axis orientation.
+            /// </summary>
+            public float ValueX(double v)
+                => (float)ValueAxisOrientation.BarX(tv(v), nMin, range, plotL, plotW, reversed);
+
+            /// <summary>The vertical counterpart of ValueX, across plotT..plotB.</summary>
+            public float ValueY(double v)
+                => (float)ValueAxisOrientation.ColumnY(tv(v), nMin, range, plotT, plotB, reversed);
+
+            /// <summary>
+            /// Adds the value label of one segment of a column (x, y, barW wide, length tall) to
+            /// smartLabels, sized and coloured as the column chart labels its clustered bars.
+            /// </summary>
+            public void LabelCluster(string id, int category, int series, string text,
+                float x, float y, float length, string fill, int priority)
+            {
+                float size = SegSize(model, this, category, series);
+                smartLabels.Add(VerticalSegmentLabel(model, category, series, id, text,
+                    x, y, barW, length, SegmentLabelWidth(text, size), LabelFrameHeight(size), size,
+                    SegmentLabelInk(model, this, category, series, fill),
+                    SegmentLabelOutsideInk(model, this, category, series),
+                    SegBold(model, this, category, series), priority));
             }
         }
 

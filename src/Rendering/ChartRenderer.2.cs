@@ -237,8 +237,8 @@ namespace Bririto.Addin.Rendering
                         // always exists and can be edited.
                         float bh = Math.Max(cBot - cTop, GrowthLeaderWeight);
                         string leftColor = CellColorFor(m, ci, si);
-                        Rect(c, bx, cTop, bw, bh, leftColor, anchored: false,
-                            role: "cell:" + ci + ":" + si, border: SeriesBorderFor(m, si));
+                        Rect(c, bx, cTop, bw, bh, leftColor, whiteBorder: false,
+                            feat: "cell:" + ci + ":" + si, border: SeriesBorderFor(m, si));
                         LayoutPoint barCenter = ClusteredColumnLayout.BarTopCenter(
                             bx, cTop, bw);
                         barMidX[ci, si] = (float)barCenter.X;
@@ -312,8 +312,8 @@ namespace Bririto.Addin.Rendering
                         // A zero segment keeps a minimum height, just as clustered bars do.
                         float bh = Math.Max(Math.Max(fromY, toY) - cy, GrowthLeaderWeight);
                         string col = CellColorFor(m, ci, si);
-                        Rect(c, cx, cy, barW, bh, col, anchored: true,
-                            role: "cell:" + ci + ":" + si, border: SeriesBorderFor(m, si));
+                        Rect(c, cx, cy, barW, bh, col, whiteBorder: true,
+                            feat: "cell:" + ci + ":" + si, border: SeriesBorderFor(m, si));
                         barTop[ci, si] = toY;
                         barDrawn[ci, si] = true;
                         barMidX[ci, si] = cx + barW / 2;
@@ -611,6 +611,51 @@ namespace Bririto.Addin.Rendering
             // the bottom.
             DrawSmartLabels(c, labels, left, reverse ? plotT : top + legendTopH,
                 plotL + plotW + arrowColW, reverse ? (top + h - legendBotH) : plotB);
+
+            // A value maps through the same transform, nMin/range scale, plot edges and
+            // orientation as the axis, the gridlines and the value-line map above.
+            float ValueToY(double value)
+                => (float)ValueAxisOrientation.ColumnY(tv(value), nMin, range, plotT, plotB, reverse);
+
+            // The value end an annotation stands on: the category's outer end for series -1,
+            // otherwise that bar's own end (the baseline when the bar was not drawn).
+            float AnchorBase(int category, int series)
+                => series < 0 ? catTop[category] : barTop[category, series];
+
+            // Series -1 anchors at the middle of the category's bars, a series at its own bar.
+            float AnchorX(int category, int series)
+                => series < 0 ? (catLeft[category] + catRight[category]) / 2f : cellMidX[category, series];
+
+            // Growth arrows stand on the anchor, moved past the total label where one sits there.
+            float AnchorY(int category, int series)
+                => (float)ClusteredColumnLayout.AnnotationAnchorEnd(AnchorBase(category, series),
+                    ClusteredColumnLayout.AnnotationAnchorClearsTotalLabel(m.ShowTotals, stacked, series),
+                    st.TotalH, reverse);
+
+            // The move toward the lane side that keeps an arrow the lane's clearance away from
+            // every obstacle point between its ends, measured on the arrow at that x. The move
+            // stops where the label ellipse, half an ellipse past the arrow's outermost point
+            // lineY, would leave the chart area beside the legend.
+            float ObstacleShift(float fromX, float fromY, float toX, float toY,
+                float lineY, float ellipseH, float clearance)
+            {
+                float low = Math.Min(fromX, toX), high = Math.Max(fromX, toX);
+                float shift = 0f;
+                for (int i = 0; i < cagrObstacleX.Count; i++)
+                {
+                    double ox = cagrObstacleX[i];
+                    if (ox < low || ox > high) continue;
+                    double yAt = high > low ? fromY + (toY - fromY) * (ox - fromX) / (toX - fromX) : fromY;
+                    double gap = reverse ? yAt - cagrObstacleEdge[i] : cagrObstacleEdge[i] - yAt;
+                    if (gap >= clearance) continue;
+                    shift = reverse ? Math.Max(shift, (float)(clearance - gap))
+                        : Math.Min(shift, (float)(gap - clearance));
+                }
+                float limit = reverse
+                    ? top + h - legendBotH - ellipseH / 2f - lineY
+                    : top + legendTopH + ellipseH / 2f - lineY;
+                return reverse ? Math.Max(0f, Math.Min(shift, limit)) : Math.Min(0f, Math.Max(shift, limit));
+            }
         }
 
     }

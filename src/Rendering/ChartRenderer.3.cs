@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.Office.Core;
 using Microsoft.Office.Interop.PowerPoint;
 using Bririto.Addin.Model;
-using Bririto.Addin.Runtime;
 using Bririto.Addin.Services;
 
 namespace Bririto.Addin.Rendering

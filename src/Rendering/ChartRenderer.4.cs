@@ -126,8 +126,24 @@ namespace Bririto.Addin.Rendering
                 DrawAnnotationAnchorMarkers(c, geometry);
                 DrawLevelDifferences(c, m, LevelDifferenceRules.All(m), geometry, true, topTrack, totalH, left, top, w, h);
             }
-            ValueLinesDownPlot(c, m, valueLines, ValueX, BarValueLineMap(minV, range, plotL, plotW, reversed, m), plotL, plotW, topTrack, botTrack);
+            ValueLinesDownPlot(c, m, valueLines, ValueX, BarValueLineMap(minV, range, plotL, plotW, reversed, m, false), plotL, plotW, topTrack, botTrack);
             ValueLineLabelsDownPlot(c, m, valueLines, ValueX, reversed, plotL, plotW, topTrack, botTrack, 50f, 52f);
+
+            // A value maps onto the same minV/range scale, plot edges and orientation as the
+            // axis, the gridlines and the value-line map.
+            float ValueX(double value)
+                => (float)ValueAxisOrientation.BarX(value, minV, range, plotL, plotW, reversed);
+
+            // A segment's value label, placed on the bar the way the bar chart places its own.
+            void PlaceValueLabel(string id, int category, int series, string text,
+                float start, float y, float length, string fill, int priority)
+            {
+                float size = SegSize(m, st, category, series);
+                smartLabels.Add(HorizontalSegmentLabel(m, category, series, id, text,
+                    start, y, length, barH, Clamp(EstW(text, size), 28, 58), LabelFrameHeight(size), size,
+                    SegmentLabelInk(m, st, category, series, fill), SegmentLabelOutsideInk(m, st, category, series),
+                    SegBold(m, st, category, series), priority));
+            }
         }
 
         /// <summary>
@@ -257,10 +273,18 @@ namespace Bririto.Addin.Rendering
             // This baseline is drawn at value 0, not at the bottom of the plot.
             Line(c, plotL, y0, plotL + plotW, y0, "#808080", 1f);
             if (m.ShowYAxis) DrawYAxisLeft(c, ax, ticks, suf, left, axisLabelW, plotL, plotTop, plotBottom, ValueY);
-            ValueLinesAcrossPlot(c, m, valueLines, ValueY, ColumnValueLineMap(minV, range, plotTop, plotBottom, valuesLowOnAxis: false, m), plotL, plotW, plotTop, plotBottom);
-            ValueLineLabelsAcrossPlot(c, m, valueLines, ValueY, plotL, plotW, plotTop, plotBottom);
+            ValueLinesAcrossPlot(c, m, valueLines, ValueY, ColumnValueLineMap(minV, range, plotTop, plotBottom, false, m, false), plotL, plotW, plotTop, plotBottom, 0f);
+            ValueLineLabelsAcrossPlot(c, m, valueLines, ValueY, plotL, plotW, plotTop, plotBottom, 0f);
             // The right bound includes suffixPad so labels can use the value-line suffix space.
             DrawSmartLabels(c, smallLabels, plotL, top + top_reserve, plotL + plotW + suffixPad, plotBottom);
+
+            // A value maps onto the same minV/range scale and plot edges as the axis; this plot
+            // is never reversed.
+            float ValueY(double value)
+                => (float)ValueAxisOrientation.ColumnY(value, minV, range, plotTop, plotBottom, false);
+
+            // Points sit at the centre of their category slot, under the category label.
+            float CategoryX(int category) => plotL + slotW * (category + 0.5f);
         }
     }
 }

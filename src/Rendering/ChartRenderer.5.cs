@@ -178,8 +178,8 @@ namespace Bririto.Addin.Rendering
             {
                 var s = m.Series[i];
                 if (s.Values.Count > 0 && s.Values.Count > 1)
-                    pts.Add((s.Name, s.Values[0], s.Values[1],
-                        Math.Max(s.Values.Count > 2 ? s.Values[2] : 1, 0), bubble, s.Group,
+                    pts.Add((s.Name, Val(s, 0), Val(s, 1),
+                        Math.Max(RawVal(s, 2) ?? 1, 0), bubble, s.Group,
                         string.IsNullOrWhiteSpace(s.MarkerType) ? "Circle" : s.MarkerType,
                         i));
             }
@@ -405,6 +405,32 @@ namespace Bririto.Addin.Rendering
             sp.Line.Weight = 1.5f;
             sp.Shadow.Visible = MsoTriState.msoFalse;
             return c.Track(sp, feat);
+        }
+
+        /// <summary>
+        /// Per-drawing plot state of DrawScatter: both axes, their ranges and the plot rectangle.
+        /// axq and axr map data values to slide X and Y on those ranges; a scatter plot is never
+        /// reversed.
+        /// </summary>
+        sealed class kc
+        {
+            public AxisStyle axX;
+            public AxisStyle axY;
+            public double nxMin;
+            public double nxMax;
+            public double nyMin;
+            public double nyMax;
+            public float plotL;
+            public float plotW;
+            public float plotT;
+            public float plotB;
+            public float plotH;
+
+            public float axq(double x)
+                => (float)ValueAxisOrientation.BarX(x, nxMin, nxMax - nxMin, plotL, plotW, false);
+
+            public float axr(double y)
+                => (float)ValueAxisOrientation.ColumnY(y, nyMin, nyMax - nyMin, plotT, plotB, false);
         }
     }
 }

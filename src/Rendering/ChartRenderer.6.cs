@@ -586,6 +586,71 @@ namespace Bririto.Addin.Rendering
             // can paint over a handle.
             foreach (GanttHandleRequest request in dragHandles)
                 GanttDragHandle(c, request, plotLeft, plotWidth);
+
+            // A hidden column has no width; a shown one is as wide as its widest text (header
+            // or any activity's cell) at the column's font, plus the cell padding on both sides.
+            float? GanttTextWidth(GanttTextColumn column)
+            {
+                if (!ChartInteractionPolicy.IsTextColumnVisible(m, column)) return null;
+                float size = colStyles[column].Size;
+                float widest = EstW(GanttCellText.Header(column), size);
+                foreach (GanttPlot.Activity a in acts)
+                    widest = Math.Max(widest, EstW(GanttCellText.Current(m.Series[a.Row], column), size));
+                return widest + 2f * GanttColumnLayout.CellPadding;
+            }
+
+            // Axis units run linearly across the plot: 0 at its left edge, the visible day count
+            // at its right edge, the same points-per-unit the drag handlers derive from the tags.
+            float UnitsX(double axisUnits) => plotLeft + (float)(axisUnits / units * plotWidth);
+
+            float DateX(DateTime date) => UnitsX(timeline.Units(date));
+
+            // One structural separator in the style GanttSeparatorStyle gave its tier.
+            void SeparatorLine(float x, float lineTop, float lineBottom)
+                => DashLine(c, x, lineTop, x, lineBottom, sHex, sWeight, null, sDash);
+
+            // Tier bands stack down from the chart top, one tier height plus the tier gap apart.
+            float TierTop(int tier) => top + tier * (tierH + GanttTierGap);
+
+            // An edge or point handle at an axis unit. Only handles whose item can change rows
+            // (milestones) carry the slot height and the slot-ordered row list.
+            void AddHandle(double handleUnits, float handleTop, float handleHeight, string color,
+                string handleFeature, GanttDragTarget target, bool drawCap, float hitWidth, bool rowDrag)
+                => dragHandles.Add(new GanttHandleRequest
+                {
+                    X = UnitsX(handleUnits),
+                    Top = handleTop,
+                    Height = handleHeight,
+                    Color = color,
+                    Feature = handleFeature,
+                    Target = target,
+                    DrawCap = drawCap,
+                    HitWidth = hitWidth,
+                    IsBody = false,
+                    SlotHeight = rowDrag ? slotHeightPts : 0f,
+                    Rows = rowDrag ? rowTag : null
+                });
+
+            // The whole-span move handle: as wide as the span and centred on it, with the row
+            // data when the spanned item (an extra bar or a bracket) can change rows.
+            void AddSpanBodyHandle(double startUnits, double endUnits, float bodyTop, float bodyHeight,
+                string bodyFeature, bool rowDrag)
+            {
+                float bodyLeft = UnitsX(startUnits), bodyRight = UnitsX(endUnits);
+                dragHandles.Add(new GanttHandleRequest
+                {
+                    X = (bodyLeft + bodyRight) / 2f,
+                    Top = bodyTop,
+                    Height = bodyHeight,
+                    Feature = bodyFeature,
+                    Target = GanttDragTarget.SpanMove,
+                    DrawCap = false,
+                    HitWidth = bodyRight - bodyLeft,
+                    IsBody = true,
+                    SlotHeight = rowDrag ? slotHeightPts : 0f,
+                    Rows = rowDrag ? rowTag : null
+                });
+            }
         }
 
         /// <summary>

@@ -72,7 +72,7 @@ namespace Bririto.Addin.Rendering
             return c.Track(tb, feat);
         }
         private static Shape Line(Ctx c, float x1, float y1, float x2, float y2,
-            string hex, float weight, string feat = null)
+            string hex, float weight = 1f, string feat = null)
         {
             Shape l = c.Slide.Shapes.AddLine(x1, y1, x2, y2);
             l.Line.ForeColor.RGB = Palette.ToOle(hex);
@@ -629,9 +629,9 @@ namespace Bririto.Addin.Rendering
                 var geometry = CombinationAnnotationGeometry.Build(
                     m, cLayout, LevelDifferenceOrientation.Vertical, v => plot.PrimaryValueY(v));
                 DrawCombinationAnchorMarkers(c, m, geometry);
-                DrawLevelDifferences(c, m, differences, geometry, rtl: false,
-                    plotLeft: trackLeft, plotWidth: trackWidth,
-                    rectLeft: left, rectTop: top, rectW: w, rectH: h);
+                DrawLevelDifferences(c, m, differences, geometry, stacked: false,
+                    plotStart: trackLeft, plotExtent: trackWidth,
+                    chartLeft: left, chartTop: top, chartWidth: w, chartHeight: h);
             }
             ValueLinesAcrossPlot(c, m, upperLines, v => plot.PrimaryY(v),
                 ColumnValueLineMap(plot.pMin, plot.pMax - plot.pMin, plot.plotT,
@@ -669,6 +669,35 @@ namespace Bririto.Addin.Rendering
                         sSuffix, trackLeft + trackWidth, secGutter,
                         plot.plotT, plot.plotB, v => plot.SecondaryY(v));
             }
+        }
+
+        /// <summary>
+        /// Per-drawing plot state of DrawVerticalCombination: both value axes, their ranges and
+        /// the plot's vertical extent. Each axis maps its own range onto the same extent, and a
+        /// series is placed on the axis it names, as in DrawHorizontalCombination.
+        /// </summary>
+        sealed class ComboPlot
+        {
+            public AxisStyle primary;
+            public AxisStyle secondary;
+            public double pMin;
+            public double pMax;
+            public double sMin;
+            public double sMax;
+            public float plotT;
+            public float plotB;
+            public float plotH;
+
+            public double PrimaryValueY(double v)
+                => ValueAxisOrientation.ColumnY(v, pMin, pMax - pMin, plotT, plotB, false);
+
+            public float PrimaryY(double v) => (float)PrimaryValueY(v);
+
+            public float SecondaryY(double v)
+                => (float)ValueAxisOrientation.ColumnY(v, sMin, sMax - sMin, plotT, plotB, false);
+
+            public float SeriesY(SeriesModel s, double v)
+                => s.ValueAxis == SeriesValueAxis.Secondary ? SecondaryY(v) : PrimaryY(v);
         }
     }
 }

@@ -160,6 +160,9 @@ namespace Bririto.Addin.Rendering
                 // upward. headerSpace reserves the room for it.
                 if (hasSecondary) DrawCombinationHorizontalAxis(c, secondary, secondaryTicks, secondarySuffix, plotL, plotW, plotT, true, mapSecondary);
             }
+
+            // Estimated text width at a given width per character, with EstW's 8pt of slack.
+            float Approx(string text, float charWidth) => (text?.Length ?? 0) * charWidth + 8f;
         }
 
         /// <summary>Four-clock anchors mark rendered ends only: the left carrier where used and every drawn bar end.</summary>

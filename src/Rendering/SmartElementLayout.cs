@@ -164,7 +164,7 @@ namespace Bririto.Addin.Rendering
             return (bulbFill, stemFill);
         }
 
-        public static (double, double) ResolveTrafficLightBoxSize(double width, double height, SmartElementOrientation orientation)
+        public static (double width, double height) ResolveTrafficLightBoxSize(double width, double height, SmartElementOrientation orientation)
         {
             bool horizontal = orientation == SmartElementOrientation.Horizontal;
             bool wide = width >= height;
@@ -177,7 +177,7 @@ namespace Bririto.Addin.Rendering
             return (width, height);
         }
 
-        public static (double, double) ResolveEvaluationBoxSize(double height, int stageCount)
+        public static (double width, double height) ResolveEvaluationBoxSize(double height, int stageCount)
         {
             // The glyph side is at least one. The box is square cells laid side by side, for
             // example height 30 with 5 stages gives 150×30.

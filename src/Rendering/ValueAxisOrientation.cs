@@ -10,12 +10,12 @@ namespace Bririto.Addin.Rendering
 
         public static bool Supports(BriritoChartType type)
         {
-            return type == BriritoChartType.VerticalBar
-                || type == BriritoChartType.GroupedVerticalBar
-                || type == BriritoChartType.StackedVerticalBar
-                || type == BriritoChartType.RangeVerticalBar
-                || type == BriritoChartType.HorizontalBar
-                || type == BriritoChartType.HorizontalRangeBar;
+            return type == BriritoChartType.ClusteredColumn
+                || type == BriritoChartType.StackedColumn
+                || type == BriritoChartType.Bar
+                || type == BriritoChartType.StackedBar
+                || type == BriritoChartType.WaterfallUp
+                || type == BriritoChartType.WaterfallDown;
         }
 
         public static bool IsReversed(ChartModel model)

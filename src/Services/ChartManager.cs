@@ -1191,7 +1191,7 @@ namespace Bririto.Addin.Services
                 int slotCount = slots.Count;
                 int startSlot = (int)(arrowDrag
                     ? LevelDifferenceLayout.ResolveSlot(draggedModelArrow.ArrowSlot, slotCount)
-                    : draggedModelArrow.LabelSide);
+                    : (int)draggedModelArrow.LabelSide);
                 LevelDifferenceGhost partKind = arrowDrag ? LevelDifferenceGhost.Arrow
                     : LevelDifferenceGhost.Label;
 
@@ -2527,7 +2527,7 @@ namespace Bririto.Addin.Services
         /// a unique throwaway name, validated, and only then swapped in for the original. A failure
         /// before the commit leaves the original chart untouched.
         /// </summary>
-        public void Redraw(string chartName, ChartModel model, bool select)
+        public void Redraw(string chartName, ChartModel model, bool select = false)
         {
             EnsureAccess();
             HarvestGanttCellEdits(chartName, model);

@@ -81,7 +81,7 @@ namespace Bririto.Addin.Services
             {
                 var request = new HttpRequestMessage(
                     HttpMethod.Post,
-                    "https://licensing.example/functions/v1/" + functionName)
+                    (Environment.GetEnvironmentVariable("BRIRITO_LICENSE_URL") ?? "https://licensing.example") + "/functions/v1/" + functionName)
                 {
                     Content = new StringContent(
                         JsonConvert.SerializeObject(payload),

@@ -212,7 +212,7 @@ namespace Bririto.Addin.Services {
         }
 
         // Redraws (replaces) an element in place. If select=true, the new shape is selected.
-        public void Redraw(string elementName, SmartElementModel model, bool select) {
+        public void Redraw(string elementName, SmartElementModel model, bool select = false) {
             EnsureAccess();
             var (slide, old) = Find(elementName);
             // Selection is read before redrawing because deleting the original clears it;

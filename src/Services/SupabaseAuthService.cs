@@ -122,7 +122,7 @@ namespace Bririto.Addin.Services
         {
             try
             {
-                var getRequest = new HttpRequestMessage(HttpMethod.Get, "https://auth-project.example/auth/v1/user");
+                var getRequest = new HttpRequestMessage(HttpMethod.Get, (Environment.GetEnvironmentVariable("BRIRITO_AUTH_URL") ?? "https://auth-project.example") + "/auth/v1/user");
                 getRequest.Headers.Add("Authorization", "Bearer " + token);
                 getRequest.Headers.Add("apikey", "YOUR_SUPABASE_ANON_KEY");
                 
@@ -149,7 +149,7 @@ namespace Bririto.Addin.Services
 
         private static HttpRequestMessage CreateTokenRequest(string grantType, object payload)
         {
-            return new HttpRequestMessage(HttpMethod.Post, "https://auth-project.example/auth/v1/token?grant_type=" + grantType)
+            return new HttpRequestMessage(HttpMethod.Post, (Environment.GetEnvironmentVariable("BRIRITO_AUTH_URL") ?? "https://auth-project.example") + "/auth/v1/token?grant_type=" + grantType)
             {
                 Content = new StringContent(JsonConvert.SerializeObject(payload), Encoding.UTF8, "application/json"),
                 Headers = { { "apikey", "YOUR_SUPABASE_ANON_KEY" } }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Windows;
+using Bririto.Addin.Services;
 
 namespace Bririto.Addin.UI
 {

@@ -1894,7 +1894,7 @@ namespace Bririto.Addin.UI
                     apply(model);
                 }, 130), ScopedRowCaptionWidth));
             }
-            if (model.Type == BriritoChartType.Column || model.Type == BriritoChartType.StackedColumn ||
+            if (model.Type == BriritoChartType.ClusteredColumn || model.Type == BriritoChartType.StackedColumn ||
                 model.Type == BriritoChartType.Bar || model.Type == BriritoChartType.StackedBar ||
                 model.Type == BriritoChartType.WaterfallUp || model.Type == BriritoChartType.WaterfallDown ||
                 model.Type == BriritoChartType.Gantt)

@@ -1,6 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
+using Bririto.Addin.Services;
 
 namespace Bririto.Addin.UI
 {

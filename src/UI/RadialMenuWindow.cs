@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
+using Bririto.Addin.Services;
 
 namespace Bririto.Addin.UI
 {

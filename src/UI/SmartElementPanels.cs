@@ -435,7 +435,7 @@ namespace Bririto.Addin.UI
                 var wa = Native.WorkAreaPxAt(px, py);
 
                 // Ten pixels each way is the panel's own offset from the symbol.
-                double available = (Math.Max(240, wa.BottomPx - wa.TopPx) - 20) / scale;
+                double available = (Math.Max(240, wa.Bottom - wa.Top) - 20) / scale;
 
                 // The floor is allowed to exceed the available height on a very
                 // small screen.
@@ -449,10 +449,9 @@ namespace Bririto.Addin.UI
         /// </summary>
         private static void StartCloseWatch(Window w)
         {
-            // The same halo-expanded bounds are passed for both region arguments. Escape does not
-            // close the panel.
+            // The same halo-expanded bounds are passed for both region arguments.
             _closeWatch.Start(w, CloseCurrent, _currentBounds, _currentBounds,
-                dragging: false, toolTipOwner: false, fallbackMargin: 40.0, closeOnEscape: false);
+                closeOnRightClick: false, closeOnCursorDistance: false, proximityMarginDip: 40.0, anchorAlwaysNear: false);
         }
 
         /// <summary>

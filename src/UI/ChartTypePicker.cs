@@ -1,0 +1,128 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using Bririto.Addin.Model;
+using Bririto.Addin.Services;
+
+namespace Bririto.Addin.UI
+{
+    /// <summary>
+    /// A modeless tool window listing the chart types that can be inserted, with the ribbon's
+    /// icons; clicking one hands it to the caller and closes the picker.
+    /// </summary>
+    internal sealed class ChartTypePicker : Window
+    {
+        /// <summary>Open pickers, so CloseAll can close them; each removes itself when it closes.</summary>
+        private static readonly HashSet<ChartTypePicker> OpenPickers = new HashSet<ChartTypePicker>();
+
+        private readonly Action<BriritoChartType> _picked;
+
+        public ChartTypePicker(BriritoChartType current, Action<BriritoChartType> picked)
+        {
+            _picked = picked;
+            Title = "Change Chart Type";
+            SizeToContent = SizeToContent.WidthAndHeight;
+            WindowStyle = WindowStyle.ToolWindow;
+            ResizeMode = ResizeMode.NoResize;
+            ShowInTaskbar = false;
+            Topmost = true;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+
+            var grid = new UniformGrid { Columns = 5, Margin = new Thickness(8), Background = Brushes.White };
+            // The sidebar's chart list gives the order, label and icon key of each type.
+            foreach (var command in SidebarCommandCatalog.Charts)
+            {
+                if (!Enum.TryParse(command.Tag, out BriritoChartType type) || !ChartTypeAvailability.CanInsert(type))
+                    continue;
+                grid.Children.Add(TypeButton(type, command.Label, command.IconKey, type == current));
+            }
+            Content = grid;
+
+            OpenPickers.Add(this);
+            Closed += (s, e) => OpenPickers.Remove(this);
+        }
+
+        /// <summary>Closes every picker that is still open.</summary>
+        public static void CloseAll()
+        {
+            // A copy, because each Close removes its picker from the set.
+            foreach (var picker in new List<ChartTypePicker>(OpenPickers))
+            {
+                try { picker.Close(); } catch { }
+            }
+            OpenPickers.Clear();
+        }
+
+        private Button TypeButton(BriritoChartType type, string label, string iconKey, bool isCurrent)
+        {
+            var stack = new StackPanel { Width = 86 };
+            var icon = IconFor(iconKey);
+            if (icon != null)
+                stack.Children.Add(new Image { Source = icon, Width = 32, Height = 32, Margin = new Thickness(0, 2, 0, 4) });
+            stack.Children.Add(new TextBlock
+            {
+                Text = label,
+                TextAlignment = TextAlignment.Center,
+                TextWrapping = TextWrapping.Wrap,
+                FontSize = 11.5
+            });
+            var button = new Button
+            {
+                Content = stack,
+                Margin = new Thickness(3),
+                Padding = new Thickness(4),
+                ToolTip = label,
+                // The chart's present type is marked in the accent colour.
+                BorderBrush = isCurrent ? new SolidColorBrush(Color.FromRgb(0x44, 0x72, 0xC4)) : Brushes.LightGray,
+                BorderThickness = new Thickness(isCurrent ? 2 : 1),
+                Background = Brushes.White
+            };
+            button.Click += (s, e) => Pick(type);
+            return button;
+        }
+
+        private void Pick(BriritoChartType type)
+        {
+            // Closed first, so the redraw that follows is not covered by the picker.
+            Close();
+            try { _picked?.Invoke(type); }
+            catch (Exception ex)
+            {
+                Log.Error("ChartTypePicker:" + type, ex);
+                MessageBox.Show(ex.Message, "Bririto", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+            }
+        }
+
+        /// <summary>The ribbon's GDI+ icon for the type, as a WPF image; null when it cannot be made.</summary>
+        private static ImageSource IconFor(string iconKey)
+        {
+            try
+            {
+                using (var image = SidebarIconProvider.GetChart(iconKey))
+                using (var stream = new MemoryStream())
+                {
+                    image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                    stream.Position = 0;
+                    var bitmap = new BitmapImage();
+                    bitmap.BeginInit();
+                    // OnLoad reads the stream now, so it can be disposed straight after.
+                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                    bitmap.StreamSource = stream;
+                    bitmap.EndInit();
+                    bitmap.Freeze();
+                    return bitmap;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Error("ChartTypePicker icon " + iconKey, ex);
+                return null;
+            }
+        }
+    }
+}

@@ -1,0 +1,153 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+using Bririto.Addin.Model;
+using Bririto.Addin.Services;
+using Bririto.Addin.UI;
+using Microsoft.Office.Core;
+using Xunit;
+using PowerPoint = Microsoft.Office.Interop.PowerPoint;
+
+namespace Bririto.Addin.Tests
+{
+    // The attached window and the pane content are WinForms: on Linux these tests need a display (xvfb-run -a).
+    public class SidebarTests
+    {
+        // Visible sidebars: the native panes the factory shows, and the attached windows on screen.
+        static (int Native, int Attached) Shown(CTPFactory factory) =>
+            (factory?.Panes.Count(pane => pane.Visible) ?? 0,
+             System.Windows.Forms.Application.OpenForms.OfType<AttachedSidebarWindow>().Count(window => window.Visible));
+
+        static (int, int) Expect(bool native, int count) => native ? (count, 0) : (0, count);
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void EachWindowGetsOnePaneUntilItsPresentationOrAllAreRemoved(bool native)
+        {
+            var app = new PowerPoint.Application();
+            var factory = native ? new CTPFactory() : null;
+            using (var panes = new SidebarPaneManager(app, null))
+            {
+                if (native) panes.SetFactory(factory);
+                app.Presentations.Add();
+                panes.EnsureForActiveWindow();
+                panes.EnsureForActiveWindow();
+                var second = app.Presentations.Add();
+                panes.EnsureForWindow(app.ActiveWindow);
+                panes.EnsureForWindow(app.ActiveWindow);
+                Assert.Equal(Expect(native, 2), Shown(factory));
+
+                panes.RemoveForPresentation(second);
+                Assert.Equal(Expect(native, 1), Shown(factory));
+                // The second window's pane was the one removed: asking for it again makes a new one.
+                panes.EnsureForActiveWindow();
+                Assert.Equal(Expect(native, 2), Shown(factory));
+
+                panes.RemoveAll();
+                Assert.Equal(Expect(native, 0), Shown(factory));
+                Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<AttachedSidebarWindow>());
+            }
+        }
+
+        [Fact]
+        public void TheNativePaneReplacesTheAttachedWindowAndAFailingFactoryFallsBackToIt()
+        {
+            var app = new PowerPoint.Application();
+            app.Presentations.Add();
+            var factory = new CTPFactory();
+            using (var panes = new SidebarPaneManager(app, null))
+            {
+                panes.EnsureForActiveWindow();
+                Assert.Equal((0, 1), Shown(factory));
+
+                panes.SetFactory(factory);
+                Assert.Equal((1, 0), Shown(factory));
+                var pane = factory.Panes.Single();
+                Assert.Same(app.ActiveWindow, pane.Window);
+                Assert.IsType<SidebarPaneControl>(pane.ContentControl);
+                Assert.Equal((MsoCTPDockPosition.msoCTPDockPositionRight, 360), (pane.DockPosition, pane.Width));
+            }
+        }
+
+        [Theory]
+        [InlineData(true, false)]
+        [InlineData(true, true)]
+        [InlineData(false, false)]
+        [InlineData(false, true)]
+        public void HidingOnePaneHidesPanesMadeLaterUntilShownAgain(bool native, bool byHand)
+        {
+            var app = new PowerPoint.Application();
+            var factory = native ? new CTPFactory() : null;
+            int changes = 0;
+            using (var panes = new SidebarPaneManager(app, () => changes++))
+            {
+                if (native) panes.SetFactory(factory);
+                app.Presentations.Add();
+                panes.EnsureForActiveWindow();
+                Assert.True(panes.IsVisibleForActiveWindow());
+
+                if (!byHand) panes.SetVisibleForActiveWindow(false);
+                else if (native) factory.Panes.Single().Visible = false; // PowerPoint hides the pane its close box was clicked on
+                else System.Windows.Forms.Application.OpenForms.OfType<AttachedSidebarWindow>().Single().Close();
+                Assert.False(panes.IsVisibleForActiveWindow());
+                Assert.True(changes > 0);
+
+                app.Presentations.Add();
+                panes.EnsureForActiveWindow();
+                Assert.False(panes.IsVisibleForActiveWindow());
+                Assert.Equal(Expect(native, 0), Shown(factory));
+
+                panes.SetVisibleForActiveWindow(true);
+                app.Presentations.Add();
+                panes.EnsureForActiveWindow();
+                Assert.True(panes.IsVisibleForActiveWindow());
+                Assert.Equal(Expect(native, 2), Shown(factory));
+            }
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void NoPaneIsMadeWhileAccessIsRefused(bool native)
+        {
+            var app = new PowerPoint.Application();
+            var factory = native ? new CTPFactory() : null;
+            bool allowed = false;
+            using (var panes = new SidebarPaneManager(app, null, () => allowed))
+            {
+                if (native) panes.SetFactory(factory);
+                app.Presentations.Add();
+                panes.EnsureForActiveWindow();
+                panes.EnsureForWindow(app.ActiveWindow);
+                panes.SetVisibleForActiveWindow(false);
+                Assert.Equal((0, 0), Shown(factory));
+
+                // The refused hide did not change the default either.
+                allowed = true;
+                panes.EnsureForActiveWindow();
+                Assert.Equal(Expect(native, 1), Shown(factory));
+            }
+        }
+
+        [Fact]
+        public void TheContentListsEveryCatalogCommandInOrderWithAnIcon()
+        {
+            var expected = SidebarCommandCatalog.Presentation.Concat(SidebarCommandCatalog.Position).Concat(SidebarCommandCatalog.Size)
+                .Concat(SidebarCommandCatalog.Charts).Concat(SidebarCommandCatalog.SmartElements).ToList();
+            using (var content = new SidebarPaneControl())
+            {
+                var buttons = content.Controls.OfType<Button>().ToList();
+                Assert.Equal(expected.Select(command => (command.Tag, command.Label)), buttons.Select(button => ((string)button.Tag, button.Text)));
+                foreach (var button in buttons)
+                {
+                    var icon = (Bitmap)button.Image;
+                    bool drawn = Enumerable.Range(0, icon.Width).Any(x => Enumerable.Range(0, icon.Height).Any(y => icon.GetPixel(x, y).A > 0));
+                    Assert.True(drawn, "No icon for " + button.Tag);
+                }
+            }
+        }
+    }
+}
