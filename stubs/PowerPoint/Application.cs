@@ -261,6 +261,9 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public SaveAsFileDialog this[MsoFileDialogType Type] =>
             Type == MsoFileDialogType.msoFileDialogSaveAs ? _saveAs : throw new ArgumentException("The stand-in has only the Save As dialog.");
+
+        /// <summary>The Save As dialog, for a host or test to give the name a user would type (its type cannot be named outside the add-in).</summary>
+        public SaveAsFileDialog SaveAs => _saveAs;
     }
 
     /// <summary>

@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
 using System.Windows.Forms;
 using Bririto.Addin.Model;
 using Bririto.Addin.Services;
@@ -22,6 +24,21 @@ namespace Bririto.Addin.Tests
 
         static (int, int) Expect(bool native, int count) => native ? (count, 0) : (0, count);
 
+        // ICTPFactory is an embedded interop type of the add-in, which other assemblies cannot name.
+        static readonly Type FactoryType = typeof(Connect).Assembly.GetType("Microsoft.Office.Core.ICTPFactory");
+
+        static void Give(SidebarPaneManager panes, object factory) =>
+            typeof(SidebarPaneManager).GetMethod("SetFactory").Invoke(panes, new[] { factory });
+
+        // A host whose factory cannot create the control, as when its ProgId is not registered.
+        sealed class RefusingFactory : RealProxy
+        {
+            public RefusingFactory() : base(FactoryType) { }
+
+            public override IMessage Invoke(IMessage message) =>
+                new ReturnMessage(new COMException("The control could not be created."), (IMethodCallMessage)message);
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
@@ -31,7 +48,7 @@ namespace Bririto.Addin.Tests
             var factory = native ? new CTPFactory() : null;
             using (var panes = new SidebarPaneManager(app, null))
             {
-                if (native) panes.SetFactory(factory);
+                if (native) Give(panes, factory);
                 app.Presentations.Add();
                 panes.EnsureForActiveWindow();
                 panes.EnsureForActiveWindow();
@@ -63,12 +80,17 @@ namespace Bririto.Addin.Tests
                 panes.EnsureForActiveWindow();
                 Assert.Equal((0, 1), Shown(factory));
 
-                panes.SetFactory(factory);
+                Give(panes, factory);
                 Assert.Equal((1, 0), Shown(factory));
                 var pane = factory.Panes.Single();
                 Assert.Same(app.ActiveWindow, pane.Window);
                 Assert.IsType<SidebarPaneControl>(pane.ContentControl);
-                Assert.Equal((MsoCTPDockPosition.msoCTPDockPositionRight, 360), (pane.DockPosition, pane.Width));
+                Assert.Equal(("msoCTPDockPositionRight", 360), (typeof(TaskPane).GetProperty("DockPosition").GetValue(pane).ToString(), pane.Width));
+            }
+            using (var panes = new SidebarPaneManager(app, null))
+            {
+                Give(panes, new RefusingFactory().GetTransparentProxy());
+                Assert.Equal((0, 1), Shown(null));
             }
         }
 
@@ -84,7 +106,7 @@ namespace Bririto.Addin.Tests
             int changes = 0;
             using (var panes = new SidebarPaneManager(app, () => changes++))
             {
-                if (native) panes.SetFactory(factory);
+                if (native) Give(panes, factory);
                 app.Presentations.Add();
                 panes.EnsureForActiveWindow();
                 Assert.True(panes.IsVisibleForActiveWindow());
@@ -118,7 +140,7 @@ namespace Bririto.Addin.Tests
             bool allowed = false;
             using (var panes = new SidebarPaneManager(app, null, () => allowed))
             {
-                if (native) panes.SetFactory(factory);
+                if (native) Give(panes, factory);
                 app.Presentations.Add();
                 panes.EnsureForActiveWindow();
                 panes.EnsureForWindow(app.ActiveWindow);
