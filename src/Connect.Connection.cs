@@ -47,7 +47,6 @@ namespace Bririto.Addin
             events.PresentationBeforeClose += _presentationBeforeClose;
 
             _sidebarPanes = new SidebarPaneManager(_app, InvalidateSidebarToggle, () => HasFeatureAccess);
-            if (_taskPaneFactory != null) _sidebarPanes.SetFactory(_taskPaneFactory);
 
             try
             {

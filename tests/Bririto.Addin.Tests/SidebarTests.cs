@@ -66,6 +66,7 @@ namespace Bririto.Addin.Tests
                 panes.RemoveAll();
                 Assert.Equal(Expect(native, 0), Shown(factory));
                 Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<AttachedSidebarWindow>());
+                if (native) Assert.Empty(factory.Panes);
             }
         }
 
