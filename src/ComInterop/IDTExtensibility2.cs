@@ -7,14 +7,21 @@ namespace ComInterop
     /// The add-in interface an Office host calls on a COM add-in: OnConnection when it loads the
     /// add-in, OnDisconnection when it unloads it, and the three notifications in between.
     /// Application and AddInInst arrive as IDispatch objects, custom as a SAFEARRAY of VARIANTs.
+    /// The host finds the interface by its published id and calls it as a dual interface, in this
+    /// member order.
     /// </summary>
-    [ComVisible(true)]
+    [ComVisible(true), Guid("B65AD801-ABAF-11D0-BB8B-00A0C90F2744"), InterfaceType(ComInterfaceType.InterfaceIsDual)]
     public interface IDTExtensibility2
     {
-        void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom);
+        [DispId(1)]
+        void OnConnection([MarshalAs(UnmanagedType.IDispatch)] object Application, ext_ConnectMode ConnectMode, [MarshalAs(UnmanagedType.IDispatch)] object AddInInst, ref Array custom);
+        [DispId(2)]
         void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
+        [DispId(3)]
         void OnAddInsUpdate(ref Array custom);
+        [DispId(4)]
         void OnStartupComplete(ref Array custom);
+        [DispId(5)]
         void OnBeginShutdown(ref Array custom);
     }
 
