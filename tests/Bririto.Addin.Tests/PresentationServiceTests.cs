@@ -93,6 +93,32 @@ namespace Bririto.Addin.Tests
             Assert.Contains(File.ReadAllLines(path), line => line.Contains("Added later"));
         }
 
+        [Fact]
+        public void EmailPresentation_SendsASnapshotAndLeavesTheDeckAsItWas()
+        {
+            _access = true;
+            string emailFolder = Path.Combine(Path.GetTempPath(), "Bririto", "Email");
+            int Snapshots() => Directory.Exists(emailFolder) ? Directory.GetFiles(emailFolder, "*", SearchOption.AllDirectories).Length : 0;
+            int before = Snapshots();
+            string log = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Bririto", "Bririto.log");
+            long logLength = File.Exists(log) ? new FileInfo(log).Length : 0;
+
+            // There is no Outlook here: the draft fails after the snapshot was written, and the user is told.
+            Assert.True(ShowsMessage(_service.EmailPresentation));
+
+            string logged;
+            using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                reader.BaseStream.Seek(logLength, SeekOrigin.Begin);
+                logged = reader.ReadToEnd();
+            }
+            Assert.Contains("PresentationService.EmailPresentation", logged);
+            Assert.Contains("DisplayOutlookDraft", logged);
+            // The snapshot is a copy: the deck keeps no path, and the temporary file is gone again.
+            Assert.Equal("", _deck.Path);
+            Assert.Equal(before, Snapshots());
+        }
+
         // Runs the command while a timer answers the Save Selected Slides dialog: the folder of this
         // test, the name "Picked", the given format, then Save. Returns how many dialogs it answered.
         private int AnswerSaveDialog(int format, Action command)
