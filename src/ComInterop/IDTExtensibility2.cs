@@ -14,15 +14,15 @@ namespace ComInterop
     public interface IDTExtensibility2
     {
         [DispId(1)]
-        void OnConnection([MarshalAs(UnmanagedType.IDispatch)] object Application, ext_ConnectMode ConnectMode, [MarshalAs(UnmanagedType.IDispatch)] object AddInInst, ref Array custom);
+        void OnConnection([MarshalAs(UnmanagedType.IDispatch)] object Application, ext_ConnectMode ConnectMode, [MarshalAs(UnmanagedType.IDispatch)] object AddInInst, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref Array custom);
         [DispId(2)]
-        void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom);
+        void OnDisconnection(ext_DisconnectMode RemoveMode, [MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref Array custom);
         [DispId(3)]
-        void OnAddInsUpdate(ref Array custom);
+        void OnAddInsUpdate([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref Array custom);
         [DispId(4)]
-        void OnStartupComplete(ref Array custom);
+        void OnStartupComplete([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref Array custom);
         [DispId(5)]
-        void OnBeginShutdown(ref Array custom);
+        void OnBeginShutdown([MarshalAs(UnmanagedType.SafeArray, SafeArraySubType = VarEnum.VT_VARIANT)] ref Array custom);
     }
 
     /// <summary>Why the host is loading the add-in.</summary>

@@ -633,24 +633,14 @@ namespace Bririto.Addin.Rendering
                     st.TotalH, reverse);
 
             // The move toward the lane side that keeps an arrow the lane's clearance away from
-            // every obstacle point between its ends, measured on the arrow at that x. The move
-            // stops where the label ellipse, half an ellipse past the arrow's outermost point
-            // lineY, would leave the chart area beside the legend.
+            // every obstacle its span reaches, as GrowthMath.GrowthShaftLift measures it on the
+            // arrow at that x. The move stops where the label ellipse, half an ellipse past the
+            // arrow's outermost point lineY, would leave the chart area beside the legend.
             float ObstacleShift(float fromX, float fromY, float toX, float toY,
                 float lineY, float ellipseH, float clearance)
             {
-                float low = Math.Min(fromX, toX), high = Math.Max(fromX, toX);
-                float shift = 0f;
-                for (int i = 0; i < cagrObstacleX.Count; i++)
-                {
-                    double ox = cagrObstacleX[i];
-                    if (ox < low || ox > high) continue;
-                    double yAt = high > low ? fromY + (toY - fromY) * (ox - fromX) / (toX - fromX) : fromY;
-                    double gap = reverse ? yAt - cagrObstacleEdge[i] : cagrObstacleEdge[i] - yAt;
-                    if (gap >= clearance) continue;
-                    shift = reverse ? Math.Max(shift, (float)(clearance - gap))
-                        : Math.Min(shift, (float)(gap - clearance));
-                }
+                float shift = (float)GrowthMath.GrowthShaftLift(fromX, fromY, toX, toY,
+                    cagrObstacleX, cagrObstacleEdge, clearance, reverse);
                 float limit = reverse
                     ? top + h - legendBotH - ellipseH / 2f - lineY
                     : top + legendTopH + ellipseH / 2f - lineY;

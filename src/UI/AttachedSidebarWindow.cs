@@ -43,8 +43,8 @@ namespace Bririto.Addin.UI
         public void ShowAttached()
         {
             // Owned by the PowerPoint window, it stays above it and minimises with it, and is laid
-            // along its right edge at full height. Where the owner cannot be set or read, the
-            // window is made topmost instead, as Native.AttachToHost does for the WPF windows.
+            // along its right edge at full height. Where the calls to set or read the owner throw,
+            // the window is made topmost instead, as Native.AttachToHost does for the WPF windows.
             try
             {
                 if (IntPtr.Size == 8) SetWindowLongPtr64(Handle, GWL_HWNDPARENT, _ownerHwnd);

@@ -27,6 +27,7 @@ namespace Microsoft.Office.Interop.PowerPoint
     public class Application : EApplication_Event
     {
         private readonly List<DocumentWindow> _windows = new List<DocumentWindow>();
+        private int _windowsOpened;
         private DocumentWindow _activeWindow;
 
         public Application()
@@ -91,7 +92,8 @@ namespace Microsoft.Office.Interop.PowerPoint
                 Activate(_windows[_windows.Count - 1]);
         }
 
-        internal int NextWindowHandle() => HWND + 16 * (_windows.Count + 1);
+        // Handles are never reused, as a closed window's handle is not handed to a new one.
+        internal int NextWindowHandle() => HWND + 16 * ++_windowsOpened;
 
         internal bool BeforeClose(Presentation presentation)
         {

@@ -266,7 +266,7 @@ namespace Bririto.Addin.Tests
         [Fact]
         public void LabelPlacement_HigherPriorityKeepsItsSpotAndTheOtherMovesOneBand()
         {
-            var low = new LabelPlacementRequest { Id = "low", DesiredX = 50, DesiredY = 50, Width = 40, Height = 10, SearchAxis = LabelSearchAxis.Vertical };
+            var low = new LabelPlacementRequest { Id = "low", DesiredX = 50, DesiredY = 50, Width = 40, Height = 10 };
             var high = new LabelPlacementRequest { Id = "high", DesiredX = 50, DesiredY = 50, Width = 40, Height = 10, Priority = 1 };
 
             IReadOnlyList<LabelPlacementResult> results = LabelPlacementEngine.Place(new[] { low, high }, 0, 0, 200, 200);

@@ -49,17 +49,19 @@ namespace Bririto.Addin.Tests
             using (var panes = new SidebarPaneManager(app, null))
             {
                 if (native) Give(panes, factory);
+                var first = app.Presentations.Add();
+                panes.EnsureForActiveWindow();
+                panes.EnsureForActiveWindow();
                 app.Presentations.Add();
-                panes.EnsureForActiveWindow();
-                panes.EnsureForActiveWindow();
-                var second = app.Presentations.Add();
                 panes.EnsureForWindow(app.ActiveWindow);
                 panes.EnsureForWindow(app.ActiveWindow);
                 Assert.Equal(Expect(native, 2), Shown(factory));
 
-                panes.RemoveForPresentation(second);
+                first.Close();
+                panes.RemoveForPresentation(first);
                 Assert.Equal(Expect(native, 1), Shown(factory));
-                // The second window's pane was the one removed: asking for it again makes a new one.
+                // A third window gets a pane of its own, not the second window's.
+                app.Presentations.Add();
                 panes.EnsureForActiveWindow();
                 Assert.Equal(Expect(native, 2), Shown(factory));
 
