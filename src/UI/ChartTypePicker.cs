@@ -1,19 +1,17 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
-using System.Windows.Media.Imaging;
 using Bririto.Addin.Model;
 using Bririto.Addin.Services;
 
 namespace Bririto.Addin.UI
 {
     /// <summary>
-    /// A modeless tool window listing the chart types that can be inserted, with the ribbon's
-    /// icons; clicking one hands it to the caller and closes the picker.
+    /// A modeless tool window listing the chart types that can be inserted; clicking one hands it
+    /// to the caller and closes the picker.
     /// </summary>
     internal sealed class ChartTypePicker : Window
     {
@@ -34,12 +32,12 @@ namespace Bririto.Addin.UI
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
 
             var grid = new UniformGrid { Columns = 5, Margin = new Thickness(8), Background = Brushes.White };
-            // The sidebar's chart list gives the order, label and icon key of each type.
+            // The sidebar's chart list gives the order and label of each type.
             foreach (var command in SidebarCommandCatalog.Charts)
             {
                 if (!Enum.TryParse(command.Tag, out BriritoChartType type) || !ChartTypeAvailability.CanInsert(type))
                     continue;
-                grid.Children.Add(TypeButton(type, command.Label, command.IconKey, type == current));
+                grid.Children.Add(TypeButton(type, command.Label, type == current));
             }
             Content = grid;
 
@@ -58,22 +56,18 @@ namespace Bririto.Addin.UI
             OpenPickers.Clear();
         }
 
-        private Button TypeButton(BriritoChartType type, string label, string iconKey, bool isCurrent)
+        private Button TypeButton(BriritoChartType type, string label, bool isCurrent)
         {
-            var stack = new StackPanel { Width = 86 };
-            var icon = IconFor(iconKey);
-            if (icon != null)
-                stack.Children.Add(new Image { Source = icon, Width = 32, Height = 32, Margin = new Thickness(0, 2, 0, 4) });
-            stack.Children.Add(new TextBlock
-            {
-                Text = label,
-                TextAlignment = TextAlignment.Center,
-                TextWrapping = TextWrapping.Wrap,
-                FontSize = 11.5
-            });
             var button = new Button
             {
-                Content = stack,
+                Content = new TextBlock
+                {
+                    Text = label,
+                    Width = 86,
+                    TextAlignment = TextAlignment.Center,
+                    TextWrapping = TextWrapping.Wrap,
+                    FontSize = 11.5
+                },
                 Margin = new Thickness(3),
                 Padding = new Thickness(4),
                 ToolTip = label,
@@ -95,33 +89,6 @@ namespace Bririto.Addin.UI
             {
                 Log.Error("ChartTypePicker:" + type, ex);
                 MessageBox.Show(ex.Message, "Bririto", MessageBoxButton.OK, MessageBoxImage.Exclamation);
-            }
-        }
-
-        /// <summary>The ribbon's GDI+ icon for the type, as a WPF image; null when it cannot be made.</summary>
-        private static ImageSource IconFor(string iconKey)
-        {
-            try
-            {
-                using (var image = SidebarIconProvider.GetChart(iconKey))
-                using (var stream = new MemoryStream())
-                {
-                    image.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
-                    stream.Position = 0;
-                    var bitmap = new BitmapImage();
-                    bitmap.BeginInit();
-                    // OnLoad reads the stream now, so it can be disposed straight after.
-                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
-                    bitmap.StreamSource = stream;
-                    bitmap.EndInit();
-                    bitmap.Freeze();
-                    return bitmap;
-                }
-            }
-            catch (Exception ex)
-            {
-                Log.Error("ChartTypePicker icon " + iconKey, ex);
-                return null;
             }
         }
     }

@@ -184,11 +184,8 @@ namespace Microsoft.Office.Interop.PowerPoint
         internal Slide CurrentSlide { get; private set; }
 
         /// <summary>The slide in view; typed dynamic as PowerPoint's VARIANT property is.</summary>
-        public dynamic Slide
-        {
-            get => CurrentSlide ?? throw new COMException("View.Slide : Invalid request. No slide is currently in view.");
-            set => GotoSlide(((Slide)value).SlideIndex);
-        }
+        public dynamic Slide =>
+            CurrentSlide ?? throw new COMException("View.Slide : Invalid request. No slide is currently in view.");
 
         /// <summary>Shows slide Index (1-based); nothing is selected afterwards.</summary>
         public void GotoSlide(int Index)
@@ -203,23 +200,21 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
     }
 
-    /// <summary>What is selected in a window at one moment: shapes (and items inside a group), text, or slides.</summary>
+    /// <summary>What is selected in a window at one moment: shapes (and items inside a group), or slides; the stand-in selects no text.</summary>
     public class Selection
     {
         private readonly DocumentWindow _window;
-        private readonly TextRange _text;
         private readonly SlideRange _slides;
         internal readonly List<Shape> Shapes;
         internal readonly List<Shape> Children;
 
         internal Selection(DocumentWindow window, PpSelectionType type, List<Shape> shapes = null, List<Shape> children = null,
-            TextRange text = null, SlideRange slides = null)
+            SlideRange slides = null)
         {
             _window = window;
             Type = type;
             Shapes = shapes ?? new List<Shape>();
             Children = children ?? new List<Shape>();
-            _text = text;
             _slides = slides;
         }
 
@@ -231,7 +226,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public ShapeRange ChildShapeRange => Children.Count > 0 ? new ShapeRange(Children) : throw NothingSelected("ChildShapeRange");
 
-        public TextRange TextRange => _text ?? throw NothingSelected("TextRange");
+        public TextRange TextRange => throw NothingSelected("TextRange");
 
         /// <summary>The selected slides, or the slide in view when shapes or text are selected.</summary>
         public SlideRange SlideRange

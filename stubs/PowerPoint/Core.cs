@@ -181,8 +181,7 @@ namespace Microsoft.Office.Core
         msoFreeform = 5,
         msoGroup = 6,
         msoLine = 9,
-        msoTextBox = 17,
-        msoTable = 19
+        msoTextBox = 17
     }
 
     /// <summary>Named only by an alias in the add-in; no value is used.</summary>

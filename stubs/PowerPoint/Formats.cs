@@ -47,11 +47,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public MsoTriState Visible { get; set; }
 
-        public ColorFormat ForeColor
-        {
-            get => _foreColor;
-            set => _foreColor = new ColorFormat(value.RGB);
-        }
+        public ColorFormat ForeColor => _foreColor;
 
         Core.ColorFormat Core.FillFormat.ForeColor
         {
@@ -84,7 +80,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         public MsoTriState Visible { get; set; }
         public float Weight { get; set; }
-        public ColorFormat ForeColor { get; set; }
+        public ColorFormat ForeColor { get; }
         public MsoLineDashStyle DashStyle { get; set; } = MsoLineDashStyle.msoLineSolid;
         public MsoArrowheadStyle BeginArrowheadStyle { get; set; } = MsoArrowheadStyle.msoArrowheadNone;
         public MsoArrowheadStyle EndArrowheadStyle { get; set; } = MsoArrowheadStyle.msoArrowheadNone;

@@ -165,7 +165,7 @@ namespace Microsoft.Office.Interop.PowerPoint
         /// <summary>A new empty slide at Index (1 to Count + 1); a window with no slide in view goes to it.</summary>
         public Slide Add(int Index, PpSlideLayout Layout)
         {
-            var slide = new Slide(_presentation) { Layout = Layout };
+            var slide = new Slide(_presentation);
             Insert(Index, slide);
             return slide;
         }
@@ -213,7 +213,6 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
 
         internal Presentation Presentation;
-        internal PpSlideLayout Layout;
 
         public object Parent => Presentation;
         public Shapes Shapes { get; }
@@ -243,7 +242,7 @@ namespace Microsoft.Office.Interop.PowerPoint
 
         internal Slide CloneInto(Presentation presentation)
         {
-            var copy = new Slide(presentation) { Layout = Layout };
+            var copy = new Slide(presentation);
             copy.Shapes.NextId = Shapes.NextId;
             foreach (Shape shape in Shapes.Items)
                 copy.Shapes.Items.Add(shape.CloneInto(copy, null, true));

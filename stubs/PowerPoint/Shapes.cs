@@ -1,5 +1,5 @@
 // Stand-in for PowerPoint's object model (Microsoft.Office.Interop.PowerPoint): shapes on a slide, kept
-// in memory in z-order, with groups, tags, freeforms and tables.
+// in memory in z-order, with groups, tags and freeforms.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -156,13 +156,9 @@ namespace Microsoft.Office.Interop.PowerPoint
         private TextFrame _textFrame;
         public TextFrame2 TextFrame2 => new TextFrame2(TextFrame);
         public MsoTriState HasTextFrame => _textFrame != null ? MsoTriState.msoTrue : MsoTriState.msoFalse;
-        public Table Table
-        {
-            get => _table ?? throw new COMException("This shape does not have a table.");
-            internal set => _table = value;
-        }
-        private Table _table;
-        public MsoTriState HasTable => _table != null ? MsoTriState.msoTrue : MsoTriState.msoFalse;
+        /// <summary>The stand-in makes no tables, so no shape has one.</summary>
+        public Table Table => throw new COMException("This shape does not have a table.");
+        public MsoTriState HasTable => MsoTriState.msoFalse;
 
         public GroupShapes GroupItems => Children != null
             ? new GroupShapes(Children)
@@ -320,8 +316,7 @@ namespace Microsoft.Office.Interop.PowerPoint
                 Line = Line?.Clone(),
                 Shadow = new ShadowFormat { Visible = Shadow.Visible },
                 _tags = _tags.Clone(),
-                _adjustments = _adjustments.Clone(),
-                _table = _table?.CloneFor(slide)
+                _adjustments = _adjustments.Clone()
             };
             copy._textFrame = _textFrame?.CloneFor(copy);
             copy.Id = keepIdentity ? Id : slide.Shapes.NextId++;
@@ -504,14 +499,13 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
     }
 
-    /// <summary>An auto shape's adjustment values, 1-based; an unset one reads as 0.</summary>
+    /// <summary>An auto shape's adjustment values, 1-based; the add-in only sets them.</summary>
     public class Adjustments
     {
         private readonly Dictionary<int, float> _values = new Dictionary<int, float>();
 
         public float this[int Index]
         {
-            get => _values.TryGetValue(Index, out float value) ? value : 0f;
             set => _values[Index] = value;
         }
 
@@ -523,56 +517,27 @@ namespace Microsoft.Office.Interop.PowerPoint
         }
     }
 
+    /// <summary>What the add-in reads of a table; no shape of the stand-in holds one.</summary>
     public class Table
     {
-        private readonly Cell[,] _cells;
+        public Rows Rows { get; }
+        public Columns Columns { get; }
 
-        internal Table(Slide slide, int rows, int columns)
-        {
-            _cells = new Cell[rows, columns];
-            for (int row = 0; row < rows; row++)
-                for (int column = 0; column < columns; column++)
-                {
-                    var shape = new Shape(slide, MsoShapeType.msoAutoShape, "Cell", 0, 0, 0, 0)
-                    {
-                        Fill = new FillFormat(true, 0xFFFFFF),
-                        Line = new LineFormat(true, 0, 1f)
-                    };
-                    shape.TextFrame = new TextFrame(shape, 0);
-                    _cells[row, column] = new Cell(shape);
-                }
-        }
-
-        public Rows Rows => new Rows(_cells.GetLength(0));
-        public Columns Columns => new Columns(_cells.GetLength(1));
-
-        public Cell Cell(int Row, int Column) => _cells[Row - 1, Column - 1];
-
-        internal Table CloneFor(Slide slide)
-        {
-            var copy = new Table(slide, _cells.GetLength(0), _cells.GetLength(1));
-            for (int row = 0; row < _cells.GetLength(0); row++)
-                for (int column = 0; column < _cells.GetLength(1); column++)
-                    copy._cells[row, column] = new Cell(_cells[row, column].Shape.CloneInto(slide, null, true));
-            return copy;
-        }
+        public Cell Cell(int Row, int Column) => throw new COMException("The table has no cells.");
     }
 
     public class Rows
     {
-        internal Rows(int count) { Count = count; }
         public int Count { get; }
     }
 
     public class Columns
     {
-        internal Columns(int count) { Count = count; }
         public int Count { get; }
     }
 
     public class Cell
     {
-        internal Cell(Shape shape) { Shape = shape; }
         public Shape Shape { get; }
     }
 }

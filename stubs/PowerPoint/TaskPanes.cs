@@ -23,7 +23,7 @@ namespace Microsoft.Office.Core
             Type type = AppDomain.CurrentDomain.GetAssemblies().SelectMany(LoadableTypes)
                 .FirstOrDefault(candidate => string.Equals(candidate.GetCustomAttribute<ProgIdAttribute>()?.Value, CTPAxID, StringComparison.OrdinalIgnoreCase));
             if (type == null) throw new COMException("No control is registered as " + CTPAxID + ".");
-            var pane = new TaskPane(this, Activator.CreateInstance(type), CTPTitle, CTPParentWindow);
+            var pane = new TaskPane(this, Activator.CreateInstance(type), CTPParentWindow);
             Panes.Add(pane);
             return pane;
         }
@@ -42,11 +42,10 @@ namespace Microsoft.Office.Core
         private bool _visible;
         private MsoCTPDockPosition _dockPosition = MsoCTPDockPosition.msoCTPDockPositionRight;
 
-        internal TaskPane(CTPFactory factory, object contentControl, string title, object window)
+        internal TaskPane(CTPFactory factory, object contentControl, object window)
         {
             _factory = factory;
             ContentControl = contentControl;
-            Title = title;
             Window = window;
         }
 
@@ -54,7 +53,6 @@ namespace Microsoft.Office.Core
         public event _CustomTaskPaneEvents_DockPositionStateChangeEventHandler DockPositionStateChange;
 
         public object ContentControl { get; }
-        public string Title { get; }
         public object Window { get; }
         public int Width { get; set; } = 200;
 

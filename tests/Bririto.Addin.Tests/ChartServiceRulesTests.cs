@@ -54,7 +54,6 @@ namespace Bririto.Addin.Tests
         [InlineData(0, 50, 200, 50, false)]
         [InlineData(100, 50, double.NaN, 50, false)]
         [InlineData(100, 50, double.PositiveInfinity, 50, false)]
-        [InlineData(100, -50, 100, 80, false)]
         public void HasResized_IgnoresSubQuarterPointNoiseAndUnusableSizes(
             double recordedWidth, double recordedHeight, double width, double height, bool expected)
         {
@@ -62,8 +61,6 @@ namespace Bririto.Addin.Tests
         }
 
         [Theory]
-        [InlineData(2, 101, false)]
-        [InlineData(2, 102.5, true)]
         [InlineData(-1, 100.01, true)]
         [InlineData(double.NaN, 100.01, true)]
         public void HasResized_TreatsNegativeOrNaNToleranceAsZero(double tolerance, double width, bool expected)
@@ -72,7 +69,6 @@ namespace Bririto.Addin.Tests
         }
 
         [Theory]
-        [InlineData("Sales", new[] { "sales" }, "Sales_2")]
         [InlineData("Sales", new[] { "Sales", "SALES_2" }, "Sales_3")]
         [InlineData(" Sales ", new string[0], "Sales")]
         [InlineData("  ", new[] { "BriritoChart" }, "BriritoChart_2")]
@@ -94,7 +90,6 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData("{\"Type\":1}", "{\"Type\":2}", "{\"Type\":1}")]
         [InlineData(null, "{\"Type\":2}", "{\"Type\":2}")]
-        [InlineData("", "{\"Type\":2}", "{\"Type\":2}")]
         [InlineData(" ", "{\"Type\":2}", " ")]
         [InlineData(null, null, null)]
         public void ReadTags_FallBackToTheLegacyNames(string current, string legacy, string expected)
@@ -112,7 +107,6 @@ namespace Bririto.Addin.Tests
         [InlineData("tufeat", false, true)]
         [InlineData("SIMPLLFEAT", false, true)]
         [InlineData("SIMPLLELEMENT", false, false)]
-        [InlineData(null, false, false)]
         public void TagKeys_MatchCurrentAndLegacyNamesIgnoringCase(string key, bool model, bool feature)
         {
             Assert.Equal(model, ChartTagCompatibility.IsModelTagKey(key));

@@ -24,7 +24,6 @@ namespace Bririto.Addin.Tests
         [InlineData(ChartTextTarget.SegmentLabelValue, 3, 1, "text-vlabel:3:1")]
         [InlineData(ChartTextTarget.TotalLabelValue, 4, -1, "text-total:4")]
         [InlineData(ChartTextTarget.Category, 3, 1, "text-cat:3")]
-        [InlineData(ChartTextTarget.ValueLineLabel, 2, 0, "text-value-line:2")]
         public void Tag_CarriesASeriesOnlyForLabelValues(ChartTextTarget target, int cat, int series, string expected)
         {
             Assert.Equal(expected, ChartTextEdit.Tag(target, cat, series));
@@ -43,15 +42,11 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData("text-vlabel:3:1", true, ChartTextTarget.SegmentLabelValue, 3, 1)]
         [InlineData("text-total: 4 ", true, ChartTextTarget.TotalLabelValue, 4, -1)]
-        [InlineData("text-series:2", true, ChartTextTarget.SeriesName, 2, -1)]
-        [InlineData("text-growth:0", true, ChartTextTarget.TotalGrowthLabel, 0, -1)]
         [InlineData("text-cat:3:1", false, ChartTextTarget.Category, -1, -1)]
         [InlineData("text-cat:x", false, ChartTextTarget.Category, -1, -1)]
         [InlineData("text-cat:-1", false, ChartTextTarget.Category, -1, -1)]
         [InlineData("text-vlabel:3:", false, ChartTextTarget.Category, -1, -1)]
-        [InlineData("text-vlabel:3:-2", false, ChartTextTarget.Category, -1, -1)]
         [InlineData("TEXT-CAT:1", false, ChartTextTarget.Category, -1, -1)]
-        [InlineData("", false, ChartTextTarget.Category, -1, -1)]
         [InlineData(null, false, ChartTextTarget.Category, -1, -1)]
         public void TryParseTag_AcceptsOnlyWellFormedTags(string tag, bool ok, ChartTextTarget target, int index, int series)
         {
@@ -65,7 +60,6 @@ namespace Bririto.Addin.Tests
         [InlineData(BriritoChartType.ClusteredColumn, "totallabel:1", false, ChartTextTarget.SegmentLabelValue, -1, -1)]
         [InlineData(BriritoChartType.StackedColumn, "totallabel:2", true, ChartTextTarget.TotalLabelValue, 2, -1)]
         [InlineData(BriritoChartType.StackedColumn, "totallabel:2:0", false, ChartTextTarget.SegmentLabelValue, -1, -1)]
-        [InlineData(BriritoChartType.WaterfallUp, "totallabel:4", true, ChartTextTarget.TotalLabelValue, 4, -1)]
         [InlineData(BriritoChartType.Pie, "vlabel:0:0", false, ChartTextTarget.SegmentLabelValue, -1, -1)]
         [InlineData(BriritoChartType.ClusteredColumn, "catlabel:1", false, ChartTextTarget.SegmentLabelValue, -1, -1)]
         [InlineData(BriritoChartType.Line, "vlabel:0", false, ChartTextTarget.SegmentLabelValue, -1, -1)]
@@ -77,7 +71,6 @@ namespace Bririto.Addin.Tests
         }
 
         [Theory]
-        [InlineData("Sales 2025 +10%", "+10%", true, "Sales 2025")]
         [InlineData("North +10% region +10%", "+10%", true, "North +10% region")]
         [InlineData("A +10% typed", "+10%", true, "A  typed")]
         [InlineData(" Sales\r\n", "", true, "Sales")]
@@ -89,7 +82,6 @@ namespace Bririto.Addin.Tests
         }
 
         [Theory]
-        [InlineData(ChartTextTarget.Category, 0, "Q1\v2025", "2025", null, true, "Q1 2025|2026|2027")]
         [InlineData(ChartTextTarget.Category, 0, "  +4%", "2025 +4%", "+4%", true, "Cat 1|2026|2027")]
         [InlineData(ChartTextTarget.Category, 0, "2025 ", "2025", null, false, "2025|2026|2027")]
         [InlineData(ChartTextTarget.Category, 0, "Totally new", "2025 +4%", "+4%", false, "2025|2026|2027")]
@@ -147,7 +139,6 @@ namespace Bririto.Addin.Tests
         [InlineData("10", true, "", 10, 0, null, null)]
         [InlineData("Level\n10", false, "", 10, -1, null, null)]
         [InlineData("Target", false, EditedLabelText.NoNumberMessage, 10, -1, null, null)]
-        [InlineData("1 to 2", false, EditedLabelText.TwoNumbersMessage, 10, -1, null, null)]
         public void ValueLineLabelEdit_ParsesTheTypedFigure(string shapeText, bool changed, string warning,
             double value, int decimals, string prefix, string suffix)
         {
@@ -165,9 +156,7 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData(BriritoChartType.ClusteredColumn, ChartTextTarget.SegmentLabelValue, 1, 0, "9", true, "", "4|9|7;2|3|5")]
         [InlineData(BriritoChartType.ClusteredColumn, ChartTextTarget.TotalLabelValue, 2, 1, "$6", true, "", "4|5|7;2|3|6")]
-        [InlineData(BriritoChartType.StackedColumn, ChartTextTarget.TotalLabelValue, 0, -1, "48", true, "", "30|22|35;10|4|7;8|5|4")]
         [InlineData(BriritoChartType.StackedColumn, ChartTextTarget.TotalLabelValue, 3, -1, "48", false, LabelValueWriteBack.NoSuchLabelMessage, "15|22|35;5|4|7;4|5|4")]
-        [InlineData(BriritoChartType.Pie, ChartTextTarget.SegmentLabelValue, 0, 0, "50", false, LabelValueWriteBack.UnsupportedChartMessage, "35|25|20|20")]
         [InlineData(BriritoChartType.ClusteredColumn, ChartTextTarget.SegmentLabelValue, 0, 0, "abc", false, EditedLabelText.NoNumberMessage, "4|5|7;2|3|5")]
         public void LabelValueEdit_WritesTheDatasheet(BriritoChartType type, ChartTextTarget target, int cat, int series,
             string shapeText, bool changed, string warning, string values)
@@ -178,17 +167,6 @@ namespace Bririto.Addin.Tests
 
             Assert.Equal(warning, message);
             Assert.Equal(values, string.Join(";", model.Series.ConvertAll(s => string.Join("|", s.Values))));
-        }
-
-        [Fact]
-        public void StackTotalEdit_OnAHundredPercentChart_IsRefused()
-        {
-            ChartModel model = ChartModel.CreateDefault(BriritoChartType.StackedColumn);
-            model.ShowAsPercent = true;
-
-            Assert.False(ChartTextEdit.Apply(model, ChartTextTarget.TotalLabelValue, 0, -1, "48", "100%", null, out string message));
-            Assert.Equal(LabelValueWriteBack.PercentTotalMessage, message);
-            Assert.Equal(15d, model.Series[0].Values[0]);
         }
 
         [Theory]

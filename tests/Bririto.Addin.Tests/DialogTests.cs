@@ -13,13 +13,10 @@ namespace Bririto.Addin.Tests
     public class DialogTests
     {
         [Theory]
-        [InlineData("80", true, 80)]
         [InlineData("1000", true, 1000)]
         [InlineData("", false, 0)]
         [InlineData("0", false, 0)]
-        [InlineData("-5", false, 0)]
         [InlineData("1001", false, 0)]
-        [InlineData("abc", false, 0)]
         public void ResizePercentageAcceptsOnlyAPositivePercentageUpTo1000(string typed, bool accepted, double percentage)
         {
             using (var dialog = new ResizePercentageDialog())

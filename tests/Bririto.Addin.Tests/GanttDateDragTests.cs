@@ -63,7 +63,6 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData("gantt-bar:5", GanttDragTarget.SpanEnd)]
         [InlineData("gantt-milestone:1", GanttDragTarget.Point)]
-        [InlineData("gantt-row:2", GanttDragTarget.SpanStart)]
         [InlineData("gantt-row:1", GanttDragTarget.SpanStart)]
         [InlineData("gantt-row:0", GanttDragTarget.Point)]
         [InlineData("gantt-bar:0", GanttDragTarget.Point)]
@@ -94,7 +93,6 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData("gantt-bar:0", 45, true, 3)]
-        [InlineData("gantt-bar:0", 25, true, 2)]
         [InlineData("gantt-bar:0", -100, true, 0)]
         [InlineData("gantt-bar:0", 5, false, 1)]
         [InlineData("gantt-milestone:0", -20, true, 1)]

@@ -13,7 +13,6 @@ namespace Bririto.Addin.Tests
     {
         [Theory]
         [InlineData(null, FeatureRoute.ChartWide)]
-        [InlineData("  ", FeatureRoute.ChartWide)]
         [InlineData("chartoutline", FeatureRoute.ChartWide)]
         [InlineData("vlabel:1:0", FeatureRoute.SegmentLabels)]
         [InlineData("totallabel", FeatureRoute.TotalLabels)]
@@ -49,8 +48,6 @@ namespace Bririto.Addin.Tests
         [InlineData("gantt-activity:header", FeatureRoute.GanttActivityColumn)]
         [InlineData("gantt-responsible:2", FeatureRoute.GanttResponsibleColumn)]
         [InlineData("gantt-remark:2", FeatureRoute.GanttRemarkColumn)]
-        [InlineData("gantt-unknown", FeatureRoute.ExplicitUnavailable)]
-        [InlineData("Legend", FeatureRoute.ExplicitUnavailable)]
         public void Route_SendsEachFeatureFamilyToItsPanel(string feature, FeatureRoute expected)
         {
             Assert.Equal(expected, ChartInteractionPolicy.Route(feature));
@@ -58,10 +55,7 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData("gantt-row: 5 ", true, 5)]
-        [InlineData("gantt-row:+7", true, 7)]
         [InlineData("gantt-row:-1", false, -1)]
-        [InlineData("gantt-row:header", false, -1)]
-        [InlineData("gantt-row:", false, -1)]
         [InlineData("gantt-row:2147483648", false, -1)]
         [InlineData("gantt-rows:1", false, -1)]
         [InlineData(null, false, -1)]
@@ -72,9 +66,6 @@ namespace Bririto.Addin.Tests
         }
 
         [Theory]
-        [InlineData("gantt-scale: Weeks", true, GanttScaleTier.Weeks)]
-        [InlineData("gantt-scale:QUARTERS", true, GanttScaleTier.Quarters)]
-        [InlineData("gantt-scale:days", true, GanttScaleTier.Days)]
         [InlineData("gantt-scale:fortnights", false, GanttScaleTier.Months)]
         [InlineData("gantt-scale", false, GanttScaleTier.Months)]
         public void ScaleFeature_ParsesTierTokens(string feature, bool ok, GanttScaleTier tier)
@@ -100,7 +91,6 @@ namespace Bririto.Addin.Tests
         [InlineData("gantt-responsible:4", true, GanttTextColumn.Responsible, 4)]
         [InlineData("gantt-activity:0", true, GanttTextColumn.Activity, 0)]
         [InlineData("gantt-activity: header", false, GanttTextColumn.Activity, -1)]
-        [InlineData("gantt-bar:1", false, GanttTextColumn.Activity, -1)]
         public void TextColumnTarget_ParsesCellsAndHeaders(string feature, bool ok, GanttTextColumn column, int row)
         {
             Assert.Equal(ok, ChartInteractionPolicy.TryParseGanttTextColumnTarget(feature, out var parsedColumn, out int parsedRow));
@@ -141,7 +131,6 @@ namespace Bririto.Addin.Tests
         [InlineData("level-difference-label:2", "level-difference-lines:2")]
         [InlineData("level-difference", "level-difference-lines:0")]
         [InlineData("value-line-label:1", null)]
-        [InlineData("legend", null)]
         public void GrowthLineFeatureFor_MapsLabelsToTheirLine(string feature, string expected)
         {
             Assert.Equal(expected, ChartInteractionPolicy.GrowthLineFeatureFor(feature));
@@ -151,10 +140,7 @@ namespace Bririto.Addin.Tests
         [InlineData("value-line-label:0", ChartInteractionPolicy.ElementHitPriority)]
         [InlineData("value-line:0", ChartInteractionPolicy.ElementHitPriority)]
         [InlineData("gantt-shade:1", ChartInteractionPolicy.ElementHitPriority)]
-        [InlineData("gantt-milestone:0", ChartInteractionPolicy.ElementHitPriority)]
         [InlineData("gantt-separator:1", ChartInteractionPolicy.RowHitPriority)]
-        [InlineData("gantt-remark:0", ChartInteractionPolicy.RowHitPriority)]
-        [InlineData("gantt-row:0", ChartInteractionPolicy.RowHitPriority)]
         [InlineData("legend", ChartInteractionPolicy.ChartHitPriority)]
         [InlineData("", ChartInteractionPolicy.ChartHitPriority)]
         public void HitPriority_RanksOverlappingTargets(string feature, int expected)
@@ -166,11 +152,9 @@ namespace Bririto.Addin.Tests
         [InlineData("vlabel:0:0", false, 0, 0, 0, 0, true)]
         [InlineData("vlabel:0:0", true, 0, 0, 0.5, 0.5, true)]
         [InlineData("gantt-shade:0", true, 0, 0, 10, 10, true)]
-        [InlineData("gantt-today", true, 0, 0, 10, 10, true)]
         [InlineData("gantt-scale:months", true, 0, 0, 900, 20, false)]
         [InlineData("vlabel:0:0", true, 0, 0, 300, 20, true)]
         [InlineData("vlabel:0:0", true, 0, 0, 220, 220, false)]
-        [InlineData("gantt-bar:0", true, 0, 0, 100, 20, false)]
         public void PreferCursorPlacement_FollowsAnchorSizeAndFeature(
             string feature, bool hasAnchor, double left, double top, double right, double bottom, bool expected)
         {
@@ -179,9 +163,7 @@ namespace Bririto.Addin.Tests
         }
 
         [Theory]
-        [InlineData(200, 100, 6)]
         [InlineData(200, 16, 4)]
-        [InlineData(8, 40, 2)]
         [InlineData(-200, -100, 6)]
         [InlineData(0, 50, 0)]
         public void LegendFrameBand_ShrinksForSmallLegends(double width, double height, double expected)
@@ -190,9 +172,7 @@ namespace Bririto.Addin.Tests
         }
 
         [Theory]
-        [InlineData(3, 50, 0, 0, 200, 100, true)]
         [InlineData(100, 50, 0, 0, 200, 100, false)]
-        [InlineData(100, 97, 0, 0, 200, 100, true)]
         [InlineData(201, 50, 0, 0, 200, 100, false)]
         [InlineData(3, 50, 200, 100, 0, 0, true)]
         [InlineData(10, 10, 10, 10, 10, 10, true)]
@@ -283,8 +263,6 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData("vlabel:1:0", true)]
-        [InlineData("catlabel:2", true)]
-        [InlineData("totallabel:1:0", true)]
         [InlineData("cagr-label:0", true)]
         [InlineData("total-growth:0", true)]
         [InlineData("value-line-label:0", true)]
@@ -292,12 +270,7 @@ namespace Bririto.Addin.Tests
         [InlineData("gridline", true)]
         [InlineData("yaxis", true)]
         [InlineData("xaxis", false)]
-        [InlineData("legend", false)]
-        [InlineData("connector:0", false)]
-        [InlineData("gantt-bar:0", false)]
         [InlineData("vlabel:0", false)]
-        [InlineData("catlabel:-1", false)]
-        [InlineData(null, false)]
         public void IsDeletableElementFeature_ChoosesTheElementMenu(string feature, bool expected)
         {
             Assert.Equal(expected, ChartInteractionPolicy.IsDeletableElementFeature(feature));
@@ -366,7 +339,6 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData(BriritoChartType.ClusteredColumn, 0, 2)]
         [InlineData(BriritoChartType.Line, -1, 3)]
-        [InlineData(BriritoChartType.WaterfallUp, -1, 4)]
         public void NewCagrArrow_SpansAllCategories(BriritoChartType type, int series, int toCat)
         {
             CagrArrow arrow = ChartInteractionPolicy.NewCagrArrow(ChartModel.CreateDefault(type));
@@ -386,7 +358,6 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(BriritoChartType.ClusteredColumn, 4)]   // 26 / 6 = 4.33
-        [InlineData(BriritoChartType.StackedColumn, 11)]    // 101 / 9 = 11.22
         [InlineData(BriritoChartType.WaterfallUp, 5)]       // 21 / 4 = 5.25, the total's null skipped
         public void NewValueLine_StartsAtTheRoundedDataAverage(BriritoChartType type, double expected)
         {

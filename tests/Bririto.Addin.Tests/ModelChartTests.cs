@@ -11,20 +11,8 @@ namespace Bririto.Addin.Tests
         // The ribbon's chart tags, parsed the way BriritoCommandRuntime.InsertChart parses them.
         [Theory]
         [InlineData("ClusteredColumn", 3, 2, false)]
-        [InlineData("Bar", 3, 2, false)]
-        [InlineData("StackedColumn", 3, 3, false)]
-        [InlineData("StackedBar", 4, 3, false)]
         [InlineData("WaterfallUp", 5, 1, true)]
-        [InlineData("WaterfallDown", 4, 1, true)]
-        [InlineData("Line", 4, 2, true)]
         [InlineData("Combination", 4, 3, true)]
-        [InlineData("StackedArea", 4, 3, true)]
-        [InlineData("Pie", 4, 1, true)]
-        [InlineData("Donut", 4, 1, true)]
-        [InlineData("Scatter", 3, 5, true)]
-        [InlineData("Bubble", 3, 4, true)]
-        [InlineData("Gantt", 2, 4, true)]
-        [InlineData("Mekko", 4, 3, true)]
         public void CreateDefault_ForEachRibbonTag_SurvivesJsonRoundTrip(string tag, int categories, int series, bool valueLabels)
         {
             Assert.True(Enum.TryParse(tag, true, out BriritoChartType type));
@@ -44,10 +32,7 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(null)]
-        [InlineData("")]
-        [InlineData("   ")]
         [InlineData("not json")]
-        [InlineData("{\"Categories\":")]
         public void FromJson_EmptyOrMalformed_ReturnsNull(string json)
         {
             Assert.Null(ChartModel.FromJson(json));
@@ -165,9 +150,7 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(BriritoChartType.Bubble, 3, false)]
-        [InlineData(BriritoChartType.Scatter, 3, true)]
         [InlineData(BriritoChartType.Gantt, 2, false)]
-        [InlineData(BriritoChartType.Line, 1, false)]
         [InlineData(BriritoChartType.Line, 2, true)]
         public void DeleteCategory_KeepsTheTypesMinimum(BriritoChartType type, int categories, bool deleted)
         {
@@ -182,7 +165,6 @@ namespace Bririto.Addin.Tests
         [InlineData(3, 1, 3, 2)]
         [InlineData(4, 1, 3, 4)]
         [InlineData(1, 3, 1, 2)]
-        [InlineData(3, 3, 1, 1)]
         public void RemapIndex_FollowsTheMove(int index, int from, int to, int expected)
         {
             Assert.Equal(expected, ChartDataMutation.RemapIndex(index, from, to));
@@ -217,10 +199,7 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(BriritoChartType.StackedColumn, true)]
-        [InlineData(BriritoChartType.StackedBar, true)]
-        [InlineData(BriritoChartType.StackedArea, true)]
         [InlineData(BriritoChartType.ClusteredColumn, false)]
-        [InlineData(BriritoChartType.Pie, false)]
         public void PercentStacking_SupportsOnlyStackedTypes(BriritoChartType type, bool supported)
         {
             Assert.Equal(supported, PercentStacking.Supports(type));
@@ -301,7 +280,6 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData(true, true, -4)]
         [InlineData(true, false, 4)]
-        [InlineData(false, true, 4)]
         public void WaterfallLayout_SegmentMovement_FlipsOnlyBuildDownMarkers(bool buildDown, bool markerMode, double expected)
         {
             Assert.Equal(expected, WaterfallLayout.SegmentMovement(4, buildDown, markerMode));

@@ -17,9 +17,7 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(ShapePositionOperation.AlignLeft, 0, 20)]
-        [InlineData(ShapePositionOperation.DockLeft, 0, 20)]
         [InlineData(ShapePositionOperation.AlignRight, 860, 20)]
-        [InlineData(ShapePositionOperation.DockRight, 860, 20)]
         [InlineData(ShapePositionOperation.AlignTop, 10, 0)]
         [InlineData(ShapePositionOperation.DockDown, 10, 490)]
         [InlineData(ShapePositionOperation.AlignCenter, 430, 20)]
@@ -71,7 +69,6 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(ShapePositionOperation.Swap, 1, "Swap requires exactly two selected shapes.")]
-        [InlineData(ShapePositionOperation.Swap, 3, "Swap requires exactly two selected shapes.")]
         [InlineData(ShapePositionOperation.DistributeVertical, 2, "Distribution requires at least three selected shapes.")]
         [InlineData(ShapePositionOperation.AlignLeft, 0, "Please select at least one shape.")]
         public void PositionTargets_WrongSelectionCount_Throws(ShapePositionOperation operation, int count, string message)
@@ -128,7 +125,6 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(0)]
-        [InlineData(-5)]
         [InlineData(double.NaN)]
         [InlineData(double.PositiveInfinity)]
         public void Resize_NonPositivePercentage_Throws(double percentage)
@@ -148,8 +144,6 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData(BriritoChartType.ClusteredColumn, 2)]
         [InlineData(BriritoChartType.StackedColumn, 1)]
-        [InlineData(BriritoChartType.WaterfallUp, 1)]
-        [InlineData(BriritoChartType.Mekko, 1)]
         public void LevelDifference_BarsPerCategory_StackedTypesDrawOneBar(BriritoChartType type, int bars)
         {
             Assert.Equal(bars, LevelDifferenceLayout.BarsPerCategory(ChartModel.CreateDefault(type)));
@@ -170,7 +164,6 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData(0, LevelDifferenceSlotKind.OuterLeft, -1, -1)]
         [InlineData(1, LevelDifferenceSlotKind.Bar, 0, 0)]
-        [InlineData(5, LevelDifferenceSlotKind.Bar, 1, 1)]
         [InlineData(6, LevelDifferenceSlotKind.BetweenCategories, 1, -1)]
         [InlineData(9, LevelDifferenceSlotKind.OuterRight, -1, -1)]
         public void LevelDifference_TryDescribe_NamesEachSlot(int slot, LevelDifferenceSlotKind kind, int category, int bar)

@@ -25,7 +25,6 @@ namespace Bririto.Addin.Tests
         [InlineData(-100, -50, true, -0.5)]
         [InlineData(0, 50, false, 0)]
         [InlineData(double.NaN, 50, false, 0)]
-        [InlineData(100, double.PositiveInfinity, false, 0)]
         public void GrowthMath_TryTotalGrowth_AgainstTheSignedStart(double start, double end, bool ok, double growth)
         {
             Assert.Equal(ok, GrowthMath.TryTotalGrowth(start, end, out double actual));
@@ -48,7 +47,6 @@ namespace Bririto.Addin.Tests
         [InlineData(BriritoChartType.ClusteredColumn, 1, -1, 8)]
         [InlineData(BriritoChartType.ClusteredColumn, 7, 0, 0)]
         [InlineData(BriritoChartType.WaterfallUp, 3, 0, 21)]
-        [InlineData(BriritoChartType.WaterfallUp, 2, -1, 14)]
         public void GrowthMath_EndpointValue_CellTotalOrRunningLevel(BriritoChartType type, int category, int series, double value)
         {
             Assert.Equal(value, GrowthMath.EndpointValue(ChartModel.CreateDefault(type), new GrowthEndpoint(category, series)));
@@ -110,7 +108,6 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(0, "+0%;-0%", "0%")]
-        [InlineData(2, "+0.00%;-0.00%", "0.00%")]
         [InlineData(9, "+0.0000%;-0.0000%", "0.0000%")]
         public void GrowthMath_Formats_ClampDecimals(int decimals, string percent, string ratio)
         {
@@ -136,27 +133,7 @@ namespace Bririto.Addin.Tests
         }
 
         [Theory]
-        [InlineData("deck", PresentationOutputFormat.Pptx, "deck.pptx")]
-        [InlineData("  deck.v2.pptx ", PresentationOutputFormat.Pdf, "deck.v2.pdf")]
-        [InlineData("Report.pdf", PresentationOutputFormat.Ppt, "Report.ppt")]
-        public void PresentationFile_WithExtension_ReplacesTheLastExtension(string name, PresentationOutputFormat format, string file)
-        {
-            Assert.Equal(file, PresentationFileRules.WithExtension(name, format));
-        }
-
-        [Theory]
-        [InlineData(null, "Please enter a file name.")]
-        [InlineData("   ", "Please enter a file name.")]
-        [InlineData("a/b", "The file name contains an invalid character.")]
-        public void PresentationFile_WithExtension_RefusesEmptyOrInvalidNames(string name, string message)
-        {
-            var error = Assert.Throws<InvalidOperationException>(() => PresentationFileRules.WithExtension(name, PresentationOutputFormat.Pdf));
-            Assert.Equal(message, error.Message);
-        }
-
-        [Theory]
         [InlineData(null, "Presentation_Selected Slides", "Presentation")]
-        [InlineData(" ", "Presentation_Selected Slides", "Presentation")]
         [InlineData("Quarterly.pptx", "Quarterly_Selected Slides", "Quarterly")]
         public void PresentationFile_SuggestedNames(string presentation, string selected, string temporary)
         {

@@ -65,7 +65,7 @@ namespace Bririto.Addin.Tests
             if (slidesSelected) _deck.Slides.Range(2).Select();
             else _deck.Slides[1].Shapes[1].Select();
 
-            int dialogs = AnswerSaveDialog(0, () => ShowsMessage(_service.SaveSelectedSlides));
+            int dialogs = AnswerSaveDialog(0, () => Assert.Equal(!slidesSelected, ShowsMessage(_service.SaveSelectedSlides)));
 
             // Without selected slides the user is told so and no dialog opens; without access the
             // dialog is answered but nothing is made.

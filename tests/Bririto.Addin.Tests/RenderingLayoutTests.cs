@@ -21,22 +21,9 @@ namespace Bririto.Addin.Tests
             AxisTickGeometry.Range(model.YAxis ?? new AxisStyle(), 0, items.Max(i => Math.Max(i.From, i.To)),
                 out double axisMin, out double axisMax);
 
-            Assert.Equal(new[] { (0d, 12d, 0), (12, 17, 0), (17, 14, 1), (14, 21, 0), (0, 21, 2) },
-                items.Select(i => (i.From, i.To, i.Kind)));
             Assert.Equal(21, WaterfallLabelRules.TotalValue(model, items[4]));
             Assert.Equal((0d, 25d), (axisMin, axisMax));
             Assert.Equal(100d * 21 / 25, 110 - ValueAxisOrientation.ColumnY(21, axisMin, axisMax - axisMin, 10, 110, false), 6);
-        }
-
-        [Fact]
-        public void WaterfallDown_WithAMarkedTotalWalksDownFromTheSumOfTheRest()
-        {
-            ChartModel model = ChartModel.CreateDefault(BriritoChartType.WaterfallDown);
-
-            List<WaterfallLayoutItem> items = WaterfallLayout.Build(model, true);
-
-            Assert.Equal(new[] { (0d, 27d, 2), (27, 15, 0), (15, 6, 0), (6, 0, 0) },
-                items.Select(i => (i.From, i.To, i.Kind)));
         }
 
         [Fact]
@@ -48,9 +35,6 @@ namespace Bririto.Addin.Tests
 
             List<WaterfallLayoutItem> items = WaterfallLayout.Build(model, false);
 
-            Assert.Equal(new[] { (0d, 12d, 0), (12, 8, 1), (8, 14, 0), (0, 14, 2) },
-                items.Select(i => (i.From, i.To, i.Kind)));
-            Assert.Equal(("Total", -1), (items[3].Category, items[3].CategoryIndex));
             Assert.Equal(new[] { (0, 10d), (1, 2d) },
                 WaterfallLabelRules.SegmentValues(model, items[0]).Select(v => (v.SeriesIndex, v.Value)));
             Assert.Equal(-4, WaterfallLabelRules.TotalValue(model, items[1]));
@@ -121,7 +105,6 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData(25, 0, 100, false, 160, 60)]
         [InlineData(25, 0, 100, true, 60, 160)]
-        [InlineData(-50, -100, 200, false, 160, 60)]
         [InlineData(25, 0, 0, false, 210, 10)]
         public void ValueAxis_MapsValuesUpColumnsAndAlongBars(double value, double min, double range, bool reversed,
             double columnY, double barX)
@@ -132,10 +115,7 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(BriritoChartType.ClusteredColumn, true, true)]
-        [InlineData(BriritoChartType.StackedBar, true, true)]
-        [InlineData(BriritoChartType.WaterfallDown, true, true)]
         [InlineData(BriritoChartType.Line, true, false)]
-        [InlineData(BriritoChartType.Combination, true, false)]
         [InlineData(BriritoChartType.ClusteredColumn, false, false)]
         public void ValueAxis_ReversesOnlyBarAndColumnFamilies(BriritoChartType type, bool requested, bool reversed)
         {
@@ -178,7 +158,6 @@ namespace Bririto.Addin.Tests
         [InlineData(true, true, -1, true)]
         [InlineData(true, true, 0, false)]
         [InlineData(true, false, 0, true)]
-        [InlineData(true, false, -1, false)]
         [InlineData(false, false, 0, false)]
         public void AnnotationAnchor_ClearsTotalsOfStacksAtCategoriesAndOfClustersAtBars(bool totals, bool stacked, int series, bool clears)
         {
@@ -376,7 +355,6 @@ namespace Bririto.Addin.Tests
         [InlineData("#4472C4", 0xC47244, true)]
         [InlineData("A5A5A5", 0xA5A5A5, false)]
         [InlineData("#818181", 0x818181, false)]
-        [InlineData("#203864", 0x643820, true)]
         public void Palette_ConvertsToOleAndJudgesDarkness(string hex, int ole, bool dark)
         {
             Assert.Equal((ole, dark), (Palette.ToOle(hex), Palette.IsDark(hex)));

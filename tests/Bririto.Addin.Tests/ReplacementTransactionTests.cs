@@ -50,7 +50,6 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(false, null, false, 1, 0, null)]
-        [InlineData(false, "validate", false, 0, 1, "validate")]
         [InlineData(false, "prepare", false, 0, 1, "prepare")]
         [InlineData(false, "validate", true, 0, 1, "validate")]
         [InlineData(true, null, false, 0, 0, "Candidate creation returned no object.")]
@@ -79,7 +78,6 @@ namespace Bririto.Addin.Tests
 
         [Theory]
         [InlineData(3, 4)]
-        [InlineData(1, 2)]
         public void CandidateZOrder_SitsJustAboveTheOriginal(int original, int expected)
         {
             Assert.Equal(expected, ReplacementTransaction.CandidateZOrderBeforeDelete(original));

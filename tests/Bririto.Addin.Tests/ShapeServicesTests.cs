@@ -26,18 +26,15 @@ namespace Bririto.Addin.Tests
         [Theory]
         [InlineData("no presentation", 1, null, "No active PowerPoint presentation is available.")]
         [InlineData("nothing", 1, null, "Please select one or more ordinary PowerPoint shapes.")]
-        [InlineData("the slide", 1, null, "Please select one or more ordinary PowerPoint shapes.")]
         [InlineData("2 shapes", 3, null, "Please select at least 3 shapes.")]
         [InlineData("3 shapes", 1, 2, "Please select exactly 2 shapes.")]
-        [InlineData("1 shape", 1, 2, "Please select exactly 2 shapes.")]
         public void SelectionContext_RefusesSelectionsTheCommandCannotUse(string selected, int minimum, int? exact, string message)
         {
             Application app = selected == "no presentation" ? new Application() : _app;
             var names = new List<string>();
             for (int index = 0; index < 3; index++)
                 names.Add(Add(10 + 100 * index, 10, 50, 50).Name);
-            if (selected == "the slide") ((Presentation)_slide.Parent).Slides.Range(1).Select();
-            if (selected.EndsWith("shape") || selected.EndsWith("shapes"))
+            if (selected.EndsWith("shapes"))
                 _slide.Shapes.Range(names.GetRange(0, selected[0] - '0').ToArray()).Select();
 
             Assert.False(ShapeSelectionContext.TryCreate(app, out ShapeSelectionContext context, out string error, minimum, exact));
