@@ -202,7 +202,9 @@ namespace Bririto.Addin.Model
             RemoveAtIfPresent(model.MekkoWidths, categoryIndex);
             RemoveAtIfPresent(model.CategoryBorders, categoryIndex);
 
-            if (model.CellColors != null)
+            // In a Gantt chart cell colours store the row in Cat, so a category deletion leaves
+            // them untouched.
+            if (model.CellColors != null && model.Type != BriritoChartType.Gantt)
             {
                 // Cell colours and waterfall markers on the deleted category are dropped, not
                 // merged into a neighbour.
