@@ -190,7 +190,7 @@ namespace Bririto.Addin.Rendering
                 // Tops start on the baseline, so a category or series with no drawn bar anchors
                 // annotations at zero.
                 catTop[ci] = baseY;
-                for (int si = 0; si < nS; si++) barTop[ci, si] = baseY;
+                for (int si = 0; si < nS; si++) { barTop[ci, si] = baseY; topY[ci, si] = baseY; }
             }
 
             for (int ci = 0; ci < nCat; ci++)
