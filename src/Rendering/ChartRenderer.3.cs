@@ -129,7 +129,7 @@ namespace Bririto.Addin.Rendering
             for (int j = 0; j < n; j++)
             {
                 barTop[j] = axisX;
-                for (int i = 0; i < sN; i++) valEnd[j, i] = axisX;
+                for (int i = 0; i < sN; i++) { valEnd[j, i] = axisX; outerEnd[j, i] = axisX; }
             }
             for (int j = 0; j < n; j++)
             {
