@@ -269,15 +269,16 @@ namespace Bririto.Addin.Rendering
                 // Marker radius is scaled against bubbleMax, the largest radius over all points.
                 float pr = ScatterPointLayout.MarkerRadius(p.Bubble, p.Sz, bubbleMax);
                 // Per-point color overrides win over the group color.
-                string color = OverrideOr(m, pi, 0, ScatterPointLayout.GroupColor(p.Group, groups));
-                DrawMarker(c, p.Marker, cx, cy, pr, color, "cell:" + pi + ":0", bubble);
+                int di = p.InputIndex >= 0 ? p.InputIndex : pi;
+                string color = OverrideOr(m, di, 0, ScatterPointLayout.GroupColor(p.Group, groups));
+                DrawMarker(c, p.Marker, cx, cy, pr, color, "cell:" + di + ":0", bubble);
                 if (m.ShowValueLabels)
                 {
-                    var vsz = SegSize(m, sty, pi, 0);
+                    var vsz = SegSize(m, sty, di, 0);
                     // Frames keep a fixed 13 pt height unless the label font is larger than the
                     // default value size.
                     float boxH = vsz > sty.VSize ? LabelFrameHeight(vsz) : 13f;
-                    string pos = Model.SegmentLabelPositionRules.Get(m, pi, 0);
+                    string pos = Model.SegmentLabelPositionRules.Get(m, di, 0);
                     // Vertical positions center the 70 pt wide frame on the point.
                     float lx;
                     float ly;
@@ -315,8 +316,8 @@ namespace Bririto.Addin.Rendering
                     }
                     var lbl = Text(c, p.Name,
                         lx, ly, 70, boxH, vsz,
-                        SegColorOr(m, pi, 0, sty.VColor), SegBoldOver(m, pi, 0, false),
-                        vAlign, Model.SegmentLabelPositionRules.Feature(pi, 0));
+                        SegColorOr(m, di, 0, sty.VColor), SegBoldOver(m, di, 0, false),
+                        vAlign, Model.SegmentLabelPositionRules.Feature(di, 0));
                     // Edits go back to the source series through InputIndex, which differs from pi
                     // because skipped series are left out of the points.
                     Editable(lbl, ChartTextTarget.SeriesName, p.InputIndex, p.Name);
