@@ -141,7 +141,7 @@ namespace Bririto.Addin.Rendering
 
         /// <summary>
         /// <see cref="Truncate(string, double, double)"/> with a caller-supplied <paramref name="width"/> measurement.
-        /// The smaller of the measurement and the estimate is compared against the budget.
+        /// The measurement is compared against the budget.
         /// </summary>
         public static string Truncate(string text, double textSize, double maxWidth, Func<string, double> width)
         {
@@ -169,10 +169,9 @@ namespace Bririto.Addin.Rendering
         private static bool Fits(string text, double textSize, double maxWidth,
                                  Func<string, double> width)
         {
-            double estimate = TextWidth(text, textSize);
-            // Taking the smaller of the two values means a measurement above the estimate never
-            // forces truncation; only both exceeding the budget does.
-            return Math.Min(width(text), estimate) <= maxWidth + Epsilon;
+            // The caller's measurement decides alone, so text measured wider than the budget is
+            // truncated even when the estimate would fit.
+            return width(text) <= maxWidth + Epsilon;
         }
 
         /// <summary>Truncates every name to the text budget its entry gets in <paramref name="availableWidth"/>.</summary>
