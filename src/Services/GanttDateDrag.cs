@@ -286,10 +286,14 @@ namespace Bririto.Addin.Services
                     }
                     // A milestone row's point is written as its start value.
                     int ri;
-                    // For a row point only column 1 is written; the null end leaves column 2 as it
-                    // is.
+                    // For a row point column 1 is written, and column 2 too when it holds a value,
+                    // so the milestone's two equal dates move together.
                     if (ChartInteractionPolicy.TryParseGanttRowFeature(feature, out ri))
-                        return TryWriteRowDates(model, ri, oa, null);
+                    {
+                        List<double?> rv = RowValues(model, ri);
+                        return TryWriteRowDates(model, ri, oa,
+                            rv != null && rv.Count > 1 && rv[1].HasValue ? (double?)oa : null);
+                    }
                     return false;
                 case GanttDragTarget.SpanMove:
                     // Whole-span move uses TryWriteSpan only; single-endpoint write is invalid.
@@ -322,8 +326,14 @@ namespace Bririto.Addin.Services
                 return true;
             }
             if (ChartInteractionPolicy.TryParseGanttRowFeature(feature, out ri2))
+            {
+                // A row's span is read in date order, so on a row stored in reverse the start
+                // edge is column 2.
+                List<double?> rv = RowValues(model, ri2);
+                bool first = isStart != (rv != null && rv.Count > 1 && rv[1] < rv[0]);
                 return TryWriteRowDates(model, ri2,
-                    isStart ? (double?)oa : noEnd, isStart ? noEnd : (double?)oa);
+                    first ? (double?)oa : noEnd, first ? noEnd : (double?)oa);
+            }
             return false;
         }
 

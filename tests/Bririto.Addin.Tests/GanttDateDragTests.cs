@@ -37,6 +37,8 @@ namespace Bririto.Addin.Tests
         [InlineData("gantt-milestone:0", GanttDragTarget.Point, -10, "2024-01-19", "2024-01-19")]
         [InlineData("gantt-row:1", GanttDragTarget.Point, 20, "2024-01-22", "2024-01-22|")]
         [InlineData("gantt-row:0", GanttDragTarget.SpanEnd, 10, "2024-01-11", "2024-01-05|2024-01-11")]
+        [InlineData("gantt-row:2", GanttDragTarget.Point, 20, "2024-01-17", "2024-01-17|2024-01-17")]
+        [InlineData("gantt-row:3", GanttDragTarget.SpanStart, 10, "2024-01-09", "2024-01-12|2024-01-09")]
         [InlineData("gantt-scale:days", GanttDragTarget.RangeEnd, 20, "2024-02-02", "2024-01-01|2024-02-02")]
         [InlineData("gantt-scale:months", GanttDragTarget.RangeEnd, 30, "2024-02-29", "2024-01-01|2024-02-29")]
         [InlineData("gantt-scale:weeks", GanttDragTarget.RangeStart, -30, "2023-12-30", "2023-12-30|2024-01-31")]
@@ -149,7 +151,8 @@ namespace Bririto.Addin.Tests
             Assert.Equal(string.Empty, GanttDateDrag.ReadoutText(null, 0));
         }
 
-        // Rows: 0 spans 5-10 Jan, 1 is a milestone row on 20 Jan, 2 is empty, 3 is a placeholder.
+        // Rows: 0 spans 5-10 Jan, 1 is a milestone row on 20 Jan, 2 a milestone row holding 15 Jan
+        // in both columns, 3 a span stored in reverse, 12 back to 8 Jan.
         private static ChartModel GanttChart()
         {
             return new ChartModel
@@ -160,8 +163,8 @@ namespace Bririto.Addin.Tests
                 {
                     new SeriesModel { Name = "Plan", Values = new List<double?> { Oa(5), Oa(10) } },
                     new SeriesModel { Name = "Launch", Values = new List<double?> { Oa(20), null } },
-                    new SeriesModel { Name = "Build", Values = new List<double?> { null, null } },
-                    new SeriesModel { Name = "Test", Values = new List<double?> { null, null } },
+                    new SeriesModel { Name = "Build", Values = new List<double?> { Oa(15), Oa(15) } },
+                    new SeriesModel { Name = "Test", Values = new List<double?> { Oa(12), Oa(8) } },
                 },
                 GanttScale = new GanttScaleOptions { RangeStart = Oa(1), RangeEnd = Oa(31) },
                 GanttBars = new List<GanttBar> { new GanttBar { Row = 1, Start = Oa(5), End = Oa(10) } },
