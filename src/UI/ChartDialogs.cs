@@ -177,7 +177,7 @@ namespace Bririto.Addin.UI
                     // The current culture is tried first, then invariant, so "2.5" is accepted on
                     // a comma-decimal system; any blank, zero or negative entry rejects the whole
                     // set.
-                    if (!(double.TryParse(box.Text.Trim(), NumberStyles.Any, CultureInfo.CurrentCulture, out value)
+                    if (!(double.TryParse(box.Text.Trim(), NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
                         || double.TryParse(box.Text.Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out value)) || value <= 0)
                     { MessageBox.Show("Every category width must be a positive number.", "Bririto"); return; }
                     candidate.MekkoWidths.Add(value);
