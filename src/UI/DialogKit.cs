@@ -108,7 +108,7 @@ namespace Bririto.Addin.UI
             });
             var box = new TextBox
             {
-                Text = model.ValueLines == null ? "" : string.Join(", ", model.ValueLines.Select(v => v.ToString(System.Globalization.CultureInfo.CurrentCulture)))
+                Text = model.ValueLines == null ? "" : string.Join(", ", model.ValueLines.Select(v => v.ToString(System.Globalization.CultureInfo.InvariantCulture)))
             };
             panel.Children.Add(box);
             panel.Children.Add(DialogKit.Ok(() =>
@@ -118,10 +118,10 @@ namespace Bririto.Addin.UI
                 foreach (var part in box.Text.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     double v;
-                    // Current culture is tried first, then invariant, so "1.5" still parses where
+                    // Invariant culture is tried first, then current, so "1.5" still parses where
                     // the comma is the decimal mark. Entries that fail both are silently dropped.
-                    if (double.TryParse(part.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out v) ||
-                        double.TryParse(part.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v))
+                    if (double.TryParse(part.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out v) ||
+                        double.TryParse(part.Trim(), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out v))
                         parsed.Add(v);
                 }
                 // An empty list is stored as null, which means no lines.
