@@ -660,7 +660,7 @@ namespace Bririto.Addin.UI
 
             // A week spans seven columns from the week start, so its divider
             // falls on every seventh column of the grid, whatever the month.
-            for (int boundary = 0; boundary <= GanttGridMetrics.Columns - 7; boundary += 7)
+            for (int boundary = 0; boundary < GanttGridMetrics.Columns; boundary += 7)
             {
                 int firstDay = Math.Max(boundary, offset);
                 // Clamping to the month's own columns skips weeks it does not touch and picks the
