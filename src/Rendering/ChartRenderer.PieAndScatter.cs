@@ -169,7 +169,7 @@ namespace Bririto.Addin.Rendering
         {
             // Draws a scatter or bubble chart: each series is one point, with gridlines, axes,
             // axis titles and optional point-name labels.
-            var ch = new kc();
+            var ch = new ScatterPlot();
             var sty = new Styles(m);
             // Each series supplies X, Y and (for the size) an optional third value;
             // Group drives the legend. Series with fewer than two values are skipped.
@@ -226,21 +226,21 @@ namespace Bririto.Addin.Rendering
             {
                 foreach (double gx in xticks)
                 {
-                    // axq and axr map data values to slide X and Y inside the plot bounds set
+                    // ValueX and ValueY map data values to slide X and Y inside the plot bounds set
                     // above, so they must run after the bounds are computed.
-                    float px = ch.axq(gx);
+                    float px = ch.ValueX(gx);
                     StyledGridline(c, m, px, ch.plotT, px, ch.plotB);
                 }
                 foreach (double gy in yticks)
                 {
-                    float py2 = ch.axr(gy);
+                    float py2 = ch.ValueY(gy);
                     StyledGridline(c, m, ch.plotL, py2, ch.plotL + ch.plotW, py2);
                 }
             }
             if (m.ShowYAxis) DrawYAxisLeft(c, ch.axY, yticks,
-                Styles.Suffix(ch.axY.Suffix, m.NumberFormat), left, lblL, ch.plotL, ch.plotT, ch.plotB, ch.axr);
+                Styles.Suffix(ch.axY.Suffix, m.NumberFormat), left, lblL, ch.plotL, ch.plotT, ch.plotB, ch.ValueY);
             if (m.ShowXAxis) DrawXAxisBottom(c, ch.axX, xticks,
-                Styles.Suffix(ch.axX.Suffix, m.NumberFormat), ch.plotL, ch.plotL + ch.plotW, ch.plotB, ch.plotB + 3, ch.axq);
+                Styles.Suffix(ch.axX.Suffix, m.NumberFormat), ch.plotL, ch.plotL + ch.plotW, ch.plotB, ch.plotB + 3, ch.ValueX);
             if (drawYT)
             {
                 float fs = ch.axY.TextSize > 0 ? ch.axY.TextSize : m.GlobalTextSize > 0 ? m.GlobalTextSize : 8.5f;
@@ -264,8 +264,8 @@ namespace Bririto.Addin.Rendering
             for (int pi = 0; pi < pts.Count; pi++)
             {
                 var p = pts[pi];
-                float cx = ch.axq(p.X);
-                float cy = ch.axr(p.Y);
+                float cx = ch.ValueX(p.X);
+                float cy = ch.ValueY(p.Y);
                 // Marker radius is scaled against bubbleMax, the largest radius over all points.
                 float pr = ScatterPointLayout.MarkerRadius(p.Bubble, p.Sz, bubbleMax);
                 // Per-point color overrides win over the group color.
@@ -410,10 +410,10 @@ namespace Bririto.Addin.Rendering
 
         /// <summary>
         /// Per-drawing plot state of DrawScatter: both axes, their ranges and the plot rectangle.
-        /// axq and axr map data values to slide X and Y on those ranges; a scatter plot is never
-        /// reversed.
+        /// ValueX and ValueY map data values to slide X and Y on those ranges; a scatter plot is
+        /// never reversed.
         /// </summary>
-        sealed class kc
+        sealed class ScatterPlot
         {
             public AxisStyle axX;
             public AxisStyle axY;
@@ -427,10 +427,10 @@ namespace Bririto.Addin.Rendering
             public float plotB;
             public float plotH;
 
-            public float axq(double x)
+            public float ValueX(double x)
                 => (float)ValueAxisOrientation.BarX(x, nxMin, nxMax - nxMin, plotL, plotW, false);
 
-            public float axr(double y)
+            public float ValueY(double y)
                 => (float)ValueAxisOrientation.ColumnY(y, nyMin, nyMax - nyMin, plotT, plotB, false);
         }
     }
