@@ -53,26 +53,26 @@ namespace Bririto.Addin.Rendering
         public static int WeekOfYear(DateTime date, DayOfWeek weekStartsOn)
         {
             // An out-of-range enum value falls back to Saturday, matching DefaultWeekStart.
-            DayOfWeek weekStartsOn2 = (DayOfWeek)(((int)weekStartsOn >= 0 && (int)weekStartsOn <= 6) ? ((int)weekStartsOn) : 6);
+            DayOfWeek weekStart = ((int)weekStartsOn >= 0 && (int)weekStartsOn <= 6) ? weekStartsOn : DefaultWeekStart;
             // FirstDay rule: week 1 is the week holding 1 January, so a year can start with a
             // partial week.
-            return CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(date, CalendarWeekRule.FirstDay, weekStartsOn2);
+            return CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(date, CalendarWeekRule.FirstDay, weekStart);
         }
 
         public static string Format(DateTime date, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
         {
             // Blank format uses Default; if the chosen format fails to render, Default is retried,
             // then the culture short date.
-            string text = string.IsNullOrWhiteSpace(format) ? "d MMM yyyy" : format;
-            string text2 = TryRender(date, text, weekStartsOn);
-            if (text2 != null)
+            string chosenFormat = string.IsNullOrWhiteSpace(format) ? Default : format;
+            string rendered = TryRender(date, chosenFormat, weekStartsOn);
+            if (rendered != null)
             {
-                return text2;
+                return rendered;
             }
-            text2 = TryRender(date, "d MMM yyyy", weekStartsOn);
-            if (text2 != null)
+            rendered = TryRender(date, Default, weekStartsOn);
+            if (rendered != null)
             {
-                return text2;
+                return rendered;
             }
             return date.ToString("d", CultureInfo.CurrentCulture);
         }
@@ -84,7 +84,7 @@ namespace Bririto.Addin.Rendering
 
         public static string Range(DateTime start, DateTime end, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
         {
-            return Format(start, format, weekStartsOn) + " - " + Format(end, format, weekStartsOn);
+            return Format(start, format, weekStartsOn) + RangeSeparator + Format(end, format, weekStartsOn);
         }
 
         public static string RangeOa(double startOa, double endOa, string format, DayOfWeek weekStartsOn = DayOfWeek.Saturday)
@@ -127,13 +127,13 @@ namespace Bririto.Addin.Rendering
             {
                 return SampleDate.Date;
             }
-            if (oaDate < -657434.0)
+            if (oaDate < MinOa)
             {
-                oaDate = -657434.0;
+                oaDate = MinOa;
             }
-            if (oaDate > 2958465.0)
+            if (oaDate > MaxOa)
             {
-                oaDate = 2958465.0;
+                oaDate = MaxOa;
             }
             return DateTime.FromOADate(oaDate);
         }
@@ -168,47 +168,47 @@ namespace Bririto.Addin.Rendering
             {
                 return format;
             }
-            StringBuilder stringBuilder = new StringBuilder(format.Length + 12);
+            StringBuilder builder = new StringBuilder(format.Length + 12);
             int i = 0;
             while (i < format.Length)
             {
                 char c = format[i];
                 if (c == 'w')
                 {
-                    int num = 1;
-                    while (i + num < format.Length && format[i + num] == 'w')
+                    int run = 1;
+                    while (i + run < format.Length && format[i + run] == 'w')
                     {
-                        num++;
+                        run++;
                     }
-                    int num2 = WeekOfYear(date, weekStartsOn);
+                    int week = WeekOfYear(date, weekStartsOn);
                     // One to three w give an unpadded number, four or more pad to two digits, e.g.
                     // week 5 as "week 5" or "week 05".
-                    stringBuilder.Append('\'').Append("week").Append(' ')
-                        .Append((num >= 4) ? num2.ToString("00", CultureInfo.InvariantCulture) : num2.ToString(CultureInfo.InvariantCulture))
+                    builder.Append('\'').Append(WeekWord).Append(' ')
+                        .Append((run >= 4) ? week.ToString("00", CultureInfo.InvariantCulture) : week.ToString(CultureInfo.InvariantCulture))
                         .Append('\'');
-                    i += num;
+                    i += run;
                 }
                 else if (c == '\'' || c == '"')
                 {
-                    stringBuilder.Append(c);
-                    int num3 = i + 1;
-                    while (num3 < format.Length && format[num3] != c)
+                    builder.Append(c);
+                    int pos = i + 1;
+                    while (pos < format.Length && format[pos] != c)
                     {
-                        stringBuilder.Append(format[num3++]);
+                        builder.Append(format[pos++]);
                     }
                     // An unclosed quote copies to the end without adding a closing quote.
-                    if (num3 < format.Length)
+                    if (pos < format.Length)
                     {
-                        stringBuilder.Append(format[num3]);
+                        builder.Append(format[pos]);
                     }
-                    i = num3 + 1;
+                    i = pos + 1;
                 }
                 else if (c == '\\')
                 {
-                    stringBuilder.Append(c);
+                    builder.Append(c);
                     if (i + 1 < format.Length)
                     {
-                        stringBuilder.Append(format[i + 1]);
+                        builder.Append(format[i + 1]);
                     }
                     // A trailing backslash is copied alone and the loop ends.
                     i += 2;
@@ -217,16 +217,16 @@ namespace Bririto.Addin.Rendering
                 {
                     if (char.IsLetter(c))
                     {
-                        stringBuilder.Append(c);
+                        builder.Append(c);
                     }
                     else
                     {
-                        stringBuilder.Append('\\').Append(c);
+                        builder.Append('\\').Append(c);
                     }
                     i++;
                 }
             }
-            return stringBuilder.ToString();
+            return builder.ToString();
         }
     }
 }

@@ -111,13 +111,13 @@ namespace Bririto.Addin.Rendering
                 return 0;
             }
             // Limits keep the later round and int cast inside int range; NaN snaps to boundary 0.
-            if (units <= -2.147483647E+09)
+            if (units <= -int.MaxValue)
             {
-                return -2147483647;
+                return -int.MaxValue;
             }
-            if (units >= 2.147483646E+09)
+            if (units >= int.MaxValue - 1)
             {
-                return 2147483646;
+                return int.MaxValue - 1;
             }
             return (int)Math.Round(units, MidpointRounding.AwayFromZero);
         }
@@ -141,21 +141,21 @@ namespace Bririto.Addin.Rendering
             }
             if (IsPeriodStepDrag(context))
             {
-                int num = PeriodSteps(deltaPoints);
-                if (num == 0)
+                int steps = PeriodSteps(deltaPoints);
+                if (steps == 0)
                 {
                     return context.OriginalDate;
                 }
-                return Clamp(context.Target, StepPeriods(context, num), context.Opposite);
+                return Clamp(context.Target, StepPeriods(context, steps), context.Opposite);
             }
-            int num2 = SnapBoundary(UnitsAfterDrag(context.GrabUnits, deltaPoints, context.PointsPerUnit));
+            int boundary = SnapBoundary(UnitsAfterDrag(context.GrabUnits, deltaPoints, context.PointsPerUnit));
             // Movement that rounds back to the grabbed boundary keeps the original date, including
             // any time of day, instead of re-snapping it.
-            if (num2 == SnapBoundary(context.GrabUnits))
+            if (boundary == SnapBoundary(context.GrabUnits))
             {
                 return context.OriginalDate;
             }
-            return Clamp(context.Target, BoundaryDateFor(context.Timeline, context.Target, num2), context.Opposite);
+            return Clamp(context.Target, BoundaryDateFor(context.Timeline, context.Target, boundary), context.Opposite);
         }
 
         /// <summary>
@@ -168,20 +168,20 @@ namespace Bririto.Addin.Rendering
             {
                 throw new ArgumentNullException("context");
             }
-            DateTime date = context.OriginalDate.Date;
-            DateTime date2 = context.Opposite.Date;
-            if (date2 < date)
+            DateTime earlier = context.OriginalDate.Date;
+            DateTime later = context.Opposite.Date;
+            if (later < earlier)
             {
-                DateTime dateTime = date;
-                date = date2;
-                date2 = dateTime;
+                DateTime swap = earlier;
+                earlier = later;
+                later = swap;
             }
-            double num = (date2 - date).TotalDays;
+            double lengthDays = (later - earlier).TotalDays;
             start = Resolve(context, deltaPoints);
-            end = AddDaysClamped(start, num);
-            if ((end - start).TotalDays != num)
+            end = AddDaysClamped(start, lengthDays);
+            if ((end - start).TotalDays != lengthDays)
             {
-                start = AddDaysClamped(end, 0.0 - num);
+                start = AddDaysClamped(end, -lengthDays);
             }
         }
 
@@ -211,17 +211,17 @@ namespace Bririto.Addin.Rendering
             {
                 return 0;
             }
-            double num = deltaPoints / 30.0;
-            if (num >= 2.147483647E+09)
+            double steps = deltaPoints / PeriodStepPoints;
+            if (steps >= int.MaxValue)
             {
                 return int.MaxValue;
             }
-            if (num <= -2.147483648E+09)
+            if (steps <= int.MinValue)
             {
                 return int.MinValue;
             }
             // Each 30 points is one step; 45 points rounds away from zero to 2 steps, -15 to -1.
-            return (int)Math.Round(num, MidpointRounding.AwayFromZero);
+            return (int)Math.Round(steps, MidpointRounding.AwayFromZero);
         }
 
         public static DateTime StepPeriods(GanttDragContext context, int steps)
@@ -230,28 +230,28 @@ namespace Bririto.Addin.Rendering
             {
                 return context?.OriginalDate ?? MinDate;
             }
-            GanttScaleTier value = context.SnapTier.Value;
+            GanttScaleTier tier = context.SnapTier.Value;
             DateTime date = context.OriginalDate.Date;
             try
             {
-                DateTime dateTime = GanttTimeline.FloorToPeriod(date, value, context.WeekStart);
-                DateTime dt;
+                DateTime floor = GanttTimeline.FloorToPeriod(date, tier, context.WeekStart);
+                DateTime stepped;
                 if (context.Target == GanttDragTarget.RangeStart)
                 {
                     // When the start sits inside a period, a backward step first lands on that
                     // period's floor, so one step back reaches the current period's start rather
                     // than skipping it.
-                    int num = (dateTime >= date || steps >= 0) ? 0 : 1;
-                    dt = GanttTimeline.AddPeriod(dateTime, value, steps + num);
+                    int offset = (floor >= date || steps >= 0) ? 0 : 1;
+                    stepped = GanttTimeline.AddPeriod(floor, tier, steps + offset);
                 }
                 else
                 {
                     // When the end sits before its period's last day, a forward step first reaches
                     // that last day.
-                    int num = (GanttTimeline.AddPeriod(dateTime, value, 1).AddDays(-1.0) > date && steps > 0) ? (-1) : 0;
-                    dt = GanttTimeline.AddPeriod(dateTime, value, steps + num + 1).AddDays(-1.0);
+                    int offset = (GanttTimeline.AddPeriod(floor, tier, 1).AddDays(-1.0) > date && steps > 0) ? (-1) : 0;
+                    stepped = GanttTimeline.AddPeriod(floor, tier, steps + offset + 1).AddDays(-1.0);
                 }
-                return Bound(dt);
+                return Bound(stepped);
             }
             catch (ArgumentOutOfRangeException)
             {
@@ -267,8 +267,8 @@ namespace Bririto.Addin.Rendering
             {
                 return candidate;
             }
-            GanttScaleTier value = context.SnapTier.Value;
-            if (value == GanttScaleTier.Days)
+            GanttScaleTier tier = context.SnapTier.Value;
+            if (tier == GanttScaleTier.Days)
             {
                 return candidate;
             }
@@ -278,12 +278,12 @@ namespace Bririto.Addin.Rendering
             }
             try
             {
-                DateTime dateTime = GanttTimeline.FloorToPeriod(candidate, value, context.WeekStart);
+                DateTime floor = GanttTimeline.FloorToPeriod(candidate, tier, context.WeekStart);
                 if (context.Target == GanttDragTarget.RangeStart)
                 {
-                    return Bound(dateTime);
+                    return Bound(floor);
                 }
-                return Bound(GanttTimeline.AddPeriod(dateTime, value, 1).AddDays(-1.0));
+                return Bound(GanttTimeline.AddPeriod(floor, tier, 1).AddDays(-1.0));
             }
             catch (ArgumentOutOfRangeException)
             {
@@ -303,45 +303,45 @@ namespace Bririto.Addin.Rendering
             {
                 case GanttDragTarget.SpanStart:
                     {
-                        DateTime dateTime2 = AddDaysClamped(opposite, -1.0);
-                        if (candidate > dateTime2)
+                        DateTime latest = AddDaysClamped(opposite, -1.0);
+                        if (candidate > latest)
                         {
-                            return dateTime2;
+                            return latest;
                         }
                         return Bound(candidate);
                     }
                 case GanttDragTarget.SpanEnd:
                     {
-                        DateTime dateTime = AddDaysClamped(opposite, 1.0);
-                        if (candidate < dateTime)
+                        DateTime earliest = AddDaysClamped(opposite, 1.0);
+                        if (candidate < earliest)
                         {
-                            return dateTime;
+                            return earliest;
                         }
                         return Bound(candidate);
                     }
                 case GanttDragTarget.RangeStart:
                     {
-                        DateTime dateTime4 = AddDaysClamped(opposite, -36524.0);
+                        DateTime earliest = AddDaysClamped(opposite, -36524.0);
                         if (candidate > opposite)
                         {
                             candidate = opposite;
                         }
-                        if (candidate < dateTime4)
+                        if (candidate < earliest)
                         {
-                            candidate = dateTime4;
+                            candidate = earliest;
                         }
                         return Bound(candidate);
                     }
                 case GanttDragTarget.RangeEnd:
                     {
-                        DateTime dateTime3 = AddDaysClamped(opposite, 36524.0);
+                        DateTime latest = AddDaysClamped(opposite, 36524.0);
                         if (candidate < opposite)
                         {
                             candidate = opposite;
                         }
-                        if (candidate > dateTime3)
+                        if (candidate > latest)
                         {
-                            candidate = dateTime3;
+                            candidate = latest;
                         }
                         return Bound(candidate);
                     }

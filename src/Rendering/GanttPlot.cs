@@ -24,41 +24,41 @@ namespace Bririto.Addin.Rendering
 
         public static List<Activity> Activities(ChartModel m)
         {
-            List<Activity> list = new List<Activity>();
+            List<Activity> activities = new List<Activity>();
             if (m?.Series == null)
             {
-                return list;
+                return activities;
             }
             for (int i = 0; i < m.Series.Count; i++)
             {
-                SeriesModel seriesModel = m.Series[i];
-                if (seriesModel?.Values == null)
+                SeriesModel series = m.Series[i];
+                if (series?.Values == null)
                 {
                     continue;
                 }
-                double? num = ((seriesModel.Values.Count > 0) ? seriesModel.Values[0] : null);
-                double? num2 = ((seriesModel.Values.Count > 1) ? seriesModel.Values[1] : null);
+                double? start = ((series.Values.Count > 0) ? series.Values[0] : null);
+                double? end = ((series.Values.Count > 1) ? series.Values[1] : null);
                 // Rows without a start are skipped, but Row keeps the series index so gaps stay
                 // aligned with the datasheet.
-                if (num.HasValue)
+                if (start.HasValue)
                 {
                     // Swapped start and end are reordered so Start is never after End.
-                    if (num2.HasValue && num2 < num)
+                    if (end.HasValue && end < start)
                     {
-                        double? num3 = num;
-                        num = num2;
-                        num2 = num3;
+                        double? swap = start;
+                        start = end;
+                        end = swap;
                     }
-                    list.Add(new Activity
+                    activities.Add(new Activity
                     {
                         Row = i,
-                        Name = seriesModel.Name,
-                        Start = num.Value,
-                        End = num2
+                        Name = series.Name,
+                        Start = start.Value,
+                        End = end
                     });
                 }
             }
-            return list;
+            return activities;
         }
 
         public static GanttTimeline BuildTimeline(ChartModel m, IList<Activity> activities)
@@ -86,12 +86,12 @@ namespace Bririto.Addin.Rendering
             }
             try
             {
-                List<Activity> list = Activities(m);
-                if (list.Count == 0)
+                List<Activity> activities = Activities(m);
+                if (activities.Count == 0)
                 {
                     return false;
                 }
-                timeline = BuildTimeline(m, list);
+                timeline = BuildTimeline(m, activities);
                 return timeline != null;
             }
             catch

@@ -21,20 +21,20 @@ namespace Bririto.Addin.Rendering
         /// </summary>
         public static int InclusiveDays(DateTime start, DateTime endInclusive)
         {
-            DateTime date = start.Date;
-            DateTime date2 = endInclusive.Date;
-            if (date2 < date)
+            DateTime first = start.Date;
+            DateTime last = endInclusive.Date;
+            if (last < first)
             {
-                DateTime dateTime = date;
-                date = date2;
-                date2 = dateTime;
+                DateTime swap = first;
+                first = last;
+                last = swap;
             }
-            double num = (date2 - date).TotalDays + 1.0;
-            if (num > 2.147483647E+09)
+            double days = (last - first).TotalDays + 1.0;
+            if (days > int.MaxValue)
             {
                 return int.MaxValue;
             }
-            return (int)num;
+            return (int)days;
         }
 
         /// <summary>
@@ -47,17 +47,17 @@ namespace Bririto.Addin.Rendering
             {
                 return Plural(0, "day");
             }
-            int num = days / 7;
-            int num2 = days % 7;
-            if (num == 0)
+            int weeks = days / 7;
+            int extraDays = days % 7;
+            if (weeks == 0)
             {
-                return Plural(num2, "day");
+                return Plural(extraDays, "day");
             }
-            if (num2 == 0)
+            if (extraDays == 0)
             {
-                return Plural(num, "week");
+                return Plural(weeks, "week");
             }
-            return Plural(num, "week") + " " + Plural(num2, "day");
+            return Plural(weeks, "week") + " " + Plural(extraDays, "day");
         }
 
         public static string FormatDate(DateTime date)
@@ -67,14 +67,14 @@ namespace Bririto.Addin.Rendering
 
         public static string Describe(DateTime? start, DateTime? endInclusive)
         {
-            string text = start.HasValue ? FormatDate(start.Value) : "(fit to data)";
-            string text2 = endInclusive.HasValue ? FormatDate(endInclusive.Value) : "(fit to data)";
-            string text3 = text + " to " + text2;
+            string startText = start.HasValue ? FormatDate(start.Value) : "(fit to data)";
+            string endText = endInclusive.HasValue ? FormatDate(endInclusive.Value) : "(fit to data)";
+            string summary = startText + " to " + endText;
             if (start.HasValue && endInclusive.HasValue)
             {
-                text3 = text3 + ", " + Duration(InclusiveDays(start.Value, endInclusive.Value));
+                summary = summary + ", " + Duration(InclusiveDays(start.Value, endInclusive.Value));
             }
-            return text3;
+            return summary;
         }
 
         public static string DescribePoint(DateTime date)
@@ -114,9 +114,9 @@ namespace Bririto.Addin.Rendering
             {
                 return;
             }
-            DateTime dateTime = a;
+            DateTime swap = a;
             a = b;
-            b = dateTime;
+            b = swap;
         }
 
         private static string Plural(int count, string noun)

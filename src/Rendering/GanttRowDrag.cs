@@ -16,24 +16,24 @@ namespace Bririto.Addin.Rendering
             {
                 return 0;
             }
-            int num = slotCount - 1;
+            int lastSlot = slotCount - 1;
             if (slotHeightPoints <= 0.0 || double.IsNaN(deltaPoints) || double.IsInfinity(deltaPoints))
             {
-                return Clamp(grabSlot, num);
+                return Clamp(grabSlot, lastSlot);
             }
-            double num2 = deltaPoints / slotHeightPoints;
+            double slotDelta = deltaPoints / slotHeightPoints;
             // Large or unbounded moves are settled before rounding so the int cast cannot
             // overflow.
-            if (num2 >= (double)(num + 1))
+            if (slotDelta >= lastSlot + 1)
             {
-                return num;
+                return lastSlot;
             }
-            if (num2 <= (double)(-(num + 1)))
+            if (slotDelta <= -(lastSlot + 1))
             {
                 return 0;
             }
             // One slot height of movement shifts one slot; half a slot rounds away from zero.
-            return Clamp(grabSlot + (int)Math.Round(num2, MidpointRounding.AwayFromZero), num);
+            return Clamp(grabSlot + (int)Math.Round(slotDelta, MidpointRounding.AwayFromZero), lastSlot);
         }
 
         public static int RowAfterDrag(IList<int> rowsInSlotOrder, int grabRow, double deltaPoints, double slotHeightPoints)
@@ -43,12 +43,12 @@ namespace Bririto.Addin.Rendering
                 return grabRow;
             }
             // A row not in the list stays where it is.
-            int num = rowsInSlotOrder.IndexOf(grabRow);
-            if (num < 0)
+            int grabSlot = rowsInSlotOrder.IndexOf(grabRow);
+            if (grabSlot < 0)
             {
                 return grabRow;
             }
-            return rowsInSlotOrder[SlotAfterDrag(num, deltaPoints, slotHeightPoints, rowsInSlotOrder.Count)];
+            return rowsInSlotOrder[SlotAfterDrag(grabSlot, deltaPoints, slotHeightPoints, rowsInSlotOrder.Count)];
         }
 
         public static string FormatRows(IList<int> rowsInSlotOrder)
@@ -57,12 +57,12 @@ namespace Bririto.Addin.Rendering
             {
                 return string.Empty;
             }
-            string[] array = new string[rowsInSlotOrder.Count];
+            string[] parts = new string[rowsInSlotOrder.Count];
             for (int i = 0; i < rowsInSlotOrder.Count; i++)
             {
-                array[i] = rowsInSlotOrder[i].ToString(CultureInfo.InvariantCulture);
+                parts[i] = rowsInSlotOrder[i].ToString(CultureInfo.InvariantCulture);
             }
-            return string.Join(",", array);
+            return string.Join(",", parts);
         }
 
         /// <summary>
@@ -70,22 +70,22 @@ namespace Bririto.Addin.Rendering
         /// </summary>
         public static List<int> ParseRows(string tag)
         {
-            List<int> list = new List<int>();
+            List<int> rows = new List<int>();
             if (string.IsNullOrWhiteSpace(tag))
             {
-                return list;
+                return rows;
             }
-            int result;
-            foreach (string item in tag.Split(new char[1] { ',' }))
+            int row;
+            foreach (string part in tag.Split(','))
             {
-                if (!int.TryParse(item.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out result))
+                if (!int.TryParse(part.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out row))
                 {
-                    list.Clear();
-                    return list;
+                    rows.Clear();
+                    return rows;
                 }
-                list.Add(result);
+                rows.Add(row);
             }
-            return list;
+            return rows;
         }
 
         private static int Clamp(int value, int last)

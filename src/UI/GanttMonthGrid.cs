@@ -753,12 +753,12 @@ namespace Bririto.Addin.UI
                     dc.DrawEllipse(null, GanttGridMetrics.TodayPen,
                         centre, radius + 1.5, radius + 1.5);
 
-                var num = _text.Get(day.ToString(System.Globalization.CultureInfo.InvariantCulture),
+                var label = _text.Get(day.ToString(System.Globalization.CultureInfo.InvariantCulture),
                     10, ink, bold: false);
 
-                dc.DrawText(num, new Point(
-                    cellX + (GanttGridMetrics.CellW - num.Width) / 2,
-                    y + (GanttGridMetrics.DayBandH - num.Height) / 2));
+                dc.DrawText(label, new Point(
+                    cellX + (GanttGridMetrics.CellW - label.Width) / 2,
+                    y + (GanttGridMetrics.DayBandH - label.Height) / 2));
             }
         }
     }
