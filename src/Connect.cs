@@ -4,7 +4,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using Miro = Microsoft.Office.Core;
+using Office = Microsoft.Office.Core;
 using PPT = Microsoft.Office.Interop.PowerPoint;
 using Bririto.Addin.Model;
 using Bririto.Addin.Services;
@@ -22,8 +22,8 @@ namespace Bririto.Addin
     [ClassInterface(ClassInterfaceType.AutoDispatch)]
     public partial class Connect :
         ComInterop.IDTExtensibility2,
-        Miro.IRibbonExtensibility,
-        Miro.ICustomTaskPaneConsumer
+        Office.IRibbonExtensibility,
+        Office.ICustomTaskPaneConsumer
     {
         public const string ClsIdString = "E7C1D4B8-3A52-4F0E-9B7D-6C5A8E2F1D93";
         public const string ProgIdString = "Bririto.Addin";
@@ -42,8 +42,8 @@ namespace Bririto.Addin
         private PPT.EApplication_PresentationBeforeCloseEventHandler _presentationBeforeClose;
         private PowerPointRightClickHook _nativeRightClickHook;
         private SidebarPaneManager _sidebarPanes;
-        private Miro.IRibbonUI _ribbon;
-        private Miro.ICTPFactory _taskPaneFactory;
+        private Office.IRibbonUI _ribbon;
+        private Office.ICTPFactory _taskPaneFactory;
         private DispatcherTimer _chartHoverTimer;
         private int _hoverPxX;
         private int _hoverPxY;
@@ -180,7 +180,7 @@ namespace Bririto.Addin
 
         #region ICustomTaskPaneConsumer
 
-        public void CTPFactoryAvailable(Miro.ICTPFactory CTPFactoryInst)
+        public void CTPFactoryAvailable(Office.ICTPFactory CTPFactoryInst)
         {
             _taskPaneFactory = CTPFactoryInst;
             _sidebarPanes?.SetFactory(CTPFactoryInst);
@@ -347,7 +347,7 @@ namespace Bririto.Addin
             return RibbonXml;
         }
 
-        public void OnRibbonLoad(Miro.IRibbonUI ribbon)
+        public void OnRibbonLoad(Office.IRibbonUI ribbon)
         {
             _ribbon = ribbon;
             // Invalidation may fail while the ribbon is still loading; that failure is ignored.
@@ -358,18 +358,18 @@ namespace Bririto.Addin
         /// Both callbacks follow access, so groups reappear once ApplyAccessState invalidates the
         /// ribbon.
         /// </summary>
-        public bool GetFeatureGroupVisible(Miro.IRibbonControl control) => HasFeatureAccess;
-        public bool GetFeatureGroupEnabled(Miro.IRibbonControl control) => HasFeatureAccess;
+        public bool GetFeatureGroupVisible(Office.IRibbonControl control) => HasFeatureAccess;
+        public bool GetFeatureGroupEnabled(Office.IRibbonControl control) => HasFeatureAccess;
 
-        public bool GetSignInVisible(Miro.IRibbonControl control) => !LoginStateService.IsLoggedIn;
-        public bool GetSignOutVisible(Miro.IRibbonControl control) => LoginStateService.IsLoggedIn;
+        public bool GetSignInVisible(Office.IRibbonControl control) => !LoginStateService.IsLoggedIn;
+        public bool GetSignOutVisible(Office.IRibbonControl control) => LoginStateService.IsLoggedIn;
 
-        public void OnSignIn(Miro.IRibbonControl control)
+        public void OnSignIn(Office.IRibbonControl control)
         {
             Login();
         }
 
-        public object GetChartImage(Miro.IRibbonControl control)
+        public object GetChartImage(Office.IRibbonControl control)
         {
             try
             {
@@ -396,7 +396,7 @@ namespace Bririto.Addin
 
         // Variants of one chart (e.g. a mirrored column chart) share their normal type's icon,
         // flipped via ChartIconFlip; the two percent splits are full icons of their own.
-        private static string ChartIconKey(Miro.IRibbonControl control) => control.Id switch
+        private static string ChartIconKey(Office.IRibbonControl control) => control.Id switch
         {
             "btnBriritoStackedColumnPercent" => "StackedColumnPercent",
             "btnBriritoStackedColumnPercentDown" => "StackedColumnPercent",
@@ -405,7 +405,7 @@ namespace Bririto.Addin
             _ => control.Tag
         };
 
-        private static System.Drawing.RotateFlipType? ChartIconFlip(Miro.IRibbonControl control) => control.Id switch
+        private static System.Drawing.RotateFlipType? ChartIconFlip(Office.IRibbonControl control) => control.Id switch
         {
             "btnBriritoClusteredColumnDown" => System.Drawing.RotateFlipType.Rotate180FlipX,
             "btnBriritoWaterfallUpMirrored" => System.Drawing.RotateFlipType.Rotate180FlipX,
@@ -422,74 +422,74 @@ namespace Bririto.Addin
             _ => null
         };
 
-        public void OnInsertChart(Miro.IRibbonControl control)
+        public void OnInsertChart(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.InsertChart(control.Tag);
         }
 
-        public void OnInsertChartPercent(Miro.IRibbonControl control)
+        public void OnInsertChartPercent(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.InsertChartAsPercent(control.Tag, false);
         }
 
-        public void OnInsertChartReversed(Miro.IRibbonControl control)
+        public void OnInsertChartReversed(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.InsertChart(control.Tag, reversed: true, horizontal: false);
         }
 
-        public void OnInsertChartPercentReversed(Miro.IRibbonControl control)
+        public void OnInsertChartPercentReversed(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.InsertChartAsPercent(control.Tag, true);
         }
 
-        public void OnInsertChartHorizontal(Miro.IRibbonControl control)
+        public void OnInsertChartHorizontal(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.InsertChart(control.Tag, reversed: false, horizontal: true);
         }
 
-        public void OnInsertChartHorizontalReversed(Miro.IRibbonControl control)
+        public void OnInsertChartHorizontalReversed(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.InsertChart(control.Tag, reversed: true, horizontal: true);
         }
 
-        public object GetSmartElementImage(Miro.IRibbonControl control)
+        public object GetSmartElementImage(Office.IRibbonControl control)
         {
             try { return UI.RibbonIcons.Get(control.Tag); }
             catch (Exception ex) { Log.Error("GetSmartElementImage", ex); return null; }
         }
 
-        public void OnInsertSmartElement(Miro.IRibbonControl control)
+        public void OnInsertSmartElement(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.InsertSmartElement(control.Tag);
         }
 
-        public object GetUtilityImage(Miro.IRibbonControl control)
+        public object GetUtilityImage(Office.IRibbonControl control)
         {
             try { return UI.UtilityRibbonIcons.Get(control.Tag); }
             catch (Exception ex) { Log.Error("GetUtilityImage", ex); return null; }
         }
 
-        public void OnPresentationCommand(Miro.IRibbonControl control)
+        public void OnPresentationCommand(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.ExecutePresentation(control.Tag);
         }
 
-        public void OnPositionCommand(Miro.IRibbonControl control)
+        public void OnPositionCommand(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.ExecutePosition(control.Tag);
         }
 
-        public void OnSizeCommand(Miro.IRibbonControl control)
+        public void OnSizeCommand(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.ExecuteSize(control.Tag);
         }
 
-        public void OnFormattingPalette(Miro.IRibbonControl control)
+        public void OnFormattingPalette(Office.IRibbonControl control)
         {
             BriritoCommandRuntime.OpenFloatingPalette();
         }
 
-        public void OnToggleSidebar(Miro.IRibbonControl control, bool pressed)
+        public void OnToggleSidebar(Office.IRibbonControl control, bool pressed)
         {
             // Without access the press does nothing. The pressed state is fixed on the next
             // GetSidebarPressed call.
@@ -497,7 +497,7 @@ namespace Bririto.Addin
             _sidebarPanes?.SetVisibleForActiveWindow(pressed);
         }
 
-        public bool GetSidebarPressed(Miro.IRibbonControl control)
+        public bool GetSidebarPressed(Office.IRibbonControl control)
         {
             // The toggle reads unpressed without access, whatever the panes' state.
             return HasFeatureAccess && (_sidebarPanes?.IsVisibleForActiveWindow() ?? false);
@@ -1266,18 +1266,18 @@ namespace Bririto.Addin
                     feature, out var column, out row))
                 return InRange(model, row);
             if (ChartInteractionPolicy.TryParseGanttMilestoneFeature(feature, out int index))
-                return InRange(model, Annotation(model.GanttMilestones, index, m => m.Row));
+                return InRange(model, AnnotationRow(model.GanttMilestones, index, m => m.Row));
             if (ChartInteractionPolicy.TryParseGanttBracketFeature(feature, out index))
-                return InRange(model, Annotation(model.GanttBrackets, index, b => b.Row));
+                return InRange(model, AnnotationRow(model.GanttBrackets, index, b => b.Row));
             if (ChartInteractionPolicy.TryParseGanttBarFeature(feature, out index))
-                return InRange(model, Annotation(model.GanttBars, index, b => b.Row));
+                return InRange(model, AnnotationRow(model.GanttBars, index, b => b.Row));
             return -1;
         }
         /// <summary>
         /// Returns -1 for a null list or an index out of range, so a stale feature tag cannot
         /// throw.
         /// </summary>
-        private static int Annotation<T>(List<T> list, int index, Func<T, int> row)
+        private static int AnnotationRow<T>(List<T> list, int index, Func<T, int> row)
         { return list == null || index < 0 || index >= list.Count ? -1 : row(list[index]); }
         /// <summary>
         /// Gantt rows map one to one to series. With 3 series, rows 0 to 2 pass and row 3 becomes
@@ -1864,7 +1864,7 @@ namespace Bririto.Addin
                 {
                     var (slide, shape) = _manager.Find(chartName);
                     _app.ActiveWindow.View.GotoSlide(slide.SlideIndex);
-                    shape.Select(Miro.MsoTriState.msoTrue);
+                    shape.Select(Office.MsoTriState.msoTrue);
                     return "OK";
                 }
                 catch (Exception ex) { return "ERR: " + ex.Message; }
@@ -1949,7 +1949,7 @@ namespace Bririto.Addin
                         var f = ChartManager.GetFeatTag(s) ?? "";
                         if (f.StartsWith(featPrefix, StringComparison.OrdinalIgnoreCase))
                         {
-                            s.Select(Miro.MsoTriState.msoTrue);
+                            s.Select(Office.MsoTriState.msoTrue);
                             return "OK " + f;
                         }
                     }
@@ -2311,7 +2311,7 @@ namespace Bririto.Addin
         /// Sign Out command — user story US007
         /// Logs out, clears stored tokens, and closes the open chart UI.
         /// </summary>
-        public void OnSignOut(Miro.IRibbonControl control)
+        public void OnSignOut(Office.IRibbonControl control)
         {
             PerformSignOut();
         }
