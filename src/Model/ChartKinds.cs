@@ -129,7 +129,7 @@ namespace Bririto.Addin.Model
     // 2 a total, and the renderer paints them as Palette.Increase, Decrease and Total.
     public static class WaterfallSegmentKind
     {
-        public const int Start = 0;
-        public const int End = 1;
+        public const int Rise = 0;
+        public const int Fall = 1;
     }
 }

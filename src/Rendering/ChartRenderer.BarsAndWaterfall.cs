@@ -342,16 +342,16 @@ namespace Bririto.Addin.Rendering
             {
                 Line(c, st.plotL, plB, st.plotL + st.plotW, plB, "#808080", 1f, "yaxis");
                 foreach (var t in ticks) {
-                float yy = st.ValueX(t);
+                float tx = st.ValueX(t);
                 // Ticks more than 1 point outside the plot are skipped. The tolerance keeps end
                 // ticks that land just past the edge because of rounding.
-                if (yy < st.plotL - 1 || yy > st.plotL + st.plotW + 1) continue;
+                if (tx < st.plotL - 1 || tx > st.plotL + st.plotW + 1) continue;
                 if (st.ax.Ticks)
-                    Line(c, yy, plB, yy, plB + 3, "#808080", 1f, "yaxis");
-                Text(c, t.ToString("N" + st.ax.Decimals) + suffix, yy - 40, plB + 3, 80, 12, GanttAnnotationTextSize, "#808080", false, PpParagraphAlignment.ppAlignCenter, "yaxis");
+                    Line(c, tx, plB, tx, plB + 3, "#808080", 1f, "yaxis");
+                Text(c, t.ToString("N" + st.ax.Decimals) + suffix, tx - 40, plB + 3, 80, 12, GanttAnnotationTextSize, "#808080", false, PpParagraphAlignment.ppAlignCenter, "yaxis");
             }
             }
-            Bririto.Addin.Model.LevelDifferencePlotGeometry ganttGeo =
+            Bririto.Addin.Model.LevelDifferencePlotGeometry plotGeometry =
                 new Bririto.Addin.Model.LevelDifferencePlotGeometry(
                     Bririto.Addin.Model.LevelDifferenceOrientation.Horizontal,
                     n,
@@ -362,14 +362,14 @@ namespace Bririto.Addin.Rendering
             {
                 // Category geometry is passed with the row centre, so arrows are placed at the
                 // middle of each band.
-                ganttGeo.SetCategory(j, barLeft[j], barRight[j], barTop[j], plT + j * rowH + rowH / 2);
+                plotGeometry.SetCategory(j, barLeft[j], barRight[j], barTop[j], plT + j * rowH + rowH / 2);
                 for (int i = 0; i < sN; i++)
-                    ganttGeo.SetBar(j, i, barSegCx[j, i], valEnd[j, i], segGtY[j, i], segRendered[j, i]);
+                    plotGeometry.SetBar(j, i, barSegCx[j, i], valEnd[j, i], segGtY[j, i], segRendered[j, i]);
             }
             if (renderArrows)
             {
-                DrawAnnotationAnchorMarkers(c, ganttGeo);
-                DrawLevelDifferences(c, m, arrows, ganttGeo, stacked, plT, plH, left, top, w, h);
+                DrawAnnotationAnchorMarkers(c, plotGeometry);
+                DrawLevelDifferences(c, m, arrows, plotGeometry, stacked, plT, plH, left, top, w, h);
             }
             ValueLinesDownPlot(c, m, vLines, st.ValueX, vMap, st.plotL, st.plotW, plT, plB);
             ValueLineLabelsDownPlot(c, m, vLines, st.ValueX, st.reversed, st.plotL, st.plotW, plT, plB, 45f, 47f);
@@ -482,8 +482,8 @@ namespace Bririto.Addin.Rendering
             }
             else
             {
-                string defaultFill = item.Kind == Bririto.Addin.Model.WaterfallSegmentKind.Start ? "#4472C4"
-                    : item.Kind == Bririto.Addin.Model.WaterfallSegmentKind.End ? "#ED7D31" : "#595959";
+                string defaultFill = item.Kind == Bririto.Addin.Model.WaterfallSegmentKind.Rise ? Palette.Increase
+                    : item.Kind == Bririto.Addin.Model.WaterfallSegmentKind.Fall ? Palette.Decrease : Palette.Total;
                 // Items without a category, such as a closing total, use column index cN, one past
                 // the last category, for colour overrides and the cell id.
                 int columnIndex = item.CategoryIndex < 0 ? cN : item.CategoryIndex;

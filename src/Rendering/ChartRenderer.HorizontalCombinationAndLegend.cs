@@ -34,19 +34,19 @@ namespace Bririto.Addin.Rendering
             float labelGutter = m.ShowCategoryLabels ? Clamp(m.Categories.Max(v => Approx(v, 4.4f)), 28f, 130f) : 4f;
             float rightGutter = m.ShowValueLabels ? 60f : 4f;
             var items = ValueLineItems(m);
-            var horizontalObjectives = Bririto.Addin.Model.CombinationChartRules.DrawableLevelDifferences(m);
-            bool hasVisibleObjective = false;
-            for (int objectiveIndex = 0; objectiveIndex < horizontalObjectives.Count && !hasVisibleObjective; objectiveIndex++)
-                hasVisibleObjective = Bririto.Addin.Model.ChartFeatureRules.Valid(horizontalObjectives[objectiveIndex], m);
-            float objectiveCaptionRoom = hasVisibleObjective ? LevelDifferenceCaptionRoom(c) : 0f;
+            var levelDifferences = Bririto.Addin.Model.CombinationChartRules.DrawableLevelDifferences(m);
+            bool hasVisibleLevelDifference = false;
+            for (int differenceIndex = 0; differenceIndex < levelDifferences.Count && !hasVisibleLevelDifference; differenceIndex++)
+                hasVisibleLevelDifference = Bririto.Addin.Model.ChartFeatureRules.Valid(levelDifferences[differenceIndex], m);
+            float levelDifferenceCaptionRoom = hasVisibleLevelDifference ? LevelDifferenceCaptionRoom(c) : 0f;
             int barRows = Bririto.Addin.Model.CombinationChartRules.ClusteredSeriesCount(m);
             float trackFactor = WidthPct(m, 0.72f);
-            float plotL = left + labelGutter, plotW = w - labelGutter - rightGutter - objectiveCaptionRoom;
+            float plotL = left + labelGutter, plotW = w - labelGutter - rightGutter - levelDifferenceCaptionRoom;
             float contentY = top + legendHeight + headerSpace, plotB = top + h - tickSpace;
             // The level-difference markers need room outside the bar tracks. The reserve is taken
             // from both the top and the bottom of the content band, so the plot shrinks by twice
             // its value and stays centred between the legend/header and the tick space.
-            float topReserve = hasVisibleObjective && barRows > 0
+            float topReserve = hasVisibleLevelDifference && barRows > 0
                 ? (float)Bririto.Addin.Model.LevelDifferenceLayout.OuterStopReserve(
                     plotB - contentY, n, barRows, trackFactor)
                 : 0f;
@@ -137,12 +137,12 @@ namespace Bririto.Addin.Rendering
                         Width = 55, Height = st.LabH, Size = st.VSize, Color = st.VColor, Priority = cat == n - 1 ? 2 : 0, Alignment = PpParagraphAlignment.ppAlignLeft });
                 }
             }
-            if (hasVisibleObjective)
+            if (hasVisibleLevelDifference)
             {
-                var objectiveRoute = CombinationAnnotationGeometry.Build(
+                var plotGeometry = CombinationAnnotationGeometry.Build(
                     m, track, Model.LevelDifferenceOrientation.Horizontal, v => px(m.Series[0], v));
-                DrawCombinationAnchorMarkers(c, m, objectiveRoute);
-                DrawLevelDifferences(c, m, horizontalObjectives, objectiveRoute, false, plotT, plotH,
+                DrawCombinationAnchorMarkers(c, m, plotGeometry);
+                DrawLevelDifferences(c, m, levelDifferences, plotGeometry, false, plotT, plotH,
                     left, top, w, h);
             }
             ValueLinesDownPlot(c, m, items, mapPrimary, BarValueLineMap(pMin, pMax - pMin, plotL, plotW, false, m, false), plotL, plotW, plotT, innerPlotB);

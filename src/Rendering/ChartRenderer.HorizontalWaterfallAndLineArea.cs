@@ -30,7 +30,7 @@ namespace Bririto.Addin.Rendering
             double rawMin = 0, rawMax = 0; foreach (var r in rows) { rawMax = Math.Max(rawMax, Math.Max(r.From, r.To)); rawMin = Math.Min(rawMin, Math.Min(r.From, r.To)); }
             var ax = m.YAxis ?? new AxisStyle(); AxisTickGeometry.Range(ax, rawMin, rawMax, out double minV, out double maxV); double range = maxV - minV;
             var ticks = m.ShowYAxis || m.ShowGridlines ? AxisTicks(ax, minV, maxV, v => v) : null; string suf = Styles.Suffix(ax.Suffix, m.NumberFormat);
-            float axisLabelW = !m.ShowYAxis ? 0 : ax.HideNumbers ? 6 : 15;
+            float axisLabelH = !m.ShowYAxis ? 0 : ax.HideNumbers ? 6 : 15;
             bool reversed = ValueAxisOrientation.IsReversed(m); bool anyRuleValid = false;
             foreach (var rule in LevelDifferenceRules.All(m)) { if (ChartFeatureRules.Valid(rule, m)) { anyRuleValid = true; break; } }
             float arrow_reserve = anyRuleValid ? LevelDifferenceCaptionRoom(c) : 0f;
@@ -39,7 +39,7 @@ namespace Bririto.Addin.Rendering
             // the bars.
             float plotL = (float)ValueAxisOrientation.BarPlotLeft(left, catW, right_pad + arrow_reserve, reversed);
             float plotW = w - catW - right_pad - arrow_reserve;
-            float areaTop = top + top_reserve + 4; float areaBottom = top + h - 4 - bottom_legend_reserve - axisLabelW;
+            float areaTop = top + top_reserve + 4; float areaBottom = top + h - 4 - bottom_legend_reserve - axisLabelH;
             // The outer reserve is taken from both the top and the bottom of the track, leaving
             // room for level-difference arrows outside the first and last rows.
             float out_reserve = anyRuleValid ? (float)LevelDifferenceLayout.OuterStopReserve(areaBottom - areaTop, count, 1, WidthPct(m, .62f)) : 0f;
@@ -47,30 +47,31 @@ namespace Bririto.Addin.Rendering
             // If totalH or plotW falls below one default bar thickness, no usable row or bar can
             // be drawn, so rendering stops here.
             if (totalH < GanttBarDefaultThickness || plotW < GanttBarDefaultThickness) throw new InvalidOperationException("Chart area too small");
-            float y0 = ValueX(0); if (m.ShowGridlines) DrawVerticalGridlines(c, m, ticks, topTrack, botTrack, plotL, plotL + plotW, ValueX);
+            float zeroX = ValueX(0); if (m.ShowGridlines) DrawVerticalGridlines(c, m, ticks, topTrack, botTrack, plotL, plotL + plotW, ValueX);
             var valueLines = ValueLineItems(m);
             float rowH = totalH / count; float barH = rowH * WidthPct(m, .62f);
             var smartLabels = new List<SmartLabel>();
             // These arrays hold each row's top and bottom y, plus the x of its end value, for the
             // level-difference geometry built after the loop.
-            var startX = new float[count]; var endX = new float[count]; var totalXValues = new float[count];
+            var rowTop = new float[count]; var rowBottom = new float[count]; var totalXValues = new float[count];
             for (int i = 0; i < count; i++)
             {
                 var row = rows[i]; float y = topTrack + i * rowH + (rowH - barH) / 2;
-                // The larger value maps to loV and the smaller to hiV. Which of the two lies
-                // further left depends on the axis direction, so line 50 takes their min and max.
-                float loV = ValueX(Math.Max(row.From, row.To)), hiV = ValueX(Math.Min(row.From, row.To));
+                // The larger value maps to maxValueX and the smaller to minValueX. Which of the two
+                // lies further left depends on the axis direction, so smallV and largeV take their
+                // min and max.
+                float maxValueX = ValueX(Math.Max(row.From, row.To)), minValueX = ValueX(Math.Min(row.From, row.To));
                 // The total label is placed past the outer end of the bar: the left edge when the
                 // axis is reversed, otherwise the right edge.
-                float smallV = Math.Min(loV, hiV), largeV = Math.Max(loV, hiV); float occupiedEndX = reversed ? smallV : largeV;
-                startX[i] = y; endX[i] = y + barH; totalXValues[i] = ValueX(row.To);
+                float smallV = Math.Min(maxValueX, minValueX), largeV = Math.Max(maxValueX, minValueX); float occupiedEndX = reversed ? smallV : largeV;
+                rowTop[i] = y; rowBottom[i] = y + barH; totalXValues[i] = ValueX(row.To);
                 // A non-total row with several series is drawn as chained segments starting at
                 // row.From. Null or near-zero cells are skipped and do not move segStart. Each
                 // width has a floor of GrowthLeaderWeight so a tiny value stays visible.
                 if (n > 1 && row.CategoryIndex >= 0 && !row.IsCalculatedTotal) { double segStart = row.From; for (int s = 0; s < n; s++) { var rv = RawVal(m.Series[s], row.CategoryIndex); if (!rv.HasValue || Math.Abs(rv.Value) < 1e-12) continue; double movement = WaterfallLayout.SegmentMovement(rv.Value, down, m.WaterfallTotals?.Count > 0); float va = ValueX(Math.Max(segStart, segStart + movement)), vb = ValueX(Math.Min(segStart, segStart + movement)); float sl = Math.Min(va, vb), sr = Math.Max(va, vb); string cc = CellColorFor(m, row.CategoryIndex, s); Rect(c, sl, y, Math.Max(sr - sl, GrowthLeaderWeight), barH, cc, true, "cell:" + row.CategoryIndex + ":" + s, SeriesBorderFor(m, s)); if (m.ShowValueLabels) PlaceValueLabel("waterfall-h:" + i + ":" + s, row.CategoryIndex, s, st.FmtV(rv.Value), sl, y, sr - sl, cc, 1); segStart += movement; } }
                 else
                 {
-                    string color = row.Kind == 0 ? "#4472C4" : row.Kind == 1 ? "#ED7D31" : "#595959";
+                    string color = row.Kind == WaterfallSegmentKind.Rise ? Palette.Increase : row.Kind == WaterfallSegmentKind.Fall ? Palette.Decrease : Palette.Total;
                     // Rows with a negative CategoryIndex are calculated totals. They map to index
                     // cats, one past the last real category, for colour overrides and the shape
                     // tag.
@@ -99,17 +100,17 @@ namespace Bririto.Addin.Rendering
                 if (m.ShowCategoryLabels) Editable(Text(c, row.Category, (float)ValueAxisOrientation.CategoryLabelLeft(left, plotL, plotW, reversed), topTrack + i * rowH + rowH / 2 - st.CatH13 / 2, catW - 4, st.CatH13, CatSize(m, st, row.CategoryIndex), CatColor(m, st, row.CategoryIndex), CatBold(m, st, row.CategoryIndex), reversed ? PpParagraphAlignment.ppAlignLeft : PpParagraphAlignment.ppAlignRight, CategoryLabelFeature(row.CategoryIndex)), ChartTextTarget.Category, row.CategoryIndex, row.Category, null);
                 if (i < count - 1)
                 {
-                    float yEnd = ValueX(row.To);
+                    float endValueX = ValueX(row.To);
                     // A connector runs at the row's end value from the bottom of this bar to the
                     // top of the next one. The last row has no successor, so it gets none.
-                    Line(c, yEnd, y + barH, yEnd, topTrack + (i + 1) * rowH + (rowH - barH) / 2, "#999999", GrowthLeaderWeight);
+                    Line(c, endValueX, y + barH, endValueX, topTrack + (i + 1) * rowH + (rowH - barH) / 2, "#999999", GrowthLeaderWeight);
                 }
             }
             // The label bounds extend by right_pad on whichever side lies outside the bars, so
             // labels can be placed there.
             DrawSmartLabels(c, smartLabels, reversed ? plotL - right_pad : plotL, top + top_reserve, reversed ? plotL + plotW : plotL + plotW + right_pad, botTrack);
             // The zero line is added after the bars, so it is stacked above them on the slide.
-            Line(c, y0, topTrack, y0, botTrack, "#808080", 1f);
+            Line(c, zeroX, topTrack, zeroX, botTrack, "#808080", 1f);
             if (m.ShowYAxis)
             {
                 Line(c, plotL, botTrack, plotL + plotW, botTrack, "#808080", 1f, "yaxis");
@@ -122,7 +123,7 @@ namespace Bririto.Addin.Rendering
                 var geometry = new LevelDifferencePlotGeometry(LevelDifferenceOrientation.Horizontal, count, 0, 1, barH);
                 // For each row, the geometry receives its vertical extent, the x of its end value
                 // and the row centre, so arrows attach to bar ends.
-                for (int i = 0; i < count; i++) geometry.SetCategory(i, startX[i], endX[i], totalXValues[i], topTrack + i * rowH + rowH / 2);
+                for (int i = 0; i < count; i++) geometry.SetCategory(i, rowTop[i], rowBottom[i], totalXValues[i], topTrack + i * rowH + rowH / 2);
                 DrawAnnotationAnchorMarkers(c, geometry);
                 DrawLevelDifferences(c, m, LevelDifferenceRules.All(m), geometry, true, topTrack, totalH, left, top, w, h);
             }

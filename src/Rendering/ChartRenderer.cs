@@ -460,9 +460,9 @@ namespace Bririto.Addin.Rendering
         {
             // "+000%" sizes the worst-case caption, so the reserve does not change as values
             // change.
-            double basinDiameter = GrowthEllipseWidth(
+            double captionWidth = GrowthEllipseWidth(
                 c, LevelDifferenceCaptionReference, GrowthCaptionSize(c, 0f));
-            return (float)LevelDifferenceLayout.CaptionReserve(basinDiameter);
+            return (float)LevelDifferenceLayout.CaptionReserve(captionWidth);
         }
 
         /// <summary>
@@ -504,12 +504,12 @@ namespace Bririto.Addin.Rendering
             // RowCount is passed as the category count to AnchorSeries. This is the same count the
             // geometry uses for its rows.
             int categories = geometry.RowCount;
-            // Geometry owns the shelter slots that follow its orientation.
+            // Geometry owns the slots that follow its orientation.
             IReadOnlyList<double> tracks = geometry.SlotPositions();
-            bool shelterMarkersDrawn = false;
-            for (int valueDoubleIndex = 0; valueDoubleIndex < levelDiffs.Count; valueDoubleIndex++)
+            bool slotMarkersDrawn = false;
+            for (int index = 0; index < levelDiffs.Count; index++)
             {
-                LevelDifferenceArrow difference = levelDiffs[valueDoubleIndex];
+                LevelDifferenceArrow difference = levelDiffs[index];
                 // Arrows that fail validation against the current model are skipped without being
                 // drawn. Their loop index is still used for feature names, so the names stay tied
                 // to the list position.
@@ -554,27 +554,27 @@ namespace Bririto.Addin.Rendering
                     Math.Abs(arrowTrack - barMid) < 0.5 ?
                     barMid + (arrowTrack >= barMid ? -0.5 : 0.5) : barMid;
                 string lineFeature =
-                    ChartInteractionPolicy.LevelDifferenceLinesFeatureFor(valueDoubleIndex);
+                    ChartInteractionPolicy.LevelDifferenceLinesFeatureFor(index);
                 string arrowFeature =
-                    ChartInteractionPolicy.LevelDifferenceFeatureFor(valueDoubleIndex);
+                    ChartInteractionPolicy.LevelDifferenceFeatureFor(index);
                 string ellipseFeature =
-                    ChartInteractionPolicy.LevelDifferenceLabelFeatureFor(valueDoubleIndex);
-                string image = string.IsNullOrEmpty(difference.LineColor)
+                    ChartInteractionPolicy.LevelDifferenceLabelFeatureFor(index);
+                string lineColor = string.IsNullOrEmpty(difference.LineColor)
                     ? "#000000" : difference.LineColor;
-                string arrowImage = string.IsNullOrEmpty(difference.ArrowColor)
-                    ? image : difference.ArrowColor;
+                string arrowColor = string.IsNullOrEmpty(difference.ArrowColor)
+                    ? lineColor : difference.ArrowColor;
                 // Weights are clamped to the range 0.25–4 points. Zero or negative falls back to
                 // 0.75 for leaders and 1 for the arrow.
                 float lineWeight = difference.LineWeight > 0
                     ? Math.Min(Math.Max(difference.LineWeight, 0.25f), 4f)
                     : GrowthLeaderWeight;
-                float gapWeight = difference.ArrowWeight > 0
+                float arrowWeight = difference.ArrowWeight > 0
                     ? Math.Min(Math.Max(difference.ArrowWeight, 0.25f), 4f) : 1f;
                 DrawDifferenceLeader(c, geometry, difference,
-                    LeaderStart(fromTrack), fromLevel, arrowTrack, image, lineWeight, lineFeature,
+                    LeaderStart(fromTrack), fromLevel, arrowTrack, lineColor, lineWeight, lineFeature,
                     plotStart, plotExtent);
                 DrawDifferenceLeader(c, geometry, difference,
-                    LeaderStart(toTrack), toLevel, arrowTrack, image, lineWeight, lineFeature,
+                    LeaderStart(toTrack), toLevel, arrowTrack, lineColor, lineWeight, lineFeature,
                     plotStart, plotExtent);
                 // The vertical arrow is drawn only when the two levels differ by more than one
                 // unit. For smaller gaps, only the leaders and the label remain.
@@ -583,7 +583,7 @@ namespace Bririto.Addin.Rendering
                     geometry.ToScreen(arrowTrack, fromLevel, out double x1, out double y1);
                     geometry.ToScreen(arrowTrack, toLevel, out double x2, out double y2);
                     TagDifferencePart(ApplyDashStyle(
-                            Arrow(c, (float)x1, (float)y1, (float)x2, (float)y2, arrowImage, gapWeight, arrowFeature),
+                            Arrow(c, (float)x1, (float)y1, (float)x2, (float)y2, arrowColor, arrowWeight, arrowFeature),
                             difference.ArrowDashStyle ?? "Solid"),
                         DifferenceArrowRole, plotStart, plotExtent, arrowTrack, geometry.Orientation);
                 }
@@ -597,19 +597,19 @@ namespace Bririto.Addin.Rendering
                     c,
                     (float)elbowX2, (float)elbowY2, lineFeature,
                     Bririto.Addin.Model.GrowthArrowEnd.End);
-                // One invisible marker per shelter slot, drawn once for the whole set.
-                if (!shelterMarkersDrawn)
+                // One invisible marker per slot, drawn once for the whole set.
+                if (!slotMarkersDrawn)
                 {
-                    shelterMarkersDrawn = true;
+                    slotMarkersDrawn = true;
                     // The slot markers are placed at the midpoint of the first valid arrow's
                     // levels. All later arrows share them.
-                    double shelterLevel = (fromLevel + toLevel) / 2.0;
-                    for (int shelterSlot = 0; shelterSlot < tracks.Count; shelterSlot++)
+                    double slotLevel = (fromLevel + toLevel) / 2.0;
+                    for (int slot = 0; slot < tracks.Count; slot++)
                     {
-                        geometry.ToScreen(tracks[shelterSlot], shelterLevel, out double x, out double y);
+                        geometry.ToScreen(tracks[slot], slotLevel, out double x, out double y);
                         InvisibleGrowthMarker(
                             c, (float)x, (float)y, null,
-                            LevelDifferenceDrag.SlotRole(shelterSlot));
+                            LevelDifferenceDrag.SlotRole(slot));
                     }
                 }
                 string textColor = string.IsNullOrEmpty(difference.TextColor)
@@ -626,7 +626,7 @@ namespace Bririto.Addin.Rendering
                         LevelDifferenceLayout.LabelCentre(
                             side, geometry.Orientation,
                             arrowTrack, fromLevel, toLevel, labelWidth, labelHeight,
-                            3.0,
+                            LevelDifferenceLayout.LabelGap,
                             out double candidateX, out double candidateY);
                         // Each candidate centre is clamped so the whole label stays within the
                         // chart bounds. Invisible markers use the same clamped positions so
@@ -639,7 +639,7 @@ namespace Bririto.Addin.Rendering
                                 GrowthEllipse(c, (float)candidateX, (float)candidateY,
                                     text, ellipseTextSize, textColor, difference.TextBold,
                                     string.IsNullOrEmpty(difference.LabelBorderColor)
-                                        ? image : difference.LabelBorderColor,
+                                        ? lineColor : difference.LabelBorderColor,
                                     ellipseFeature,
                                     difference.LabelFill, difference.LabelBorderWeight),
                                 DifferenceLabelRole, plotStart, plotExtent, arrowTrack,
@@ -647,7 +647,7 @@ namespace Bririto.Addin.Rendering
                         }
                         InvisibleGrowthMarker(
                             c, (float)candidateX, (float)candidateY, null,
-                            LevelDifferenceDrag.LabelSideRole(valueDoubleIndex, side));
+                            LevelDifferenceDrag.LabelSideRole(index, side));
                     }
                 }
             }
