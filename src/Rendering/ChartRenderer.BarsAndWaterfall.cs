@@ -301,7 +301,7 @@ namespace Bririto.Addin.Rendering
                                 Color = totalInk,
                                 Bold = totalBold,
                                 Feature = TotalLabelFeature(j, -1),
-                                Priority = 3,
+                                Priority = TotalLabelPriority,
                                 Alignment = totalAlign
                             });
                         }

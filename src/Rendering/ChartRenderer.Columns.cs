@@ -367,7 +367,7 @@ namespace Bririto.Addin.Rendering
                                 Color = stackTotalColor,
                                 Bold = stackTotalBold,
                                 Feature = TotalLabelFeature(ci, -1),
-                                Priority = 3
+                                Priority = TotalLabelPriority
                             });
                         }
                         else

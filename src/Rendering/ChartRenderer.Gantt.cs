@@ -71,7 +71,7 @@ namespace Bririto.Addin.Rendering
 
             // Tiers stack with a 7pt gap between neighbours and none after the last. Two 16pt
             // tiers take 16+16+7 = 39pt above the grid.
-            float grid = tiers * tierH + (tiers - 1) * 7f;
+            float grid = tiers * tierH + (tiers - 1) * GanttTierGap;
             float plotLeft = columns.PlotLeft;
             float plotWidth = columns.PlotWidth;
             float gridTop = top + grid;
@@ -175,7 +175,7 @@ namespace Bririto.Addin.Rendering
                     bool dayTier = tierKey == GanttScaleTier.Days;
                     // Day captions are centred with no padding; coarser periods are left-aligned
                     // with a 2pt inset.
-                    float pad = dayTier ? 0f : 2f;
+                    float pad = dayTier ? 0f : GanttTierCaptionInset;
                     Text(c, p.Caption, x1 + pad, bandTop + 1, Math.Max(x2 - x1 - pad, 1f), tierH - 2f,
                         uniformSize, uniformColor, uniformBold,
                         dayTier ? Ppt.PpParagraphAlignment.ppAlignCenter : Ppt.PpParagraphAlignment.ppAlignLeft,
@@ -184,7 +184,7 @@ namespace Bririto.Addin.Rendering
 
                 // Every tier except the bottom one widens its hit band by the 7pt gap to the next
                 // tier, so there is no dead strip between stacked scales.
-                HitBand(c, plotLeft, bandTop, plotWidth, bottomTier ? tierH : tierH + 7f,
+                HitBand(c, plotLeft, bandTop, plotWidth, bottomTier ? tierH : tierH + GanttTierGap,
                     GanttScaleFeat(tierKey));
             }
 
@@ -315,11 +315,11 @@ namespace Bririto.Addin.Rendering
                         double startHandlePos;
                         if (GanttDragMath.TryHandleUnitsFromOa(timeline, a.Start, out startHandlePos))
                             AddHandle(startHandlePos, yc - barH / 2, barH, color, GanttRowFeat(a.Row),
-                                GanttDragTarget.SpanStart, false, 9f, false);
+                                GanttDragTarget.SpanStart, false, GanttHandleHitW, false);
                         double endHandlePos;
                         if (GanttDragMath.TryHandleUnitsFromOa(timeline, a.End.Value, out endHandlePos))
                             AddHandle(endHandlePos, yc - barH / 2, barH, color, GanttRowFeat(a.Row),
-                                GanttDragTarget.SpanEnd, false, 9f, false);
+                                GanttDragTarget.SpanEnd, false, GanttHandleHitW, false);
                         // The end-date label appears only when the end date falls inside the
                         // timeline, even if part of the bar is visible.
                         if (m.ShowValueLabels && timeline.Contains(DateTime.FromOADate(a.End.Value).Date))
@@ -385,11 +385,11 @@ namespace Bririto.Addin.Rendering
                     double startHandlePos;
                     if (GanttDragMath.TryHandleUnitsFromOa(timeline, bar.Start, out startHandlePos))
                         AddHandle(startHandlePos, barTop, t, hex, feature,
-                            GanttDragTarget.SpanStart, true, 9f, false);
+                            GanttDragTarget.SpanStart, true, GanttHandleHitW, false);
                     double endHandlePos;
                     if (GanttDragMath.TryHandleUnitsFromOa(timeline, bar.End, out endHandlePos))
                         AddHandle(endHandlePos, barTop, t, hex, feature,
-                            GanttDragTarget.SpanEnd, true, 9f, false);
+                            GanttDragTarget.SpanEnd, true, GanttHandleHitW, false);
 
                     float extraTextSize = bar.TextSize > 0 ? bar.TextSize : GanttAnnotationTextSize;
                     float extraLabelH = (float)Math.Ceiling(extraTextSize * 1.45f);
@@ -461,10 +461,10 @@ namespace Bririto.Addin.Rendering
                     double startHandlePos, endHandlePos;
                     if (GanttDragMath.TryHandleUnitsFromOa(timeline, bracket.Start, out startHandlePos))
                         AddHandle(startHandlePos, bracketTop - GanttBracketTickH,
-                            GanttBracketTickH, bracketHex, feature, GanttDragTarget.SpanStart, true, 9f, false);
+                            GanttBracketTickH, bracketHex, feature, GanttDragTarget.SpanStart, true, GanttHandleHitW, false);
                     if (GanttDragMath.TryHandleUnitsFromOa(timeline, bracket.End, out endHandlePos))
                         AddHandle(endHandlePos, bracketTop - GanttBracketTickH,
-                            GanttBracketTickH, bracketHex, feature, GanttDragTarget.SpanEnd, true, 9f, false);
+                            GanttBracketTickH, bracketHex, feature, GanttDragTarget.SpanEnd, true, GanttHandleHitW, false);
                 }
             }
 
@@ -486,10 +486,10 @@ namespace Bririto.Addin.Rendering
                     double shadeHandlePos;
                     if (GanttDragMath.TryHandleUnitsFromOa(timeline, sp.StartOa, out shadeHandlePos))
                         AddHandle(shadeHandlePos, overlayBracketTop - GanttBracketTickH,
-                            GanttBracketTickH, "#000000", sp.Feature, GanttDragTarget.SpanStart, true, 9f, false);
+                            GanttBracketTickH, "#000000", sp.Feature, GanttDragTarget.SpanStart, true, GanttHandleHitW, false);
                     if (GanttDragMath.TryHandleUnitsFromOa(timeline, sp.EndOa, out shadeHandlePos))
                         AddHandle(shadeHandlePos, overlayBracketTop - GanttBracketTickH,
-                            GanttBracketTickH, "#000000", sp.Feature, GanttDragTarget.SpanEnd, true, 9f, false);
+                            GanttBracketTickH, "#000000", sp.Feature, GanttDragTarget.SpanEnd, true, GanttHandleHitW, false);
                 }
             }
 
@@ -663,7 +663,7 @@ namespace Bririto.Addin.Rendering
             if (h.DrawCap)
             {
                 Ppt.Shape cap = c.Slide.Shapes.AddShape(Office.MsoAutoShapeType.msoShapeRectangle,
-                    h.X - 1f, h.Top, 2f, Math.Max(h.Height, 2f));
+                    h.X - 1f, h.Top, GanttHandleCapW, Math.Max(h.Height, 2f));
                 cap.Fill.Solid();
                 cap.Fill.ForeColor.RGB = Palette.ToOle(GanttSafeColor(h.Color, "#000000"));
                 cap.Line.Visible = Office.MsoTriState.msoFalse;
@@ -675,7 +675,7 @@ namespace Bririto.Addin.Rendering
             // least 9pt wide but no wider than a third of the plot, unless that third is under
             // 9pt. For a 90pt plot that caps it at 30pt, so a wide request cannot cover most of a
             // narrow plot.
-            float backingW = h.IsBody ? Math.Max(h.HitWidth, 1.5f) : Math.Min(Math.Max(h.HitWidth, 9f), Math.Max(plotWidth / 3f, 9f));
+            float backingW = h.IsBody ? Math.Max(h.HitWidth, 1.5f) : Math.Min(Math.Max(h.HitWidth, GanttHandleHitW), Math.Max(plotWidth / 3f, GanttHandleHitW));
             float backingH = Math.Max(h.Height, GanttHandleMinH);
 
             Ppt.Shape backing = c.Slide.Shapes.AddShape(Office.MsoAutoShapeType.msoShapeRectangle,

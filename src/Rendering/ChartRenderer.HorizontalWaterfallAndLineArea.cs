@@ -234,7 +234,7 @@ namespace Bririto.Addin.Rendering
                         float totalSize = TotSize(m, st, j, -1);
                         float totalH = LabelFrameHeight(totalSize);
                         float tw = Clamp(EstW(txt, totalSize), 32, 62);
-                        smallLabels.Add(new SmartLabel { Id = "stack-area-total:" + j, Text = txt, AnchorX = CategoryX(j), AnchorY = ValueY(total), DesiredX = CategoryX(j) - tw / 2, DesiredY = ValueY(total) - totalH - 1, Width = tw, Height = totalH, Size = totalSize, Color = TotColor(m, st, j, -1), Bold = TotBold(m, st, j, -1), Feature = TotalLabelFeature(j, -1), Priority = 3 });
+                        smallLabels.Add(new SmartLabel { Id = "stack-area-total:" + j, Text = txt, AnchorX = CategoryX(j), AnchorY = ValueY(total), DesiredX = CategoryX(j) - tw / 2, DesiredY = ValueY(total) - totalH - 1, Width = tw, Height = totalH, Size = totalSize, Color = TotColor(m, st, j, -1), Bold = TotBold(m, st, j, -1), Feature = TotalLabelFeature(j, -1), Priority = TotalLabelPriority });
                     }
             }
             else if (mode == 1 && cats >= 2)

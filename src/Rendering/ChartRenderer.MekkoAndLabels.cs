@@ -155,7 +155,7 @@ namespace Bririto.Addin.Rendering
                 Color = TotColor(m, st, category, -1),
                 Bold = TotBold(m, st, category, -1),
                 Feature = TotalLabelFeature(category, -1),
-                Priority = 3
+                Priority = TotalLabelPriority
             };
         }
 
@@ -210,7 +210,7 @@ namespace Bririto.Addin.Rendering
                 Color = color,
                 Bold = bold,
                 Feature = feature,
-                Priority = 3,
+                Priority = TotalLabelPriority,
                 SearchAxis = LabelSearchAxis.None,
                 KeepWhenCrowded = true,
                 AllowOutsideBounds = true

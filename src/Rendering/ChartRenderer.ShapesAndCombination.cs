@@ -364,9 +364,9 @@ namespace Bririto.Addin.Rendering
             // non-positive weight also falls back to 0.8.
             DashLine(c, x1, y1, x2, y2,
                 string.IsNullOrWhiteSpace(style?.Color)
-                    ? "#999999" : style.Color,
+                    ? ChartModel.ConnectorDefaultColor : style.Color,
                 style != null && style.LineWeight > 0 ? style.LineWeight
-                    : 0.8f,
+                    : ChartModel.ConnectorDefaultWeight,
                 "connector:" + seriesIndex,
                 string.IsNullOrWhiteSpace(style?.DashStyle)
                     ? "Solid" : style.DashStyle);

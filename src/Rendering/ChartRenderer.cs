@@ -400,7 +400,7 @@ namespace Bririto.Addin.Rendering
             // text.
             textWidth = text.Length == number.Length
                 ? numberWidth
-                : TextW(text, labelSize) + 2f;
+                : TextW(text, labelSize) + ValueLineLabelSlack;
         }
 
         private static LabelSpan ValueLineLabelSpanAtPlotEdge(

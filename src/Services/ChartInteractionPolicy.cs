@@ -1003,7 +1003,7 @@ namespace Bririto.Addin.Services
             // Inclusive day count: the same start and end date is 1 day, and Jan 1 to Jan 10 is 10
             // days. 36525 is 100 years of 365.25 days, so 36525 days still passes and 36526 is
             // TooLong.
-            if ((resolvedEnd - resolvedStart).TotalDays + 1d > 36525d)
+            if ((resolvedEnd - resolvedStart).TotalDays + 1d > GanttTimeline.MaxSpanDays)
             {
                 return GanttSpanIssue.TooLong;
             }

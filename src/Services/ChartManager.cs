@@ -46,8 +46,8 @@ namespace Bririto.Addin.Services
         }
 
         /// <summary>
-        /// Same rank as a legend surface inside its frame (the literal 4 in CursorHitPriority), so
-        /// handles and legend surfaces compete on area alone.
+        /// Same rank as a legend surface inside its frame (LegendFrameHitPriority), so handles and
+        /// legend surfaces compete on area alone.
         /// </summary>
         private const int DragHandleHitPriority = 4;
         private const string NewGanttBarColor = "#ED7D31";
@@ -329,7 +329,7 @@ namespace Bririto.Addin.Services
                     {
                         double cursorY = Native.CursorPx().Item2;
                         return GrowthEndpointDrag.ReadoutText(
-                            labelModel, anchors, moveX, cursorY, 34d);
+                            labelModel, anchors, moveX, cursorY, GrowthEndpointDrag.SnapRadiusPx);
                     },
                     (movedX, movedY) =>
                     {
@@ -337,7 +337,7 @@ namespace Bririto.Addin.Services
                             GrowthEndpointOverlay.RevealDragTargets();
                         if (GrowthEndpointDrag.TryNearest(
                             anchors, movedX, movedY,
-                            34d, out var nearest))
+                            GrowthEndpointDrag.SnapRadiusPx, out var nearest))
                         { GrowthEndpointOverlay.ShowPreview(nearest.X, nearest.Y); }
                         else { GrowthEndpointOverlay.ShowPreview(movedX, movedY); }
                     });
@@ -371,7 +371,7 @@ namespace Bririto.Addin.Services
                                 anchors,
                                 upX,
                                 upY,
-                                34d,
+                                GrowthEndpointDrag.SnapRadiusPx,
                                 m.Categories?.Count ?? 0,
                                 m.Series?.Count ?? 0,
                                 annotationKind == GrowthArrowKind.LevelDifference);
@@ -1996,13 +1996,13 @@ namespace Bririto.Addin.Services
             double bottom)
         {
             if (IsDragHandle(child)) return DragHandleHitPriority;
-            if (IsHitBand(child)) return 0;
+            if (IsHitBand(child)) return ChartInteractionPolicy.BandHitPriority;
             if (IsLegendSurface(child))
             {
                 if (!ChartInteractionPolicy.IsWithinLegendFrame(
                         cursorPxX, cursorPxY, left, top, right, bottom))
-                { return 0; }
-                return 4;
+                { return ChartInteractionPolicy.LegendSurfaceHitPriority; }
+                return ChartInteractionPolicy.LegendFrameHitPriority;
             }
             return ChartInteractionPolicy.HitPriority(childFeature);
         }

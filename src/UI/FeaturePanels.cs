@@ -2610,7 +2610,7 @@ namespace Bririto.Addin.UI
                 items[k] = (min + k).ToString(CultureInfo.CurrentCulture);
             // A thickness of 0 or less shows 10, which is slot 6. Other values are rounded and
             // clamped into the list.
-            int sel = (int)Math.Round((double)(current > 0 ? current : 10f)) - min;
+            int sel = (int)Math.Round(current > 0 ? current : ChartRenderer.GanttBarDefaultThickness) - min;
             if (sel < 0) sel = 0;
             if (sel >= items.Length) sel = items.Length - 1;
             return Row("Bar thickness:", Combo(items, sel, i => commit(min + i), ArrowCaptionWidth), GanttCaptionWidth);

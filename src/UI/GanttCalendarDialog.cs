@@ -89,8 +89,8 @@ namespace Bririto.Addin.UI
             if (pointMode) end = start; // one day, whatever endpoint it was clicked on
             // The span is capped at 36525 days counting both ends; for example, a start of 1 Jan
             // 2000 with a later end is cut to end at start plus 36524 days.
-            if ((end - start).TotalDays + 1 > 36525)
-                end = start.AddDays(36524);
+            if ((end - start).TotalDays + 1 > GanttTimeline.MaxSpanDays)
+                end = start.AddDays(GanttTimeline.MaxSpanDays - 1);
 
             var win = DialogKit.Shell(title);
 
@@ -257,7 +257,7 @@ namespace Bririto.Addin.UI
                 // Text that is not a whole number, or a year outside 1900 to 2199, is ignored, so
                 // partial typing does not move the calendar.
                 if (!int.TryParse(years.Text.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out year)) return;
-                if (year < 1900 || year > 2199) return;
+                if (year < GanttGridMetrics.MinYear || year > GanttGridMetrics.MaxYear) return;
                 // The year may not have been built into the grid yet, so it is added before its
                 // offset is read.
                 grid.EnsureYearVisible(year);
@@ -488,10 +488,10 @@ namespace Bririto.Addin.UI
         /// </summary>
         private static DateTime Clamp(DateTime date)
         {
-            if (date.Year < 1900)
-                return new DateTime(1900, 1, 1);
-            if (date.Year > 2199)
-                return new DateTime(2199, 12, 31);
+            if (date.Year < GanttGridMetrics.MinYear)
+                return new DateTime(GanttGridMetrics.MinYear, 1, 1);
+            if (date.Year > GanttGridMetrics.MaxYear)
+                return new DateTime(GanttGridMetrics.MaxYear, 12, 31);
             return date.Date;
         }
 
