@@ -318,7 +318,7 @@ namespace Bririto.Addin.Rendering
                     }
                 }
                 if (m.ShowCategoryLabels)
-                    Editable(Text(c, m.Categories[j], (float)ValueAxisOrientation.CategoryLabelLeft(left, st.plotL, st.plotW, st.reversed), plT + j * rowH + rowH / 2 - st.CatH13 / 2, catW - 4, st.CatH13,
+                    Editable(Text(c, m.Categories[j], (float)ValueAxisOrientation.CategoryLabelLeft(left, st.plotL, st.plotW, st.reversed), plT + j * rowH + rowH / 2 - st.CatH / 2, catW - 4, st.CatH,
                         CatSize(m, st, j), CatColor(m, st, j), CatBold(m, st, j),
                         st.reversed ? PpParagraphAlignment.ppAlignLeft : PpParagraphAlignment.ppAlignRight,
                         CategoryLabelFeature(j)), ChartTextTarget.Category, j, m.Categories[j]);
@@ -396,7 +396,7 @@ namespace Bririto.Addin.Rendering
             // total, so cols may differ from the category count.
             var items = Bririto.Addin.Model.WaterfallLayout.Build(m, down);
             int cols = items.Count;
-            float valH = Math.Max(m.ShowValueLabels ? st.LabH + 3 : 6f, m.ShowTotals ? st.TotalH + 3 : 6f), catH = m.ShowCategoryLabels ? st.CatH13 + 3 : 4f;
+            float valH = Math.Max(m.ShowValueLabels ? st.LabH + 3 : 6f, m.ShowTotals ? st.TotalH + 3 : 6f), catH = m.ShowCategoryLabels ? st.CatH + 3 : 4f;
             // The range starts at 0 on both ends, so zero stays on the axis while floating columns
             // cover their span.
             double endLo = 0, hiBound = 0;
@@ -516,7 +516,7 @@ namespace Bririto.Addin.Rendering
                     PpParagraphAlignment.ppAlignCenter, totalFeature), totalFeature, totalText);
             }
             if (m.ShowCategoryLabels)
-                Editable(Text(c, item.Category, plotL + ci * bw, (float)ValueAxisOrientation.CategoryLabelTop(st.plotT, st.plotB, st.CatH13, st.reversed), bw, st.CatH13,
+                Editable(Text(c, item.Category, plotL + ci * bw, (float)ValueAxisOrientation.CategoryLabelTop(st.plotT, st.plotB, st.CatH, st.reversed), bw, st.CatH,
                     CatSize(m, st, item.CategoryIndex), CatColor(m, st, item.CategoryIndex), CatBold(m, st, item.CategoryIndex),
                     PpParagraphAlignment.ppAlignCenter, CategoryLabelFeature(item.CategoryIndex)), ChartTextTarget.Category, item.CategoryIndex, item.Category);
             // connector at this column's To, across the gap

@@ -86,7 +86,7 @@ namespace Bririto.Addin.Rendering
             // labels only a 6pt margin remains.
             float totPad = (m.ShowValueLabels || m.ShowTotals)
                 ? Math.Max(st.LabH, st.TotalH) + 3f : 6f;
-            float catPad = m.ShowCategoryLabels ? st.CatH13 + 3f : 4f;
+            float catPad = m.ShowCategoryLabels ? st.CatH + 3f : 4f;
 
             // catSum always holds raw values, even in percent mode, because the total difference
             // below compares real category totals.
@@ -387,7 +387,7 @@ namespace Bririto.Addin.Rendering
                         }
                     }
                 }
-                if (m.ShowCategoryLabels) Editable(Text(c, m.Categories[ci], plotL + ci * slotW, (float)ValueAxisOrientation.CategoryLabelTop(plotT, plotB, st.CatH13, reverse), slotW, st.CatH13,
+                if (m.ShowCategoryLabels) Editable(Text(c, m.Categories[ci], plotL + ci * slotW, (float)ValueAxisOrientation.CategoryLabelTop(plotT, plotB, st.CatH, reverse), slotW, st.CatH,
                         CatSize(m, st, ci), CatColor(m, st, ci), CatBold(m, st, ci),
                         PP.PpParagraphAlignment.ppAlignCenter,
                         CategoryLabelFeature(ci)),

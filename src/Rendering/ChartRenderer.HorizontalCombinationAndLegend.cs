@@ -148,7 +148,7 @@ namespace Bririto.Addin.Rendering
             ValueLinesDownPlot(c, m, items, mapPrimary, BarValueLineMap(pMin, pMax - pMin, plotL, plotW, false, m, false), plotL, plotW, plotT, innerPlotB);
             ValueLineLabelsDownPlot(c, m, items, mapPrimary, false, plotL, plotW, plotT, innerPlotB, 45f, 47f);
             DrawSmartLabels(c, labels, plotL, plotT, plotL + plotW + rightGutter, innerPlotB);
-            if (m.ShowCategoryLabels) for (int cat = 0; cat < n; cat++) Editable(Text(c, m.Categories[cat], left, (float)track.SlotCentre(cat) - st.CatH13 / 2, labelGutter - 4, st.CatH13,
+            if (m.ShowCategoryLabels) for (int cat = 0; cat < n; cat++) Editable(Text(c, m.Categories[cat], left, (float)track.SlotCentre(cat) - st.CatH / 2, labelGutter - 4, st.CatH,
                 CatSize(m, st, cat), CatColor(m, st, cat), CatBold(m, st, cat), PpParagraphAlignment.ppAlignRight, CategoryLabelFeature(cat)), ChartTextTarget.Category, cat, m.Categories[cat]);
             // The zero line is drawn after bars, lines and labels, so it sits on top of them at
             // value zero on the primary axis.

@@ -97,7 +97,7 @@ namespace Bririto.Addin.Rendering
                     string totalText = st.FmtT(WaterfallLabelRules.TotalValue(m, row)); string totalFeature = TotalLabelFeature(targetCategory, -1);
                     MarkLabelValueEditable(c, Text(c, totalText, (float)ValueAxisOrientation.OutsideLabelLeft(occupiedEndX, 60, reversed), y + barH / 2 - totalLabelH / 2, 60, totalLabelH, totSize, TotColor(m, st, targetCategory, -1), TotBold(m, st, targetCategory, -1), reversed ? PpParagraphAlignment.ppAlignRight : PpParagraphAlignment.ppAlignLeft, totalFeature), totalFeature, totalText);
                 }
-                if (m.ShowCategoryLabels) Editable(Text(c, row.Category, (float)ValueAxisOrientation.CategoryLabelLeft(left, plotL, plotW, reversed), topTrack + i * rowH + rowH / 2 - st.CatH13 / 2, catW - 4, st.CatH13, CatSize(m, st, row.CategoryIndex), CatColor(m, st, row.CategoryIndex), CatBold(m, st, row.CategoryIndex), reversed ? PpParagraphAlignment.ppAlignLeft : PpParagraphAlignment.ppAlignRight, CategoryLabelFeature(row.CategoryIndex)), ChartTextTarget.Category, row.CategoryIndex, row.Category, null);
+                if (m.ShowCategoryLabels) Editable(Text(c, row.Category, (float)ValueAxisOrientation.CategoryLabelLeft(left, plotL, plotW, reversed), topTrack + i * rowH + rowH / 2 - st.CatH / 2, catW - 4, st.CatH, CatSize(m, st, row.CategoryIndex), CatColor(m, st, row.CategoryIndex), CatBold(m, st, row.CategoryIndex), reversed ? PpParagraphAlignment.ppAlignLeft : PpParagraphAlignment.ppAlignRight, CategoryLabelFeature(row.CategoryIndex)), ChartTextTarget.Category, row.CategoryIndex, row.Category, null);
                 if (i < count - 1)
                 {
                     float endValueX = ValueX(row.To);
@@ -164,7 +164,7 @@ namespace Bririto.Addin.Rendering
             float bottom_legend_reserve = bottom_legend ? legend_h + 2f : 0f;
             // Space above the plot is reserved for labels that sit above the highest point.
             float topOut = (m.ShowValueLabels || (mode == 2 && m.ShowTotals)) ? Math.Max(st.LabH, st.TotalH) + 3 : 6;
-            float catRoom = m.ShowCategoryLabels ? st.CatH13 + 3 : 4;
+            float catRoom = m.ShowCategoryLabels ? st.CatH + 3 : 4;
             double rawMin = 0, rawMax = 0;
             for (int j = 0; j < cats; j++)
             {
@@ -269,7 +269,7 @@ namespace Bririto.Addin.Rendering
                 }
             }
             if (m.ShowCategoryLabels)
-                for (int j = 0; j < cats; j++) Editable(Text(c, m.Categories[j], plotL + j * slotW, plotBottom + 2, slotW, st.CatH13, CatSize(m, st, j), CatColor(m, st, j), CatBold(m, st, j), PpParagraphAlignment.ppAlignCenter, CategoryLabelFeature(j)), ChartTextTarget.Category, j, m.Categories[j], null);
+                for (int j = 0; j < cats; j++) Editable(Text(c, m.Categories[j], plotL + j * slotW, plotBottom + 2, slotW, st.CatH, CatSize(m, st, j), CatColor(m, st, j), CatBold(m, st, j), PpParagraphAlignment.ppAlignCenter, CategoryLabelFeature(j)), ChartTextTarget.Category, j, m.Categories[j], null);
 
             // This baseline is drawn at value 0, not at the bottom of the plot.
             Line(c, plotL, y0, plotL + plotW, y0, "#808080", 1f);

@@ -35,7 +35,7 @@ namespace Bririto.Addin.Rendering
             float legendH = m.ShowLegend && numSeries > 1 ? SeriesLegendHeight(m, w) + 2f : 0f;
             // When totals are off, a 4 pt margin is still kept above the plot.
             float headerH = m.ShowTotals ? st.TotalH + 3f : 4f;
-            float footH = m.ShowCategoryLabels ? st.CatH13 + 14f : 4f;
+            float footH = m.ShowCategoryLabels ? st.CatH + 14f : 4f;
             // The axis width is estimated from the longest tick text at about 4.7 pt per
             // character, plus 12, with a floor of 34. For example, "100%" gives 4 * 8.5 * 0.55 +
             // 12 ≈ 30.7, which rounds up to the 34 floor.
@@ -117,11 +117,11 @@ namespace Bririto.Addin.Rendering
                 if (m.ShowCategoryLabels)
                 {
                     Editable(Text(c, m.Categories[cat], colX, plotB + 2f,
-                        colW, st.CatH13, CatSize(m, st, cat), CatColor(m, st, cat),
+                        colW, st.CatH, CatSize(m, st, cat), CatColor(m, st, cat),
                         CatBold(m, st, cat), PpParagraphAlignment.ppAlignCenter, CategoryLabelFeature(cat)), ChartTextTarget.Category, cat, m.Categories[cat], null);
                     // The share line is placed directly below the category name, in the 11 pt band
                     // reserved in footH.
-                    Text(c, shareNominal.ToString("P0"), colX, plotB + st.CatH13 + 1f, colW, 11f, 8f, "#808080", false, PpParagraphAlignment.ppAlignCenter, CategoryLabelFeature(cat));
+                    Text(c, shareNominal.ToString("P0"), colX, plotB + st.CatH + 1f, colW, 11f, 8f, "#808080", false, PpParagraphAlignment.ppAlignCenter, CategoryLabelFeature(cat));
                 }
                 cumulativeShare += shareNominal;
             }
@@ -191,7 +191,7 @@ namespace Bririto.Addin.Rendering
         public static float LabelFrameHeight(float size)
         {
             // Rounds up to whole points. For example, size 10 gives 13.5, which becomes 14.
-            return (float)Math.Ceiling((double)(size * 1.35f));
+            return (float)Math.Ceiling(size * 1.35f);
         }
 
         public static SmartLabel PinnedLabel(string id, string text, float x, float y, float width, float height, float size, string color, bool bold, string feature = "totallabel")
@@ -278,8 +278,8 @@ namespace Bririto.Addin.Rendering
                     // The leader ends at the point of the label box nearest the anchor. If the
                     // anchor lies inside the box, the end point equals the anchor and the line has
                     // zero length.
-                    float endX = (float)Math.Max(result.X, Math.Min((double)label.AnchorX, result.X + result.Width));
-                    float endY = (float)Math.Max(result.Y, Math.Min((double)label.AnchorY, result.Y + result.Height));
+                    float endX = (float)Math.Max(result.X, Math.Min(label.AnchorX, result.X + result.Width));
+                    float endY = (float)Math.Max(result.Y, Math.Min(label.AnchorY, result.Y + result.Height));
                     string leaderColor = string.IsNullOrWhiteSpace(label.LeaderColor) ? "#A6A6A6" : label.LeaderColor;
                     if (string.IsNullOrWhiteSpace(label.LeaderDashStyle))
                         Line(c, label.AnchorX, label.AnchorY, endX, endY, leaderColor, 0.65f, "annotation");
@@ -425,7 +425,7 @@ namespace Bririto.Addin.Rendering
             public float CSize;
             public float TSize;
             public float LabH;
-            public float CatH13;
+            public float CatH;
             public float TotalH;
             public string VColor;
             public string CColor;
@@ -493,7 +493,7 @@ namespace Bririto.Addin.Rendering
                 LabH = LabelFrameHeight(VSize);
                 // Category rows use a 1.45 line factor, taller than the 1.35 used for value and
                 // total frames.
-                CatH13 = (float)Math.Ceiling((double)(CSize * 1.45f));
+                CatH = (float)Math.Ceiling(CSize * 1.45f);
                 TotalH = LabelFrameHeight(TSize);
             }
 

@@ -141,7 +141,7 @@ namespace Bririto.Addin.Rendering
                     // Category frames are 92 pt wide, with a 2 pt gap from the anchor on either
                     // side.
                     var lbl = Text(c, Cat(m, si),
-                        right ? lx + 2 : lx - 94, ly - sty.CatH13 / 2f, 92, sty.CatH13,
+                        right ? lx + 2 : lx - 94, ly - sty.CatH / 2f, 92, sty.CatH,
                         CatSize(m, sty, si), CatColor(m, sty, si), CatBold(m, sty, si),
                         right ? PpParagraphAlignment.ppAlignLeft : PpParagraphAlignment.ppAlignRight,
                         CategoryLabelFeature(si));

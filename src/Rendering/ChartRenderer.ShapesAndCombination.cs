@@ -461,7 +461,7 @@ namespace Bririto.Addin.Rendering
                 ? SeriesLegendHeight(m, w) + 2 : 0;
             // A hidden category or value band still keeps 4 pt, so marks do not touch the plot
             // edge.
-            float catBand = m.ShowCategoryLabels ? st.CatH13 + 3 : 4;
+            float catBand = m.ShowCategoryLabels ? st.CatH + 3 : 4;
             float priGutter = m.ShowYAxis
                 ? CombinationAxisGutter(pTicks, plot.primary, pSuffix) : 0;
             float secGutter = m.ShowYAxis && hasSecAxis
@@ -648,7 +648,7 @@ namespace Bririto.Addin.Rendering
             if (m.ShowCategoryLabels)
                 for (int i = 0; i < n; i++)
                     Editable(Text(c, m.Categories[i], (float)cLayout.SlotStart(i), plot.plotB + 2, barW,
-                        st.CatH13, CatSize(m, st, i), CatColor(m, st, i),
+                        st.CatH, CatSize(m, st, i), CatColor(m, st, i),
                         CatBold(m, st, i), PpParagraphAlignment.ppAlignCenter,
                         CategoryLabelFeature(i)), ChartTextTarget.Category, i, m.Categories[i]);
 

@@ -204,13 +204,13 @@ namespace Bririto.Addin.Rendering
                     fillWidth = w;
                     // The fill is at least as long as the bar is thick, so a rounded fill stays a
                     // full pill. Small percentages therefore look larger than they are.
-                    fillHeight = (float)Math.Max(fill, (double)w);
+                    fillHeight = (float)Math.Max(fill, w);
                     fillLeft = left;
                     fillTop = top + h - fillHeight;
                 }
                 else
                 {
-                    fillWidth = (float)Math.Max(fill, (double)h);
+                    fillWidth = (float)Math.Max(fill, h);
                     fillHeight = h;
                     fillLeft = left;
                     fillTop = top;
@@ -351,7 +351,7 @@ namespace Bririto.Addin.Rendering
             float centreY = top + radius;
             float surfaceY = top + d - fillHeight;
             // Clamping keeps the Asin argument within -1 to 1 despite float rounding.
-            double startAngle = Math.Asin((double)(Math.Max(-radius, Math.Min(radius, surfaceY - centreY)) / radius));
+            double startAngle = Math.Asin(Math.Max(-radius, Math.Min(radius, surfaceY - centreY)) / radius);
             // The arc runs from the right side of the waterline through the bottom to the mirrored
             // left side. 24 line steps approximate it.
             double endAngle = Math.PI - startAngle;

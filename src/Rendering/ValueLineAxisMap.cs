@@ -221,7 +221,7 @@ namespace Bririto.Addin.Rendering
             {
                 return 0.0;
             }
-            return AxisTickGeometry.NiceStep(axisMax / (double)Count);
+            return AxisTickGeometry.NiceStep(axisMax / Count);
         }
 
         public static double Snap(double value, double axisMin, double axisMax)
@@ -239,7 +239,7 @@ namespace Bririto.Addin.Rendering
             // axis within the tolerance are skipped.
             for (int i = 1; i <= Count; i++)
             {
-                double stop = step * (double)i;
+                double stop = step * i;
                 if (stop < axisMin - tolerance || stop > axisMax + tolerance)
                 {
                     continue;

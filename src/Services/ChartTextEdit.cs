@@ -498,7 +498,7 @@ namespace Bririto.Addin.Services
             {
                 return null;
             }
-            return string.IsNullOrWhiteSpace(typed) ? (string)null : typed.Trim();
+            return string.IsNullOrWhiteSpace(typed) ? null : typed.Trim();
         }
 
         /// <summary>Null-safe ordinal equality for caption overrides.</summary>
