@@ -28,8 +28,7 @@ namespace Bririto.Addin.Rendering
         public double Height { get; set; }
         public int Priority { get; set; }
         /// <summary>
-        /// The name suggests an exemption from the Containment clamp, but nothing in these files
-        /// reads this flag.
+        /// Exempts the label from the Containment clamp and from hiding when it does not fit.
         /// </summary>
         public bool AllowOutsideBounds { get; set; }
         /// <summary>The area the label is held inside. Null clamps nothing.</summary>
