@@ -84,8 +84,8 @@ namespace Bririto.Addin.UI
             // is not seen as a new press.
             _leftButtonWasDown = Native.IsLeftMouseButtonDown();
             _rightButtonWasDown = Native.IsRightMouseButtonDown();
-            // Discards any press already queued, and line 227 drops one noted by the hook, for the
-            // same reason.
+            // Discards any press already queued, and clearing _hostPressPending drops one noted by
+            // the hook, for the same reason.
             Native.ConsumeLeftMousePress();
             _hostPressPending = false;
             _startedAtUtc = DateTime.UtcNow;
