@@ -48,8 +48,8 @@ namespace Bririto.Addin.Rendering
             // 74.
             float r = Math.Min(w, dataH) / 2f - catSpace;
             if (r < 15) throw new InvalidOperationException("Chart area too small");
-            float cxx = left + w / 2f;
-            float cyy = dataTop + dataH / 2f;
+            float centreX = left + w / 2f;
+            float centreY = dataTop + dataH / 2f;
 
             // Angles start at -90 so the first slice begins at twelve o'clock, running clockwise
             // as the running total grows. Example: values 1 and 3 give slices from -90 to 0 and
@@ -65,7 +65,7 @@ namespace Bririto.Addin.Rendering
                 ang += vals[si];
 
                 var pie = c.Slide.Shapes.AddShape(MsoAutoShapeType.msoShapePie,
-                    cxx - r, cyy - r, 2 * r, 2 * r);
+                    centreX - r, centreY - r, 2 * r, 2 * r);
                 // Setting the adjustments can throw; the slice is then kept with the default pie
                 // geometry.
                 try { pie.Adjustments[1] = (float)a1; pie.Adjustments[2] = (float)a2; }
@@ -97,8 +97,8 @@ namespace Bririto.Addin.Rendering
                     if (outside)
                     {
                         float lr = r + 8f;
-                        float lx0 = cxx + (float)(Math.Cos(mid) * lr);
-                        float ly0 = cyy + (float)(Math.Sin(mid) * lr);
+                        float lx0 = centreX + (float)(Math.Cos(mid) * lr);
+                        float ly0 = centreY + (float)(Math.Sin(mid) * lr);
                         // Labels right of the vertical center are left-aligned from the anchor;
                         // labels on the left grow leftward so the text ends at the anchor.
                         bool right = Math.Cos(mid) >= 0;
@@ -118,8 +118,8 @@ namespace Bririto.Addin.Rendering
                         // Inside labels sit at 62% of the radius, or 76% on a donut so they land
                         // on the ring past the hole of radius 0.45r.
                         float lr = donut ? r * 0.76f : r * 0.62f;
-                        float tx = cxx + (float)(Math.Cos(mid) * lr);
-                        float ty = cyy + (float)(Math.Sin(mid) * lr);
+                        float tx = centreX + (float)(Math.Cos(mid) * lr);
+                        float ty = centreY + (float)(Math.Sin(mid) * lr);
                         // Unless a custom color is set, text is white on dark fills and dark grey
                         // on light fills.
                         string tc = SegColorOr(m, si, 0, sty.VColorCustom ? sty.VColor
@@ -132,8 +132,8 @@ namespace Bririto.Addin.Rendering
                 {
                     bool hasVal = outside && m.ShowValueLabels;
                     float clr = r + (hasVal ? 8f : 6f);
-                    float lx = cxx + (float)(Math.Cos(mid) * clr);
-                    float ly = cyy + (float)(Math.Sin(mid) * clr);
+                    float lx = centreX + (float)(Math.Cos(mid) * clr);
+                    float ly = centreY + (float)(Math.Sin(mid) * clr);
                     // Raised by half a label height so the category stacks above the outside value
                     // label.
                     if (hasVal) ly -= sty.LabH / 2f + 1f;
@@ -154,7 +154,7 @@ namespace Bririto.Addin.Rendering
             if (donut)
             {
                 var hole = c.Slide.Shapes.AddShape(MsoAutoShapeType.msoShapeOval,
-                    cxx - r * 0.45f, cyy - r * 0.45f, r * 0.9f, r * 0.9f);
+                    centreX - r * 0.45f, centreY - r * 0.45f, r * 0.9f, r * 0.9f);
                 hole.Fill.Solid();
                 hole.Fill.ForeColor.RGB = Bririto.Addin.Rendering.Palette.ToOle("#FFFFFF");
                 hole.Line.Visible = MsoTriState.msoFalse;

@@ -301,12 +301,12 @@ namespace Bririto.Addin.UI
             {
                 if (code >= 0)
                 {
-                    var eventName = (int)message.ToInt64(); var mouse = Marshal.PtrToStructure<MOUSEHOOKSTRUCT>(data);
+                    var messageId = (int)message.ToInt64(); var mouse = Marshal.PtrToStructure<MOUSEHOOKSTRUCT>(data);
                     // Presses outside the PowerPoint window drop any pending action, so a release
                     // elsewhere cannot fire a stale handler.
                     if (!MouseWindowScopePolicy.ShouldHandle(mouse.Window == _powerPointHwnd || IsChild(_powerPointHwnd, mouse.Window)))
                     {
-                        if (eventName == WM_LBUTTONDOWN || eventName == WM_RBUTTONDOWN)
+                        if (messageId == WM_LBUTTONDOWN || messageId == WM_RBUTTONDOWN)
                         {
                             _pendingAction = null;
                             _pendingLeftAction = null;
@@ -314,7 +314,7 @@ namespace Bririto.Addin.UI
                         }
                         return CallNextHookEx(_hook, code, message, data);
                     }
-                    if (eventName == WM_LBUTTONDOWN)
+                    if (messageId == WM_LBUTTONDOWN)
                     {
                         PanelCloseWatchdog.NoteHostSurfacePress(mouse.Point.X, mouse.Point.Y);
                         _pendingLeftAction = null;
@@ -339,7 +339,7 @@ namespace Bririto.Addin.UI
                             if (_pendingLeftAction != null) return new IntPtr(1);
                         }
                     }
-                    else if (eventName == MouseDragMessagePolicy.MouseMoveMessage
+                    else if (messageId == MouseDragMessagePolicy.MouseMoveMessage
                         && _pendingAnnotationDrag != null && !Native.IsLeftMouseButtonDown())
                     {
                         // A lost native button-up must not leave the hook suppressing every later PowerPoint move.
@@ -351,12 +351,12 @@ namespace Bririto.Addin.UI
                     {
                         // While a drag is pending, moves go to the drag handler and PowerPoint
                         // never sees them.
-                        if (MouseDragMessagePolicy.ShouldSuppressNativeMove(_pendingAnnotationDrag != null, eventName))
+                        if (MouseDragMessagePolicy.ShouldSuppressNativeMove(_pendingAnnotationDrag != null, messageId))
                         {
                             _annotationDragMoved?.Invoke(mouse.Point.X, mouse.Point.Y);
                             return new IntPtr(1);
                         }
-                        if (eventName == WM_LBUTTONUP && _pendingAnnotationDrag != null)
+                        if (messageId == WM_LBUTTONUP && _pendingAnnotationDrag != null)
                         {
                             // Finish the annotation drag; the release is swallowed only when its press was.
                             var release = _pendingAnnotationDrag;
@@ -368,25 +368,25 @@ namespace Bririto.Addin.UI
                             // PowerPoint never sees an unpaired down or up.
                             if (swallowRelease) return new IntPtr(1);
                         }
-                        else if (eventName == WM_LBUTTONUP && _pendingLeftAction != null)
+                        else if (messageId == WM_LBUTTONUP && _pendingLeftAction != null)
                         {
                             var action = _pendingLeftAction;
                             _pendingLeftAction = null;
                             action();
                             return new IntPtr(1);
                         }
-                        else if (eventName == MouseDragMessagePolicy.MouseMoveMessage && _pendingAnnotationDrag == null)
+                        else if (messageId == MouseDragMessagePolicy.MouseMoveMessage && _pendingAnnotationDrag == null)
                         {
                             UpdatePointer(mouse.Point.X, mouse.Point.Y);
                         }
-                        else if (eventName == WM_RBUTTONDOWN)
+                        else if (messageId == WM_RBUTTONDOWN)
                         {
                             // The action is prepared on press but runs on release, and both
                             // messages are swallowed so PowerPoint shows no context menu.
                             _pendingAction = _prepareHandledClick(mouse.Point.X, mouse.Point.Y);
                             if (_pendingAction != null) return new IntPtr(1);
                         }
-                        else if (eventName == WM_RBUTTONUP && _pendingAction != null)
+                        else if (messageId == WM_RBUTTONUP && _pendingAction != null)
                         {
                             var action = _pendingAction;
                             _pendingAction = null;
