@@ -151,7 +151,7 @@ namespace Bririto.Addin.Rendering
                 return text ?? string.Empty;
             if (Double.IsInfinity(maxWidth) || Double.IsNaN(maxWidth))
                 return text;
-            if (Fits(text, textSize, maxWidth, width))
+            if (Fits(text, maxWidth, width))
                 return text;
 
             // Shortens one glyph at a time from the longest candidate, so it returns the longest
@@ -159,15 +159,14 @@ namespace Bririto.Addin.Rendering
             for (int keep = text.Length - 1; keep >= 1; keep--)
             {
                 string candidate = text.Substring(0, keep) + Ellipsis;
-                if (Fits(candidate, textSize, maxWidth, width))
+                if (Fits(candidate, maxWidth, width))
                     return candidate;
             }
 
             return Ellipsis;
         }
 
-        private static bool Fits(string text, double textSize, double maxWidth,
-                                 Func<string, double> width)
+        private static bool Fits(string text, double maxWidth, Func<string, double> width)
         {
             // The caller's measurement decides alone, so text measured wider than the budget is
             // truncated even when the estimate would fit.
