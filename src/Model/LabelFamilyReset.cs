@@ -155,7 +155,7 @@ namespace Bririto.Addin.Model
 
         /// <summary>
         /// Save path: full reset for families that are pending and shown at OK.
-        /// A hidden family is marked pending. Returns true if anything reset.
+        /// A hidden family keeps its pending state. Returns true if anything reset.
         /// </summary>
         public static bool ApplyPendingResets(ChartModel model)
         {
@@ -163,15 +163,9 @@ namespace Bririto.Addin.Model
             bool changed = false;
             foreach (var family in Families)
             {
-                // A hidden family cannot be reset visibly at OK, so it is marked pending and
-                // resets on the first save at which it is shown.
-                if (!IsShown(model, family))
-                {
-                    // Hiding is checked first, so a hidden family is always left pending, whether
-                    // or not it was pending before.
-                    SetResetPending(model, family, true);
-                    continue;
-                }
+                // A hidden family cannot be reset visibly at OK, so a requested reset stays
+                // pending and runs on the first save at which the family is shown.
+                if (!IsShown(model, family)) continue;
                 if (!IsResetPending(model, family)) continue;
                 ResetToDefaults(model, family);
                 // A reset also drops that family's per-label hides, so a restored family shows

@@ -76,10 +76,11 @@ namespace Bririto.Addin.Tests
         }
 
         [Fact]
-        public void LabelFamilyReset_ResetsShownPendingFamiliesAndMarksHiddenOnes()
+        public void LabelFamilyReset_ResetsShownPendingFamiliesAndKeepsHiddenOnesAsRequested()
         {
             var model = ChartModel.CreateDefault(BriritoChartType.ClusteredColumn);
             model.CategoryLabelResetPending = true;
+            model.YAxisResetPending = true;
             model.CatLabels = new TextStyle { Bold = true };
             model.CategoryLabelStyles = new List<LabelStyleOverride> { new LabelStyleOverride { Cat = 1, Size = 9 } };
             HiddenLabelRules.Hide(model, "catlabel:1");
@@ -91,9 +92,17 @@ namespace Bririto.Addin.Tests
             Assert.Null(model.CategoryLabelStyles);
             Assert.False(model.CategoryLabelResetPending);
             Assert.Equal(ChartLabelFamily.TotalLabels, Assert.Single(model.HiddenLabels).Family);
-            // Value labels, the Y axis and gridlines are off on a new clustered column chart.
-            Assert.True(model.SegmentLabelResetPending && model.YAxisResetPending && model.GridlineResetPending);
+            // Value labels, the Y axis and gridlines are off on a new clustered column chart: only
+            // the requested one waits to be shown.
+            Assert.True(model.YAxisResetPending);
+            Assert.False(model.SegmentLabelResetPending || model.GridlineResetPending);
             Assert.False(model.TotalLabelResetPending || model.LegendResetPending);
+
+            // Shown and styled later, a family nobody asked to reset keeps its styling.
+            model.ShowValueLabels = true;
+            model.VLabels = new TextStyle { Bold = true };
+            Assert.False(LabelFamilyReset.ApplyPendingResets(model));
+            Assert.True(model.VLabels.Bold);
         }
 
         [Fact]
